@@ -1,0 +1,248 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Windows.UI;
+using Microsoft.UI.Windowing;
+using Microsoft.UI;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.Windows.AppLifecycle;
+using QuataLix.Agent;
+using QuataLix.Models;
+using QuataLix.OpenAI;
+using QuataLix.Services;
+using QuataLix.Ui;
+using Microsoft.UI.Dispatching;
+using Windows.Graphics;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+
+namespace QuataLix
+{
+    public sealed partial class MainWindow : Window
+    {
+        /// <summary>
+        /// Asks for confirmation, deletes on the server and then locally, and resets the chat if
+        /// the deleted session was the open one.
+        /// </summary>
+        private async Task ConfirmDeleteSessionAsync(string sessionId, string preview)
+        {
+            ContentDialogResult contentDialogResult = await new ContentDialog
+            {
+                Title = Loc.Get("Dialog_DeleteConversationTitle"),
+                Content = string.Format(Loc.Get("Dialog_DeleteConversationContentFormat"), preview),
+                PrimaryButtonText = Loc.Get("Dialog_DeleteConfirm"),
+                CloseButtonText = Loc.Get("Button_Cancel"),
+                DefaultButton = ContentDialogButton.None,
+                XamlRoot = Content.XamlRoot,
+                PrimaryButtonStyle = (Style)Application.Current.Resources["DangerButtonStyle"]
+            }.ShowAsync();
+            if (contentDialogResult != ContentDialogResult.Primary)
+            {
+                return;
+            }
+            // The server delete must succeed before anything local changes. On failure the session
+            // stays in the store and the list.
+            if (!await _apiService.DeleteSessionAsync(sessionId, default(CancellationToken)))
+            {
+                await new ContentDialog
+                {
+                    Title = Loc.Get("Error_Network_Title"),
+                    Content = Loc.Get("Dialog_DeleteConversationFailed"),
+                    CloseButtonText = Loc.Get("Button_OK"),
+                    DefaultButton = ContentDialogButton.Close,
+                    XamlRoot = Content.XamlRoot
+                }.ShowAsync();
+                return;
+            }
+            // This is read before the local delete, because after DeleteSessionAsync the current
+            // session may no longer match the id.
+            bool hadCurrent = _sessionStore.HasSession && _sessionStore.CurrentSession.SessionId == sessionId;
+            await _sessionStore.DeleteSessionAsync(sessionId);
+            if (hadCurrent)
+            {
+                await AnimateNewChatTransition();
+                if (_agent != null)
+                {
+                    await _agent.StartNewSessionAsync(null, false, "active-chat-deleted");
+                }
+                // The deleted session is gone, so the ended-chat lock is lifted for the new chat.
+                ApplyChatEndedLock(false);
+            }
+            await PopulateSessionListAsync();
+            if (hadCurrent)
+            {
+                FocusChatInput(null);
+            }
+        }
+
+        private async Task ShowEnableSpeechDialogAsync()
+        {
+            ContentDialogResult contentDialogResult = await new ContentDialog
+            {
+                Title = Loc.Get("Speech_EnableDialog_Title"),
+                Content = Loc.Get("Speech_EnableDialog_Body") + "\n\n" + MainWindow.BuildInputLanguageNote(),
+                PrimaryButtonText = Loc.Get("Speech_EnableDialog_TurnOn"),
+                CloseButtonText = Loc.Get("Button_Cancel"),
+                DefaultButton = ContentDialogButton.Primary,
+                XamlRoot = Content.XamlRoot
+            }.ShowAsync();
+            if (contentDialogResult == ContentDialogResult.Primary)
+            {
+                // If online speech cannot be turned on here, the system speech privacy page opens
+                // so the user can do it by hand.
+                if (!VoiceTypingService.TryEnableOnlineSpeech())
+                {
+                    await OpenSpeechPrivacySettingsAsync();
+                }
+                else if (await TryFocusChatInputForDictationAsync())
+                {
+                    VoiceTypingService.TryLaunch();
+                }
+            }
+        }
+
+        private async Task OpenSpeechPrivacySettingsAsync()
+        {
+            // If the settings page fails to launch, the exception is swallowed and the dialog flow
+            // ends quietly.
+            try
+            {
+                await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-settings:privacy-speech"));
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Rebuilds the chat after a system restart: it resumes the persisted session or starts a
+        /// new one, then asks how the restart went.
+        /// </summary>
+        private async Task ResumeAfterRestartAsync(PersistedTask task)
+        {
+            // The post-restart feedback state is reset before any UI work, so the new card starts
+            // unanswered.
+            _postRestartResolved = false;
+            LoadingPanel.Visibility = Visibility.Collapsed;
+            ContentPanel.Visibility = Visibility.Collapsed;
+            ErrorPanel.Visibility = Visibility.Collapsed;
+            ChatHistoryNavBorder.Visibility = Visibility.Visible;
+            ChatPanel.Visibility = Visibility.Visible;
+            CreateAndWireAgent();
+            // If agent initialisation fails, the chat view still opens and the resume or
+            // new-session step runs anyway.
+            try
+            {
+                await _agent.InitializeAsync();
+            }
+            catch (Exception)
+            {
+            }
+            ApplyChatEndedLock(false);
+            // The session list fills in the background while the session loads. FocusChatInput
+            // gets this task at the end.
+            Task populateTask = PopulateSessionListAsync();
+            AgentSession session = null;
+            if (!string.IsNullOrEmpty(task.SessionId))
+            {
+                try
+                {
+                    session = await _sessionStore.LoadSessionAsync(task.SessionId);
+                }
+                catch (Exception)
+                {
+                }
+            }
+            // A null session covers both an empty SessionId and a load that threw. Either way a
+            // fresh session is started.
+            if (session != null)
+            {
+                RenderSessionMessages(session);
+                try
+                {
+                    await _agent.ResumeSessionAsync(session);
+                }
+                catch (Exception)
+                {
+                }
+                SyncNavSelection();
+            }
+            else
+            {
+                try
+                {
+                    await _agent.StartNewSessionAsync(null, true, "post-restart-no-session");
+                }
+                catch (Exception)
+                {
+                }
+            }
+            // The feedback card is added only when the resumed history has no PostRestartFeedback
+            // message. This keeps a second resume of the same session from asking again.
+            bool hasFeedback = session != null && session.ConversationHistory.Any((ChatMessage m) => m.Role == MessageRole.PostRestartFeedback);
+            if (!hasFeedback)
+            {
+                AddPostRestartFeedbackCard(true);
+                if (_sessionStore.HasSession)
+                {
+                    _sessionStore.CurrentSession.AddPostRestartMarker(Loc.Get("Chat_PostRestart_Question"));
+                    // The save is not awaited, so a failed write does not block the resumed chat
+                    // from showing.
+                    _ = _sessionStore.SaveCurrentSessionAsync();
+                }
+            }
+            ScrollChatToBottom();
+            FocusChatInput(populateTask);
+        }
+
+        /// <summary>
+        /// Returns the submit outcome and id. Returns (null, null) when the dialog is cancelled or
+        /// any step throws.
+        /// </summary>
+        private async Task<(BugReportQueueService.SubmitOutcome?, string)> ShowDiagnosticReportDialogAsync(string errorTitle, string errorMessage)
+        {
+            try
+            {
+                List<AuditEntry> auditEntries = await new AuditLogService().GetBugReportEntriesAsync();
+                DiagnosticReportDialog diagnosticReportDialog = new DiagnosticReportDialog(errorTitle, errorMessage, auditEntries)
+                {
+                    XamlRoot = Content.XamlRoot
+                };
+                if (await diagnosticReportDialog.ShowAsync() == ContentDialogResult.Primary)
+                {
+                    // The button is disabled while sending and stays disabled afterwards, so one
+                    // report is sent per dialog.
+                    SendBugReportButton.IsEnabled = false;
+                    SendBugReportButton.Content = Loc.Get("BugReport_Sending");
+                    var valueTuple = await BugReportQueueService.Instance.SubmitAsync(diagnosticReportDialog.Payload);
+                    BugReportQueueService.SubmitOutcome outcomeType = valueTuple.Item1;
+                    string text = valueTuple.Item3;
+                    // Sent shows the sent text and Queued the queued text. Any other outcome,
+                    // failure included, shows the failed text.
+                    SendBugReportButton.Content = outcomeType != BugReportQueueService.SubmitOutcome.Sent ? ((outcomeType != BugReportQueueService.SubmitOutcome.Queued) ? Loc.Get("BugReport_Failed") : Loc.Get("BugReport_Queued")) : Loc.Get("BugReport_Sent");
+                    // A queued report with an id registers a callback that switches the button to
+                    // the sent text once the queue delivers it. Without an id no callback is
+                    // registered, and the button keeps showing the queued text.
+                    if (outcomeType == BugReportQueueService.SubmitOutcome.Queued && text != null)
+                    {
+                        OnQueuedReportDelivered(text, delegate
+                        {
+                            SendBugReportButton.Content = Loc.Get("BugReport_Sent");
+                        });
+                    }
+                    return (outcomeType, text);
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return (null, null);
+        }
+    }
+}
