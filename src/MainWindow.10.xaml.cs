@@ -12,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using QuataLix.Services;
 using QuataLix.Agent;
-using QuataLix.Dialogs;
 
 namespace QuataLix
 {

@@ -13,7 +13,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using QuataLix.Agent;
 using QuataLix.Components;
-using QuataLix.Pages;
 using QuataLix.Models;
 using QuataLix.Services;
 using StringLoc = QuataLix.Services.Loc;

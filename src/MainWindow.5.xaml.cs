@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using DrawingGlyphs = System.Drawing;
 using System.Threading.Tasks;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
@@ -24,13 +23,6 @@ using WinRT.Interop;
 using QuataLix.Agent;
 using QuataLix.Controls;
 using QuataLix.Services;
-using QuataLix.Views;
-using DrawingIcon = System.Drawing.Icon;
-using DrawingBitmap = System.Drawing.Bitmap;
-using DrawingImage = System.Drawing.Image;
-using DrawingRectangle = System.Drawing.Rectangle;
-using DrawingSize = System.Drawing.Size;
-using DrawingGraphics = System.Drawing.Graphics;
 
 namespace QuataLix;
 

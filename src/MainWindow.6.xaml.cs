@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using QuataLix.Components;
-using QuataLix.Debug;
 using QuataLix.Models;
 using QuataLix.Services;
 using Microsoft.UI;

@@ -12,7 +12,6 @@ using Windows.UI;
 using System.Security.Principal;
 using System.Text.Json;
 using WinRT.Interop;
-using QuataLix.Pages;
 
 namespace QuataLix;
 

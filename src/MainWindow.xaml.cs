@@ -22,6 +22,8 @@ using Windows.UI;
 using Windows.Security.Authentication.Web;
 using Microsoft.UI.Windowing;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 using QuataLix.Agent;
 using QuataLix.Services;
 using QuataLix.Components;

@@ -31,7 +31,7 @@ namespace QuataLix.Services
             new("hi-IN", "हिन्दी"),
         ];
 
-        private readonly Microsoft.Windows.ApplicationModel.Resources.ResourceManager _manager;
+        private readonly Microsoft.Windows.ApplicationModel.Resources.ResourceManager? _manager;
 
         /// <summary>
         /// Pinned language context, set by <see cref="ApplyLanguage"/> when the saved preference
@@ -41,7 +41,9 @@ namespace QuataLix.Services
 
         private LocalizationService()
         {
-            _manager = new Microsoft.Windows.ApplicationModel.Resources.ResourceManager();
+            // Where MRT Core cannot be created (not Windows) every lookup takes its fallback.
+            try { _manager = new Microsoft.Windows.ApplicationModel.Resources.ResourceManager(); }
+            catch { }
         }
 
         /// <summary>Gets a localized string by resource key.</summary>

@@ -1,0 +1,25 @@
+using System.Runtime.CompilerServices;
+
+namespace QuataLix.Tests;
+
+/// <summary>
+/// Every test run gets a home of its own before any store reads its path, so the program's files
+/// (settings, sessions, logs, dev-config) never touch the user's.
+/// </summary>
+internal static class TestHome
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "quatalix-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("HOME", Root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Root, ".local", "share"));
+    }
+
+    /// <summary>The Lannetec folder of local application data, as the program computes it.</summary>
+    public static string DataFolder => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lannetec");
+}
