@@ -70,6 +70,7 @@ public sealed partial class MainWindow
         _powerShellService.OutputReceived += OnPowerShellOutput;
         _powerShellService.ErrorReceived += OnPowerShellError;
         _powerShellService.ProgressUpdated += OnPowerShellProgress;
+        _powerShellService.HostLineWritten += OnDebugPsConsoleLine;
 
         // Registration happens on every launch, so the protocol link used for web handoff is
         // ensured whether or not it was set up earlier.

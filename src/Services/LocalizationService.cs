@@ -41,9 +41,11 @@ namespace QuataLix.Services
 
         private LocalizationService()
         {
-            // Where MRT Core cannot be created (not Windows) every lookup takes its fallback.
-            try { _manager = new Microsoft.Windows.ApplicationModel.Resources.ResourceManager(); }
-            catch { }
+            // Where MRT Core cannot be created every lookup takes its fallback. Off Windows it is not
+            // tried: the failed WinRT start leaves a finalizer that ends the process at the next GC.
+            if (OperatingSystem.IsWindows())
+                try { _manager = new Microsoft.Windows.ApplicationModel.Resources.ResourceManager(); }
+                catch { }
         }
 
         /// <summary>Gets a localized string by resource key.</summary>
@@ -101,8 +103,8 @@ namespace QuataLix.Services
             try
             {
                 // Any failure reading the Windows language list falls through to en-US rather than
-                // throwing.
-                if (Windows.Globalization.ApplicationLanguages.Languages.Count > 0)
+                // throwing. Off Windows it is not read (see the constructor).
+                if (OperatingSystem.IsWindows() && Windows.Globalization.ApplicationLanguages.Languages.Count > 0)
                 {
                     var first = Windows.Globalization.ApplicationLanguages.Languages[0];
                     if (!string.IsNullOrEmpty(first))
