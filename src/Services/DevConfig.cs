@@ -51,11 +51,20 @@ namespace QuataLix.Services
         private static readonly Lazy<Snapshot> _snapshot = new(Load);
 
         /// <summary>
-        /// The returned snapshot has every property unset, so each getter below yields null or
-        /// false.
+        /// Reads <see cref="ConfigPath"/> (JSON with the snapshot's property names, any case) when it
+        /// exists. Without the file, or when it can't be read, every property is unset, so each
+        /// getter below yields null or false.
         /// </summary>
         private static Snapshot Load()
         {
+            try
+            {
+                if (File.Exists(ConfigPath))
+                    return JsonSerializer.Deserialize<Snapshot>(File.ReadAllText(ConfigPath),
+                        new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new Snapshot();
+            }
+            catch (Exception) { }
+
             // A new instance leaves all strings null and the bool false.
             return new Snapshot();
         }

@@ -26,10 +26,11 @@ public class LannetecApiService
     /// <summary>Compiled-in production backend.</summary>
     internal const string ProductionApiBaseUrl = "https://api.example";
 
-    /// <summary>Resolves the API base URL: always the compiled-in production endpoint.</summary>
+    /// <summary>Resolves the API base URL: DevConfig's ApiBaseUrl when set, else the compiled-in
+    /// production endpoint.</summary>
     internal static string ResolveApiBaseUrl()
     {
-        return ProductionApiBaseUrl;
+        return string.IsNullOrEmpty(DevConfig.ApiBaseUrl) ? ProductionApiBaseUrl : DevConfig.ApiBaseUrl;
     }
 
     public LannetecApiService()
@@ -63,14 +64,14 @@ public class LannetecApiService
     }
 
     /// <summary>
-    /// Refuses to send credentials over cleartext HTTP.
+    /// Refuses to send credentials over cleartext HTTP, except to a development stack on loopback.
     /// </summary>
     private void EnsureTransportAllowed()
     {
         // Checked before every request, so a non-https base URL fails before any token is fetched
         // or attached.
-        if (!_apiBaseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-            throw new InvalidOperationException("LANNETEC_API_URL must be an https:// endpoint in Release builds. Refusing to send requests in cleartext to '" + _apiBaseUrl + "'.");
+        if (!_apiBaseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase) && !IsLocalhostUrl(_apiBaseUrl))
+            throw new InvalidOperationException("The API base URL must be an https:// endpoint (plain http only on loopback). Refusing to send requests in cleartext to '" + _apiBaseUrl + "'.");
     }
 
     private static bool IsLocalhostUrl(string url)

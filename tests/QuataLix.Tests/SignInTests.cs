@@ -1,0 +1,65 @@
+using System.Net.Http.Headers;
+using System.Text.Json.Nodes;
+using QuataLix.Services;
+using QuataLix.StandIn;
+using Xunit;
+
+namespace QuataLix.Tests;
+
+[Collection(StandInCollection.Name)]
+public class SignInTests(StandInFixture standIn)
+{
+    private static JsonObject ReadSavedSession() =>
+        JsonNode.Parse(DpapiBlob.UnprotectToString(File.ReadAllBytes(ClerkAuthService.SessionPath), "session"))!.AsObject();
+
+    [Fact]
+    public async Task Signing_in_in_the_browser_keeps_the_user_for_the_next_start()
+    {
+        var auth = ClerkAuthService.Instance;
+        auth.SignOut();
+        ClerkUser? announced = null;
+        EventHandler<ClerkUser?> onChange = (_, user) => announced = user;
+        auth.AuthStateChanged += onChange;
+        try
+        {
+            Assert.True(await auth.StartSignInAsync());
+        }
+        finally
+        {
+            auth.AuthStateChanged -= onChange;
+        }
+
+        Assert.Equal(StandInServer.UserId, auth.CurrentUser?.UserId);
+        Assert.Equal(StandInServer.UserEmail, announced?.Email);
+
+        // The next start: a fresh service restores the saved session without a browser.
+        var next = new ClerkAuthService();
+        await next.TryRestoreSessionAsync();
+        Assert.True(next.IsSignedIn);
+        Assert.Equal(StandInServer.UserEmail, next.CurrentUser?.Email);
+        Assert.Equal(await auth.GetFreshAccessTokenAsync(default), await next.GetFreshAccessTokenAsync(default));
+    }
+
+    [Fact]
+    public async Task An_expired_saved_access_token_is_refreshed_at_the_next_start_and_saved_again()
+    {
+        await standIn.SignInAsync();
+        var saved = ReadSavedSession();
+        var tokens = saved["Tokens"]!.AsObject();
+        var expiredToken = tokens["AccessToken"]!.GetValue<string>();
+        tokens["AccessTokenExpiresAtUtc"] = DateTimeOffset.UtcNow.AddMinutes(-5);
+        File.WriteAllBytes(ClerkAuthService.SessionPath, DpapiBlob.ProtectString(saved.ToJsonString(), "session"));
+
+        var next = new ClerkAuthService();
+        await next.TryRestoreSessionAsync();
+        var fresh = await next.GetFreshAccessTokenAsync(default);
+
+        Assert.False(string.IsNullOrEmpty(fresh));
+        Assert.NotEqual(expiredToken, fresh);
+        Assert.Equal(fresh, ReadSavedSession()["Tokens"]!["AccessToken"]!.GetValue<string>());
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(HttpMethod.Get, standIn.BaseUrl + "/api/v1/info/balance");
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", fresh);
+        Assert.True((await http.SendAsync(request)).IsSuccessStatusCode);
+    }
+}
