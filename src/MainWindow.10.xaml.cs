@@ -868,6 +868,65 @@ namespace QuataLix
             }
         }
 
+        /// <summary>
+        /// Restarts onto the newer launcher: at once when the installed copy is already newer than
+        /// this one, otherwise through the restart-to-update dialog, which stages the release and
+        /// restarts into it, or opens the download page when that fails. A program-only restart
+        /// does not refresh the script bundle first.
+        /// </summary>
+        private async Task OfferRestartOnNewVersionAsync(bool shouldOfferProgramOnly)
+        {
+            if (_restartToUpdatePromptOpen)
+            {
+                return;
+            }
+            _restartToUpdatePromptOpen = true;
+            try
+            {
+                if (InstalledLauncher.Exists && InstalledLauncher.Version > AppVersion.Current)
+                {
+                    await RestartCoreAsync(new AgentUpdateContext("restart-installed", InstalledLauncher.Version),
+                        seedUpdatedBundle: !shouldOfferProgramOnly);
+                    return;
+                }
+
+                var statusText = new TextBlock
+                {
+                    Text = string.Format(Loc.Get("RestartToUpdate_Body"), VersionChannel.Latest?.ToString() ?? string.Empty),
+                    TextWrapping = TextWrapping.Wrap
+                };
+                var progressBar = new ProgressBar { Maximum = 1, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 12, 0, 0) };
+                var dialog = new ContentDialog
+                {
+                    Title = Loc.Get("RestartToUpdate_Title"),
+                    Content = new StackPanel { Children = { statusText, progressBar } },
+                    PrimaryButtonText = Loc.Get("RestartToUpdate_Button"),
+                    DefaultButton = ContentDialogButton.Primary,
+                    XamlRoot = Content.XamlRoot
+                };
+                var state = new UpdateRestartDialogState
+                {
+                    Owner = this,
+                    ProgressBar = progressBar,
+                    StatusText = statusText,
+                    Dialog = dialog
+                };
+                dialog.Closing += state.OnClosing;
+                dialog.PrimaryButtonClick += state.OnPrimaryButtonClick;
+                await dialog.ShowAsync();
+
+                // Posted once the dialog has closed, so a failed update stays visible in the chat.
+                if (state.OutcomeMessage != null)
+                {
+                    AddChatSystemMessage(state.OutcomeMessage);
+                }
+            }
+            finally
+            {
+                _restartToUpdatePromptOpen = false;
+            }
+        }
+
         // Update wall: a newer launcher version exists somewhere.
         private async Task ShowUpdateRequiredDialogAsync()
         {
@@ -1044,6 +1103,99 @@ namespace QuataLix
             // Exits whether or not the browser opened, so the running launcher does not hold the
             // files being replaced.
             Environment.Exit(0);
+        }
+
+        /// <summary>
+        /// Offers to restart onto a staged bundle that this launcher can run.
+        /// </summary>
+        private async Task<BundleUpdateChoice> ShowBundleUpdateDialogAsync(StagedBundle bundle)
+        {
+            VersionLog.Info($"[Prompt] Offering staged bundle v{bundle.Manifest.Version}.");
+            var dialog = new ContentDialog
+            {
+                Title = Loc.Get("Update_PromptTitle"),
+                Content = new StackPanel
+                {
+                    Spacing = 12,
+                    Children =
+                    {
+                        new TextBlock
+                        {
+                            Text = Loc.Get("Lannetec_Restart_Heading"),
+                            TextWrapping = TextWrapping.Wrap,
+                            FontWeight = Microsoft.UI.Text.FontWeights.SemiBold
+                        },
+                        new TextBlock { Text = Loc.Get("Lannetec_Restart_Body"), TextWrapping = TextWrapping.Wrap }
+                    }
+                },
+                PrimaryButtonText = Loc.Get("Update_Now"),
+                SecondaryButtonText = Loc.Get("Update_Cancel"),
+                DefaultButton = ContentDialogButton.Primary,
+                CornerRadius = new Microsoft.UI.Xaml.CornerRadius(18),
+                XamlRoot = Content.XamlRoot
+            };
+            return await dialog.ShowAsync() == ContentDialogResult.Primary
+                ? BundleUpdateChoice.UpdateNow
+                : BundleUpdateChoice.Later;
+        }
+
+        /// <summary>
+        /// Ends this process and starts the launcher again for an update: the installed copy when
+        /// there is one, else this exe; a packaged build restarts through its app instance.
+        /// <paramref name="seedUpdatedBundle"/> refreshes the script bundle first, so the restarted
+        /// launcher starts from the newest verified bundle this device has on disk.
+        /// </summary>
+        private async Task RestartCoreAsync(AgentUpdateContext context, bool seedUpdatedBundle = false)
+        {
+            VersionLog.Info($"[Update] Restarting for {context.Reason} (target {context.Target ?? "unknown"}).");
+            if (seedUpdatedBundle)
+            {
+                try
+                {
+                    await _bundleService.RefreshAsync();
+                }
+                catch (Exception ex)
+                {
+                    VersionLog.Warning($"[Update] Bundle refresh before the restart failed: {ex.Message}.");
+                }
+            }
+
+            try
+            {
+                if (AppVersion.IsPackaged)
+                {
+                    // Returns only when the restart could not be made.
+                    var failure = Microsoft.Windows.AppLifecycle.AppInstance.Restart(string.Empty);
+                    VersionLog.Warning($"[Update] Restart failed: {failure}.");
+                    return;
+                }
+
+                // The instance key is released first, so the new process is not redirected back
+                // to this exiting one.
+                Microsoft.Windows.AppLifecycle.AppInstance.GetCurrent().UnregisterKey();
+                string exe = InstalledLauncher.Exists ? InstallationService.InstalledExePath : Environment.ProcessPath;
+                Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true });
+                Environment.Exit(0);
+            }
+            catch (Exception ex)
+            {
+                VersionLog.Warning($"[Update] Restart failed: {ex.Message}.");
+            }
+        }
+
+        /// <summary>
+        /// The update wall's body: that this version must be updated, and the known limitation
+        /// behind it when there is one.
+        /// </summary>
+        private static UIElement CreateUpdatePromptBody(string limitation)
+        {
+            var body = new StackPanel { Spacing = 8 };
+            body.Children.Add(new TextBlock { Text = Loc.Get("UpdateRequired_Body"), TextWrapping = TextWrapping.Wrap });
+            if (!string.IsNullOrEmpty(limitation))
+            {
+                body.Children.Add(new TextBlock { Text = limitation, TextWrapping = TextWrapping.Wrap, Opacity = 0.85 });
+            }
+            return body;
         }
 
         private static void OpenDownloadPageFallback()

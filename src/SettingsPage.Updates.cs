@@ -71,7 +71,7 @@ namespace QuataLix
       else
       {
         // Started without awaiting; progress shows up through StateChanged.
-        UpdateService.Instance.CheckAndStageAsync(force: true);
+        UpdateService.Instance.CheckAndStageAsync(allowDownload: true);
       }
     }
 

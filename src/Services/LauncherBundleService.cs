@@ -53,6 +53,14 @@ public sealed class LauncherBundleService
     public Version? PendingMinLauncherVersion { get; private set; }
 
     /// <summary>
+    /// The verified bundle held back because it requires a newer launcher, by its manifest alone
+    /// (its sequence is the served marker; no script content is retained); null when none is.
+    /// </summary>
+    public StagedBundle? StagedBundle => PendingMinLauncherVersion is { } minLauncher
+        ? new StagedBundle(new BundleManifest(ServedBundleVersion, minLauncher, ProgramScope.Program))
+        : null;
+
+    /// <summary>
     /// The bundle version the backend <b>last proved it is serving</b> on a decrypted
     /// envelope. 0 until proven.
     /// </summary>

@@ -313,6 +313,7 @@ namespace QuataLix.Services
                 // yields no user.
                 var userId = Str(root, "sub") ?? Str(root, "user_id");
                 if (string.IsNullOrEmpty(userId)) return null;
+                ClaimSignalCache.Record(root);
                 return new ClerkUser
                 {
                     UserId = userId,

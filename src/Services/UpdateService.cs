@@ -15,10 +15,7 @@ public sealed class UpdateService
 
     private static readonly LannetecLogger Log = LannetecLogger.For("updates.log");
 
-    private static readonly string UpdateDirectory = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-        "Lannetec",
-        "update");
+    private static readonly string UpdateDirectory = Path.Combine(InstallationService.InstallDirectory, "update");
 
     private static readonly string StagedExePath = Path.Combine(UpdateDirectory, "staged.exe");
     private static readonly string PendingInfoPath = Path.Combine(UpdateDirectory, "pending.json");
@@ -173,6 +170,7 @@ public sealed class UpdateService
             }
 
             AvailableVersion = info.Version;
+            AvailableLauncher.Current = new(info.Url);
 
             var existingStaged = ReadValidStagedUpdate();
             // Matching only on the version keeps a valid staged copy and skips a repeat download
@@ -733,4 +731,28 @@ public sealed class UpdateService
         long SizeBytes,
         string Signature,
         string KeyId);
+}
+
+/// <summary>
+/// The unpackaged build's updater as the update wall runs it: the verified release that
+/// UpdateService staged, swapped in over the running exe.
+/// </summary>
+public static class UnpackagedUpdater
+{
+    /// <summary>True for an unpackaged build; a packaged one updates through its package.</summary>
+    public static bool Exists => !AppVersion.IsPackaged;
+
+    /// <summary>True once a verified release is staged, so the swap has something to run.</summary>
+    public static bool CanRunScript => UpdateService.Instance.State == UpdateState.Ready;
+
+    /// <summary>
+    /// Swaps the staged release in and relaunches; the process exits. Throws when nothing could be
+    /// applied, so the caller stays open. The swap has one mode: <paramref name="quickMode"/>
+    /// changes nothing.
+    /// </summary>
+    public static void RunScript(bool quickMode)
+    {
+        if (!UpdateService.Instance.ApplyAndRestart())
+            throw new InvalidOperationException("No staged update could be applied.");
+    }
 }

@@ -13,7 +13,9 @@ internal static class TestHome
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
+        // The data home must exist: where it does not, the runtime answers "" for local application
+        // data, and every store's path would fall back to the working folder.
+        Directory.CreateDirectory(Path.Combine(Root, ".local", "share"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
         Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Root, ".local", "share"));
