@@ -177,7 +177,7 @@ namespace QuataLix
             if (!_postRestartResolved && App.PendingRestartTask != null)
             {
                 // Not awaited: the message is sent without waiting for the restart to resolve.
-                ResolvePostRestartAsync(restartNow: false);
+                ResolvePostRestartAsync(didFix: false);
             }
 
             // Cleared before the agent call so the box is empty while the turn streams.
@@ -493,7 +493,7 @@ namespace QuataLix
             }
             catch (Exception ex)
             {
-                var error = AgentErrorClassifier.Classify(ex);
+                var error = AgentErrorClassifier.Classify(ex, null);
                 if (_sessionStore.HasSession)
                 {
                     _sessionStore.CurrentSession.AddErrorMarker(error);
@@ -549,27 +549,6 @@ namespace QuataLix
             try { await settling; }
             catch { }
             await ClaimChatInputFocusAsync();
-        }
-
-        private async Task ClaimChatInputFocusAsync()
-        {
-            for (int attempt = 0; attempt < 3; attempt++)
-            {
-                await NextLayoutPassAsync();
-                // Stops when the input may not be taken, e.g. window inactive, settings open or a
-                // popup focused.
-                if (!CanFocusChatInput())
-                    return;
-
-                ChatInputTextBox.Focus(FocusState.Programmatic);
-                if (IsChatInputFocused())
-                    return;
-
-                // Opens a 2-second window in which OnChatInputLosingFocus cancels programmatic
-                // focus steals.
-                _chatInputFocusHeldUntil = DateTime.UtcNow.AddSeconds(2);
-                await Task.Delay(250);
-            }
         }
 
         private void OnChatInputLosingFocus(UIElement sender, LosingFocusEventArgs args)

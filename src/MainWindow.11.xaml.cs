@@ -82,9 +82,9 @@ public sealed partial class MainWindow : Window
             await _sessionStore.DeleteSessionAsync(sessionId);
             return null;
         }
-        // Any non-Found status, or Found with no body, keeps the local copy, which may itself be
+        // Any non-Ok status, or Ok with no body, keeps the local copy, which may itself be
         // null.
-        if (fetchStatus != LannetecApiService.SessionHistoryStatus.Found || history is null)
+        if (fetchStatus != LannetecApiService.SessionHistoryStatus.Ok || history is null)
         {
             return local; // offline / error — fall back to the local cache
         }
@@ -191,10 +191,14 @@ public sealed partial class MainWindow : Window
             }
         }
         var stoppedToolUseIds = new HashSet<string>(staleCache?.StoppedToolUseIds ?? new List<string>(), StringComparer.Ordinal);
-        var autopilotLog = default(List<ComputerUseLogEntry>);
-        var autopilotOutcome = ComputerUseOutcome.Completed;
-        var autopilotInterrupted = false; // set once an autopilot row shows an interrupted step
-        var autopilotContextLimit = false; // set once an autopilot row carries the context-limit notice
+        // The pending autopilot run: its log, outcome, and whether a row showed an interrupted
+        // step or carried the context-limit notice.
+        var autopilot = new AutopilotRunState
+        {
+            Session = session,
+            AnsweredToolUseIds = answeredToolUseIds,
+            AutopilotOutcome = ComputerUseOutcome.Completed,
+        };
         foreach (var message in history.Messages)
         {
             var isUser = string.Equals(message.Role, "user", StringComparison.OrdinalIgnoreCase);
@@ -204,18 +208,18 @@ public sealed partial class MainWindow : Window
             // this row's own entries and keeps its place in the transcript.
             if (!isAutopilot)
             {
-                FlushAutopilotCard(session, ref autopilotLog, ref autopilotOutcome, ref autopilotInterrupted, ref autopilotContextLimit);
+                autopilot.FlushAutopilotLog();
             }
 
             if (isAutopilot)
             {
-                if (message.ToolUse.Any(call => IsInterruptedAutopilotStep(call, answeredToolUseIds)))
+                if (message.ToolUse.Any(call => autopilot.IsUnanswered(call)))
                 {
-                    autopilotInterrupted = true;
+                    autopilot.AutopilotInterrupted = true;
                 }
                 if (string.Equals(message.Notice, ContextLimitNotice, StringComparison.Ordinal))
                 {
-                    autopilotContextLimit = true;
+                    autopilot.AutopilotContextLimit = true;
                 }
             }
 
@@ -230,10 +234,10 @@ public sealed partial class MainWindow : Window
                 {
                     // A handoff call ran to its own result: the tagged computer results that follow it
                     // rebuild its step pills.
-                    autopilotLog = new List<ComputerUseLogEntry>();
+                    autopilot.AutopilotLog = new List<ComputerUseLogEntry>();
                     // The declined-screen-control text is checked first because
                     // IsToolResultSuccess would treat that plain sentence as success.
-                    autopilotOutcome = !result.Output.StartsWith("The user declined screen control, so the desktop cannot be seen or operated in this session.", StringComparison.Ordinal)
+                    autopilot.AutopilotOutcome = !result.Output.StartsWith("The user declined screen control, so the desktop cannot be seen or operated in this session.", StringComparison.Ordinal)
                         && IsToolResultSuccess(result.Output)
                             ? ComputerUseOutcome.Completed
                             : ComputerUseOutcome.CrashedOrInterrupted;
@@ -244,8 +248,8 @@ public sealed partial class MainWindow : Window
                 {
                     // A computer result with no preceding handoff still starts a log, which then
                     // keeps the default Completed outcome.
-                    autopilotLog ??= new List<ComputerUseLogEntry>();
-                    autopilotLog.Add(new ComputerUseLogEntry
+                    autopilot.AutopilotLog ??= new List<ComputerUseLogEntry>();
+                    autopilot.AutopilotLog.Add(new ComputerUseLogEntry
                     {
                         Name = ComputerUseSession.DescribeAction(ReadComputerAction(call.Input), call.Input),
                         Success = IsToolResultSuccess(result.Output),
@@ -331,7 +335,7 @@ public sealed partial class MainWindow : Window
                 {
                     session.ConversationHistory.Add(new ChatMessage
                     {
-                        Role = isUser ? MessageRole.User : MessageRole.Assistant,
+                        Role = isUser ? MessageRole.User : MessageRole.Agent,
                         Content = message.Text,
                         Timestamp = message.CreatedAt,
                     });
@@ -372,7 +376,7 @@ public sealed partial class MainWindow : Window
             }
         }
         // Flushes a run still pending when the history ends on autopilot rows.
-        FlushAutopilotCard(session, ref autopilotLog, ref autopilotOutcome, ref autopilotInterrupted, ref autopilotContextLimit);
+        autopilot.FlushAutopilotLog();
 
         // The cache's post-fix flow rows are spliced back in by timestamp.
         if (staleCache is not null)

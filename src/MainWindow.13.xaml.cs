@@ -115,8 +115,7 @@ namespace QuataLix
             _cuCard?.ShowFinished(
                 outcome,
                 CuFinishedHeadlineFor(outcome),
-                CuFinishedSublineFor(outcome, _cuActionsExecuted.Count),
-                suppressStamp: true
+                CuFinishedSublineFor(outcome, _cuActionsExecuted.Count)
             );
             // The summary is written only when a card existed for this run and a session is open;
             // otherwise the action lists are dropped unsaved.

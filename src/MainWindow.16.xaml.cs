@@ -276,7 +276,7 @@ public sealed partial class MainWindow : Window
         {
             // The hold window is pushed forward on every step so other focus logic defers to the
             // chat input while the schedule runs.
-            _chatInputFocusHeldUntil = DateTime.UtcNow.AddMilliseconds(ChatPaneCollapseWidth);
+            _chatInputFocusHeldUntil = DateTime.UtcNow.AddMilliseconds(ChatInputFocusHoldMs);
             // A zero entry waits for the next layout pass instead of a timer, letting newly shown
             // controls settle before focusing.
             if (delayMs == 0)
@@ -304,20 +304,6 @@ public sealed partial class MainWindow : Window
             XamlRoot = this.Content.XamlRoot,
         };
         // Any result other than the primary button, including dismissal, counts as "later".
-        return await dialog.ShowAsync() == ContentDialogResult.Primary;
-    }
-
-    private async Task<bool> ConfirmStopTaskAsync(string action)
-    {
-        var dialog = new ContentDialog
-        {
-            Title = Loc.Get("Dialog_StopTask_Title"),
-            Content = string.Format(Loc.Get("Dialog_StopTask_ContentFormat"), action),
-            PrimaryButtonText = Loc.Get("Dialog_StopTask_StopButton"),
-            CloseButtonText = Loc.Get("Dialog_StopTask_KeepRunning"),
-            DefaultButton = ContentDialogButton.Close,
-            XamlRoot = this.Content.XamlRoot,
-        };
         return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }
 }

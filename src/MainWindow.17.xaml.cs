@@ -105,19 +105,6 @@ namespace QuataLix
             }
         }
 
-        private async Task OpenSpeechPrivacySettingsAsync()
-        {
-            // If the settings page fails to launch, the exception is swallowed and the dialog flow
-            // ends quietly.
-            try
-            {
-                await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-settings:privacy-speech"));
-            }
-            catch (Exception)
-            {
-            }
-        }
-
         /// <summary>
         /// Rebuilds the chat after a system restart: it resumes the persisted session or starts a
         /// new one, then asks how the restart went.

@@ -291,9 +291,9 @@ public sealed partial class MainWindow : Window
 
             // Start a new backend session. A launch with a problem description starts clean (no welcome card).
             await _agent.StartNewSessionAsync(
-                initialMessage: null,
+                initialProblem: null,
                 suppressWelcome: suppressWelcome || !string.IsNullOrEmpty(initialProblem),
-                sessionStart: "startup");
+                reason: "startup");
             // A new session starts unlocked, clearing any ended-chat lock left from an earlier
             // session.
             ApplyChatEndedLock(false);
@@ -369,7 +369,7 @@ public sealed partial class MainWindow : Window
         Motion.EnterPanel(ErrorPanel);
         if (ErrorContentStack != null)
         {
-            Motion.StaggerChildren(ErrorContentStack, step: 120, offsetY: 70);
+            Motion.StaggerChildren(ErrorContentStack, baseDelayMs: 70, stepMs: 120);
         }
     }
 
@@ -451,7 +451,7 @@ public sealed partial class MainWindow : Window
         Motion.EnterPanel(SignInPanel);
         if (SignInContentStack != null)
         {
-            Motion.StaggerChildren(SignInContentStack, step: 100, offsetY: 90);
+            Motion.StaggerChildren(SignInContentStack, baseDelayMs: 90, stepMs: 100);
         }
     }
 

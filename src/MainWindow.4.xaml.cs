@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
             ContextFlyout = BuildChatContextMenu()
         };
         rtb.SelectionChanged += OnChatBubbleSelectionChanged;
-        ParseMarkdownToRichText(text, rtb, (Brush)WindowsApp.Current.Resources["TextFillColorSecondaryBrush"]);
+        ParseMarkdownToRichText(text, rtb, (Brush)WindowsApp.Current.Resources["TextFillColorSecondaryBrush"], isUser: false);
 
         var scroller = new ScrollViewer
         {

@@ -215,7 +215,7 @@ namespace QuataLix
             };
             border.Child = text;
             ChatMessagesPanel.Children.Add(border);
-            Motion.PopIn(border, delay: 0, fromScale: 0.9);
+            Motion.PopIn(border, delayMs: 0, fromScale: 0.9);
             ScrollChatToBottom();
             return text;
         }
@@ -260,7 +260,7 @@ namespace QuataLix
             };
             border.Child = label;
             ChatMessagesPanel.Children.Add(border);
-            Motion.PopIn(border, delay: 0, fromScale: 0.9);
+            Motion.PopIn(border, delayMs: 0, fromScale: 0.9);
             ScrollChatToBottom();
             // Only the newest pill is tracked; an older pill for another action is never updated
             // again once a new one is added.
@@ -317,7 +317,7 @@ namespace QuataLix
             ChatInputTextBox.Visibility = Visibility.Collapsed;
             ChatMicButton.Visibility = Visibility.Collapsed;
             ChatComposerProgressRow.Visibility = Visibility.Visible;
-            Motion.PopIn(ChatComposerProgressRow, delay: 0, fromScale: 0.98);
+            Motion.PopIn(ChatComposerProgressRow, delayMs: 0, fromScale: 0.98);
         }
 
         private void HideComposerProgress(Color outcome)

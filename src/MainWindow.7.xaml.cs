@@ -452,7 +452,7 @@ namespace QuataLix
                 _ = _sessionStore.SaveCurrentSessionAsync();
             }
 
-            BuildPostFixFindingsCard(summary, persisted, interactive: true, allowScanAction: true);
+            BuildPostFixFindingsCard(summary, persisted, interactive: true, animate: true);
         }
     }
 }

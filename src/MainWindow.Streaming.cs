@@ -42,7 +42,7 @@ public sealed partial class MainWindow
         _brokenStreamBubbles.Add(new BrokenStreamBubble(_streamingBubble, _streamingColumn, rtbs, texts));
         // Resetting after recording the broken bubble lets the next segment start a fresh bubble
         // while this one stays in the list.
-        ResetStreamingState(settleMotion: true);
+        ResetStreamingState(keepBubble: true);
     }
 
     private void HandleTurnReset()
@@ -488,7 +488,7 @@ public sealed partial class MainWindow
                 // Expanding mid-settle: the body is still empty, fill it once — the live
                 // paragraph included, or revelation would type its text in twice.
                 ParseMarkdownToRichText(_thinkingText.ToString(), textRtb,
-                    (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"], show: false);
+                    (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"], isUser: false);
                 // The field is cleared before the flush, so FlushThinkingTyping can't append the
                 // same text a second time.
                 _thinkingParagraph = null;
@@ -505,7 +505,7 @@ public sealed partial class MainWindow
                 topFade.Opacity = expanded && textScroller is { ScrollableHeight: > 0 } ? 1 : 0;
             chevronIcon.Glyph = expanded ? "" : "";
             if (expanded && Motion.Enabled && textScroller is not null)
-                Motion.RiseIn(textScroller, offsetY: SeverityBadgeTitleGap, 140);
+                Motion.FadeRise(textScroller);
             if (bubble is not null)
             {
                 // Expanding also raises the bubble's height cap; collapsing restores the smaller
@@ -528,7 +528,7 @@ public sealed partial class MainWindow
                 && _thinkingParagraph is { Inlines.Count: 0 } liveParagraph)
             {
                 ParseMarkdownToRichText(_thinkingText.ToString(), textRtb,
-                    (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"], show: false);
+                    (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"], isUser: false);
                 _thinkingParagraph = null;
                 textRtb.Blocks.Remove(liveParagraph);
                 FlushThinkingTyping();
@@ -583,7 +583,7 @@ public sealed partial class MainWindow
             // text rather than adding to it.
             _thinkingRtb.Blocks.Clear();
             ParseMarkdownToRichText(_thinkingText.ToString(), _thinkingRtb,
-                (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"], show: false);
+                (Brush)Microsoft.UI.Xaml.Application.Current.Resources["TextFillColorSecondaryBrush"], isUser: false);
         }
         if (_thinkingRing is not null)
         {
@@ -668,11 +668,11 @@ public sealed partial class MainWindow
 
         var column = new StackPanel { Spacing = SeverityBadgeTitleGap };
         if (hasThinking)
-            column.Children.Add(BuildSettledThinkingStrip(thinking!, alignedToCard: hasReply));
+            column.Children.Add(BuildSettledThinkingStrip(thinking!, withDivider: hasReply));
         if (hasReply)
         {
             var replyText = CreateBubbleTextBlock(isUser: false);
-            ParseMarkdownToRichText(reply!, replyText, BubbleForeground(isUser: false));
+            ParseMarkdownToRichText(reply!, replyText, BubbleForeground(isUser: false), isUser: false);
             column.Children.Add(replyText);
         }
 

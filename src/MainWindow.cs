@@ -244,63 +244,10 @@ public sealed partial class MainWindow
         // the item was created.
         var capturedId      = summary.SessionId;
         var capturedPreview = summary.ProblemPreview;
-        deleteItem.Click += async (s, e) => await DeleteSessionFromHistoryAsync(capturedId, capturedPreview);
+        deleteItem.Click += async (s, e) => await ConfirmDeleteSessionAsync(capturedId, capturedPreview);
 
         navItem.ContextFlyout = new MenuFlyout { Items = { deleteItem } };
         return navItem;
-    }
-    private async Task DeleteSessionFromHistoryAsync(string sessionId, string preview)
-    {
-        var dialog = new ConfirmDeleteDialog
-        {
-            Title             = Loc.Get("Chat_DeleteConfirmTitle"),
-            Message           = Loc.Get("Chat_DeleteConfirmMessage"),
-            ScorchText        = Loc.Get(ConfirmDeleteDialog.ScorchLocKey),
-            DimissText        = Loc.Get(ConfirmDeleteDialog.DimissLocKey),
-            Preview           = preview,
-            PrimaryButtonText = Loc.Get("Chat_DeleteConfirmButton"),
-            CloseButtonText   = Loc.Get("Common_Cancel"),
-            DefaultButton     = ContentDialogButton.Close,
-        };
-        dialog.BindTheme(this);
-
-        await dialog.BindAsync().ApiAwaiter();
-        var result   = await dialog.ShowAsync();
-        // Read this after the dialog closes. Scorch deletes the session, while the other choice
-        // only dismisses its problem text.
-        var scorched = dialog.ChoseScorch;
-
-        if (result == ContentDialogResult.Primary)
-        {
-            if (scorched)
-                await _sessionStore.DeleteSessionAsync(sessionId);
-            else
-                await _sessionStore.DismissSessionProblemAsync(sessionId);
-
-            // When the deleted chat was the open one, the current session and the compose state
-            // are reset before the list is rebuilt, so SyncNavSelection finds no session and
-            // clears the highlight.
-            if (_sessionStore.HasSession && _sessionStore.CurrentSession.SessionId == sessionId)
-            {
-                _sessionStore.CurrentSession = null!;
-                _activeChatNavId = null;
-                ClearNavViewSelection();
-                State.CurrentProblem = "";
-                ProblemBox.Text      = "";
-                _scorchedEarth       = false;
-                ApplyScorchedEarthVisuals();
-            }
-
-            await PopulateSessionListAsync();
-            if (scorched)
-                ShowToast(Loc.Get("Session_ScorchedEarth"));
-
-            HideContinueChatFab(animate: true);
-            // The Start label is restored only when no agent run or post-stop download still owns
-            // that button.
-            if (!_agentRunning && !_postStopDownloadInProgress)
-                SetStartButtonState(Loc.Get("Button_Start"), isStopButton: false);
-        }
     }
     /// <summary>
     /// Formats a UTC timestamp as a relative date string:
@@ -499,7 +446,7 @@ public sealed partial class MainWindow
         {
             RateFlyoutSavedInline.Text        = "\u2713 " + Loc.Get("Feedback_RatingSaved");
             RateFlyoutSavedInline.Visibility   = Visibility.Visible;
-            Motion.FadeIn(RateFlyoutSavedInline, durationMs: 260, delayMs: 0);
+            Motion.FadeIn(RateFlyoutSavedInline, ms: 260, delayMs: 0);
         }
     }
     private void OnRateFlyoutCommentsChanged(object sender, TextChangedEventArgs e)

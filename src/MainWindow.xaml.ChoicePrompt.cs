@@ -411,7 +411,7 @@ public sealed partial class MainWindow : Window
         // The question is rendered through the same markdown path as agent bubbles, with link
         // scrolling turned off.
         var questionRun = CreateBubbleTextBlock(isUser: false);
-        ParseMarkdownToRichText(question, questionRun, BubbleForeground(isUser: false), scrollOnLink: false);
+        ParseMarkdownToRichText(question, questionRun, BubbleForeground(isUser: false), isUser: false);
         // The SemiBold weight on the block alone does not reach runs that carry their own weight,
         // so EmboldenParsedRuns also raises those runs.
         questionRun.FontWeight = FontWeights.SemiBold;
@@ -490,7 +490,7 @@ public sealed partial class MainWindow : Window
         {
             // Primary styling applies only to the first button of an exactly two-option prompt.
             var button = BuildChoiceButton(choice, optionsPanel,
-                                  isPrimary: prompt.Choices.Count == 2 && choice == prompt.Choices[0],
+                                  isAccent: prompt.Choices.Count == 2 && choice == prompt.Choices[0],
                                   onSelected);
             optionsPanel.Children.Add(button);
             // playful staggered pop-in: each choice rises into view one after another

@@ -242,6 +242,9 @@ namespace QuataLix
         /// <summary>How long keystrokes are trusted to belong to the (re)activated window's chat input.</summary>
         private const int ChatInputFocusHoldMs = 1000;
 
+        /// <summary>Delays of the chat input's focus claim, one step each; 0 waits for the next layout pass.</summary>
+        private static readonly int[] ChatInputClaimScheduleMs = { 0, 250, 250 };
+
         // Settings / update state.
         private bool _isSettingsOpen;
         private bool _updateRequiredPromptShown;

@@ -315,7 +315,7 @@ public sealed partial class ComputerUseCard : UserControl
 				? TrustBannerText.Visibility == Visibility.Collapsed
 				: TrustBannerText.Text == subline && TrustBannerText.Visibility == Visibility.Visible);
 		if (!contentUnchanged)
-			Motion.CrossFade(TrustBannerContent, swapContent, outDuration: 120, inDuration: 200);
+			Motion.CrossFade(TrustBannerContent, swapContent, outMs: 120, inMs: 200);
 		else
 			swapContent();
 	}
@@ -398,7 +398,7 @@ public sealed partial class ComputerUseCard : UserControl
 			_scriptDwell = false;
 			IsScriptRunning = false;
 			// Collapse the dwell panel, THEN re-show the restored steps.
-			Motion.FadeOutCollapse(ScriptProgressPanel, duration: 200);
+			Motion.FadeOutCollapse(ScriptProgressPanel, ms: 200);
 			if (_completedStepCount > 0 || _inProgressRow != null)
 			{
 				StepsExpander.Visibility = Visibility.Visible;
@@ -465,7 +465,7 @@ public sealed partial class ComputerUseCard : UserControl
 		_inProgressRow = row;
 		ActionLogPanel.Children.Add(row);
 		// No exit animation: the row is removed wholesale on the next event.
-		Motion.FadeRise(row, fromY: 0);
+		Motion.FadeRise(row);
 		// Fractional waits are rounded up, so 2.2 s counts down from 3; null, zero and negative
 		// waits start no countdown.
 		if (waitSeconds is > 0)
@@ -513,7 +513,7 @@ public sealed partial class ComputerUseCard : UserControl
 		UpdateLiveStepsHeader();
 		// Replayed rows skip animation and scrolling; ShowFinished collapses the log afterwards.
 		if (!animate) return; // summary replay: a multi-row stagger would look frantic
-		Motion.FadeRise(row, fromY: 0);
+		Motion.FadeRise(row);
 		// Pop the icon once it has loaded.
 		icon.Loaded += (_, _) => Motion.Pulse(icon, 1.3f);
 		ScrollLogToBottom();

@@ -527,7 +527,7 @@ public sealed partial class GuidedTour : UserControl
         // The breathing glow is started only once and kept across consecutive targeted steps, so
         // it does not restart on every step.
         if (_glowBreath == null)
-            _glowBreath = Motion.Breathe(SpotlightGlow, minOpacity: 0.15, maxOpacity: 0.55, periodMs: 2400);
+            _glowBreath = Motion.Breathe(SpotlightGlow, from: 0.15, to: 0.55, periodMs: 2400);
     }
 
     private void FadeRing(double to, int ms, bool animate)
