@@ -240,7 +240,7 @@ public sealed partial class MainWindow : Window
         // while the subclass is still installed.
         _subclassProc = (hWnd, uMsg, wParam, lParam, uIdSubclass, dwRefData) =>
         {
-            if (uMsg == WmHotkey && (int)wParam == AutopilotStopHotkeyId)
+            if (uMsg == WM_HOTKEY && (int)wParam == AutopilotStopHotkeyId)
             {
                 // The stop runs later on the dispatcher queue, outside the message handler.
                 // Returning zero marks the hotkey as handled, so it never reaches DefSubclassProc.
@@ -248,7 +248,7 @@ public sealed partial class MainWindow : Window
                 return IntPtr.Zero;
             }
 
-            if (uMsg == WmGetMinMaxInfo)
+            if (uMsg == WM_GETMINMAXINFO)
             {
                 // Base sizes are in 96-DPI units. At 144 DPI the scale is 1.5, so a base width of
                 // 400 becomes 600 physical pixels.
@@ -294,7 +294,7 @@ public sealed partial class MainWindow : Window
         {
             // Shift+Esc with no auto-repeat, so holding the keys triggers one stop. If
             // registration fails the flag stays false and a later call tries again.
-            if (RegisterHotKey(WindowNative.GetWindowHandle(this), AutopilotStopHotkeyId, ModNoRepeat | ModShift, VK_ESCAPE))
+            if (RegisterHotKey(WindowNative.GetWindowHandle(this), AutopilotStopHotkeyId, MOD_NOREPEAT | MOD_SHIFT, VK_ESCAPE))
                 _autopilotStopHotkeyRegistered = true;
         }
         catch (Exception)
@@ -422,6 +422,29 @@ public sealed partial class MainWindow : Window
         return card;
     }
 
+    /// <summary>
+    /// Ends the composer's answer-the-card state once a consent card is answered: the live
+    /// prompt is retired and the composer leaves quick-reply mode.
+    /// </summary>
+    private void ResetChoicePromptFooter()
+    {
+        RetireLiveChoicePrompt();
+        _quickReplyMode = false;
+        UpdateComposerMode();
+    }
+
+    /// <summary>
+    /// Gives the chat input back after a declined consent card: re-enabled where the chat can
+    /// still accept input (not in compact mode, not in an ended chat), then focused.
+    /// </summary>
+    private async Task RestoreChatInputAfterHardAsync()
+    {
+        if (_inCompactMode || _chatEnded)
+            return;
+        ChatInputTextBox.IsEnabled = true;
+        await ClaimChatInputFocusAsync();
+    }
+
     // Raised from the computer-use caller thread when autopilot needs consent. Hops to
     // the UI thread and renders the three-option prompt at the bottom of chat.
     private void OnAgentConsentRequired(object? sender, ConsentRequest request)
@@ -540,7 +563,7 @@ public sealed partial class MainWindow : Window
         // mode and return focus to the input.
         void Answer(ComputerUseConsent consent)
         {
-            ClearActiveChoiceReply();
+            RetireLiveChoicePrompt();
             request.Completion.TrySetResult(consent);
             _quickReplyMode = true;
             ChatInputTextBox.IsEnabled = true;

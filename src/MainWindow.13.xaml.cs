@@ -21,6 +21,7 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Shapes;
 using Path = System.IO.Path;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 using WinRT.Interop;
 using Windows.Storage.Streams;
 
@@ -410,6 +411,36 @@ namespace QuataLix
         private void OnCompactStopClick(object sender, RoutedEventArgs e)
         {
             StopAutopilotNow();
+        }
+
+        /// <summary>
+        /// Applies the saved theme to the window's content and its caption buttons; any value other
+        /// than Light or Dark follows the app's theme.
+        /// </summary>
+        private void ApplySavedTheme()
+        {
+            ElementTheme theme = SettingsStore.GetTheme() switch
+            {
+                "Light" => ElementTheme.Light,
+                "Dark"  => ElementTheme.Dark,
+                _       => ElementTheme.Default
+            };
+            if (Content is FrameworkElement root)
+                root.RequestedTheme = theme;
+            ApplyCaptionButtonTheme(theme);
+        }
+
+        /// <summary>
+        /// The content extends into the title bar, so the caption buttons' glyphs are coloured to
+        /// stand out on the theme's background: white on dark, black on light.
+        /// </summary>
+        private void ApplyCaptionButtonTheme(ElementTheme theme)
+        {
+            bool dark = theme == ElementTheme.Dark
+                || (theme == ElementTheme.Default && Application.Current.RequestedTheme == ApplicationTheme.Dark);
+            var titleBar = AppWindow.TitleBar;
+            titleBar.ButtonForegroundColor = dark ? Microsoft.UI.Colors.White : Microsoft.UI.Colors.Black;
+            titleBar.ButtonHoverForegroundColor = dark ? Microsoft.UI.Colors.White : Microsoft.UI.Colors.Black;
         }
 
         private void StartCompactGlow()

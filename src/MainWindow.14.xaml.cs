@@ -234,8 +234,8 @@ public sealed partial class MainWindow : Window
         // The nav items use Tapped rather than relying only on SelectionChanged. Tapped still
         // fires when the user taps an item that is already selected, and SelectionChanged does
         // not.
-        NewChatNavItem.Tapped += OnNewChatNavItemTapped;
-        FeedbackNavItem.Tapped += OnFeedbackNavItemTapped;
+        NewChatNavItem.Tapped += OnNewChatClick;
+        FeedbackNavItem.Tapped += async (s, e) => await OpenGeneralFeedbackButton_Click(s, e);
         SettingsNavItem.Tapped += OnSettingsNavItemTapped;
 
         // Only the header card's size is watched here. Its height changes are handled separately

@@ -38,50 +38,6 @@ namespace QuataLix;
 
 public sealed partial class MainWindow : Window
 {
-	// State of the collapsed runtime-decision tray: the footer pill toggles
-	// between the expanded timeline and the compact capsule.
-	private sealed partial class bi
-	{
-		internal void RestoreNaturalHeightAndReveal()
-		{
-			// NaN clears the fixed height so the scroller sizes to its content again before the
-			// strip is scrolled into view.
-			scroller.Height = double.NaN;
-			aoq.EnsureChatElementVisible(strip);
-		}
-
-		internal void RevealStrip()
-		{
-			aoq.EnsureChatElementVisible(strip);
-		}
-
-		internal void OnChevronClick(object sender, RoutedEventArgs e)
-		{
-			aor(!expanded);
-		}
-
-		internal void OnPillTapped(object sender, TappedRoutedEventArgs e)
-		{
-			// Ignore taps on the chevron and on the info icon: the icon owns its
-			// own tooltip and must not toggle the tray.
-			if (e.OriginalSource is DependencyObject src)
-			{
-				// Taps on the chevron would otherwise toggle twice: once through the chevron's own
-				// click handler and once here.
-				if (IsInSubtree(src, chevronButton) || IsInSubtree(src, languageInfoIcon))
-				{
-					return;
-				}
-			}
-			aor(!expanded);
-		}
-
-		internal void Collapse()
-		{
-			aor(false);
-		}
-	}
-
 	// One pass of the ready-card glow: every tween is added to the shared
 	// storyboard, and completion resets the glow to its resting state.
 	private sealed class ReadyCardGlowPass
@@ -140,7 +96,7 @@ public sealed partial class MainWindow : Window
 			// rejected and other outcomes turn it back on, so a sent or queued report cannot be
 			// filed again from this link.
 			reportLink.IsEnabled = false;
-			var (outcome, reportId) = await window.ShowBugReportDialogAsync(capturedTitle, capturedMessage);
+			var (outcome, reportId) = await window.ShowDiagnosticReportDialogAsync(capturedTitle, capturedMessage);
 			switch (outcome)
 			{
 				case BugReportQueueService.SubmitOutcome.Sent:
@@ -188,7 +144,7 @@ public sealed partial class MainWindow : Window
 			// Same rule as the chat card link: the link stays disabled unless the report was
 			// rejected or another outcome came back.
 			link.IsEnabled = false;
-			var (outcome, reportId) = await window.ShowBugReportDialogAsync(title, detail);
+			var (outcome, reportId) = await window.ShowDiagnosticReportDialogAsync(title, detail);
 			if (outcome == BugReportQueueService.SubmitOutcome.Sent)
 			{
 				linkText.Text = Loc.Get("BugReport_Sent");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.UI;
@@ -184,6 +185,86 @@ namespace QuataLix
             }
             ScrollChatToBottom();
             FocusChatInput(populateTask);
+        }
+
+        /// <summary>
+        /// Redraws a stored chat from its conversation history, message by message, with the
+        /// builders the live chat settles into; cards that can no longer be acted on are drawn
+        /// frozen. Restored history neither animates in nor counts as engagement.
+        /// </summary>
+        private void RenderSessionMessages(AgentSession session)
+        {
+            _restoringHistory = true;
+            Motion.SuppressEntrances = true;
+            try
+            {
+                string thinking = null;
+                foreach (ChatMessage message in session.ConversationHistory)
+                {
+                    // A thinking row belongs to the agent reply after it; any other row shows it
+                    // on its own first.
+                    if (message.Role == MessageRole.Thinking)
+                    {
+                        thinking = message.Content;
+                        continue;
+                    }
+                    if (message.Role == MessageRole.Agent)
+                    {
+                        AddAgentTurn(thinking, message.Content);
+                        thinking = null;
+                        continue;
+                    }
+                    if (thinking != null)
+                    {
+                        AddAgentTurn(thinking, null);
+                        thinking = null;
+                    }
+                    switch (message.Role)
+                    {
+                        case MessageRole.User:
+                            AddChatMessage(message.Content, isUser: true);
+                            break;
+                        case MessageRole.Error:
+                            AddAgentErrorBubble(JsonSerializer.Deserialize<AgentError>(message.Content));
+                            break;
+                        case MessageRole.ToolCall:
+                            var call = JsonSerializer.Deserialize<ToolCallSummary>(message.Content);
+                            AddSettledActionPill(_agent?.ResolveActionDisplayName(call.Name, call.Name) ?? call.Name, call.Success, call.Stopped);
+                            break;
+                        case MessageRole.ComputerUse:
+                            RebuildComputerUseCard(JsonSerializer.Deserialize<ComputerUseSummary>(message.Content));
+                            break;
+                        case MessageRole.ChoicePrompt:
+                        case MessageRole.PostFixScanOffer:
+                            var prompt = JsonSerializer.Deserialize<ChoicePromptSummary>(message.Content);
+                            AddChoicePromptMessage(new AgentChoicePrompt(prompt.Question,
+                                prompt.Choices.Select(c => new AgentChoice(c.Label, c.Value)).ToList()), _ => Task.CompletedTask);
+                            RetireLiveChoicePrompt();
+                            break;
+                        case MessageRole.PostFixFindings:
+                            BuildPostFixFindingsCard(JsonSerializer.Deserialize<PostFixFindingsSummary>(message.Content), message, interactive: false, animate: false);
+                            break;
+                        case MessageRole.PostFixOutcome:
+                            var outcome = JsonSerializer.Deserialize<PostFixOutcomeSummary>(message.Content);
+                            BuildPostFixOutcomeCard(outcome.TitleKey, outcome.SubtitleKey, outcome.RatedSubtitleKey);
+                            break;
+                        case MessageRole.RestartRequired:
+                            AddRestartRequiredCard(interactive: false, body: message.Content);
+                            break;
+                        case MessageRole.PostRestartFeedback:
+                            AddPostRestartFeedbackCard(interactive: false);
+                            break;
+                    }
+                }
+                if (thinking != null)
+                    AddAgentTurn(thinking, null);
+            }
+            finally
+            {
+                Motion.SuppressEntrances = false;
+                _restoringHistory = false;
+            }
+            ScrollChatToBottom();
         }
 
         /// <summary>

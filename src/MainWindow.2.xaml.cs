@@ -15,6 +15,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using QuataLix.Agent;
+using QuataLix.Models;
 using QuataLix.Services;
 using Windows.ApplicationModel.DataTransfer;
 
@@ -408,7 +409,7 @@ public sealed partial class MainWindow
             if (App.PendingRestartTask != null)
             {
                 _currentJobId = App.PendingRestartTask.JobId;
-                await ResumeConversationPostRestartAsync(App.PendingRestartTask);
+                await ResumeAfterRestartAsync(App.PendingRestartTask);
                 return;
             }
 

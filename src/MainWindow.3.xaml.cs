@@ -185,10 +185,10 @@ public sealed partial class MainWindow : Window
         // Load the session before attempting any resume: loading the history is what
         // fills _lastFetchedParkedToolCalls.
         _lastFetchedParkedToolCalls = null;
-        // LoadSessionFromHistoryAsync is what sets _lastFetchedParkedToolCalls, so it was cleared
-        // just above; a stale value from an earlier load could otherwise resume tool calls that
-        // belong to a different session.
-        await LoadSessionFromHistoryAsync(sessionId);
+        // LoadOrFetchSessionAsync (through OpenSessionFromHistoryAsync) is what sets
+        // _lastFetchedParkedToolCalls, so it was cleared just above; a stale value from an earlier
+        // load could otherwise resume tool calls that belong to a different session.
+        await OpenSessionFromHistoryAsync(sessionId);
 
         // The resume only runs against the exact session that was handed over. If the load failed
         // or left another session current, the parked calls must not be run in it.
@@ -492,13 +492,13 @@ public sealed partial class MainWindow : Window
 
     private async void OnSendBugReportClick(object sender, RoutedEventArgs e)
     {
-        await ShowBugReportDialogAsync(_currentErrorTitle, _currentErrorMessage);
+        await ShowDiagnosticReportDialogAsync(_currentErrorTitle, _currentErrorMessage);
     }
 
     private async void OnExecReportLinkClick(object sender, RoutedEventArgs e)
     {
         ExecReportLink.IsEnabled = false;
-        await ShowBugReportDialogAsync(_currentErrorTitle, _currentErrorMessage);
+        await ShowDiagnosticReportDialogAsync(_currentErrorTitle, _currentErrorMessage);
         ExecReportLink.IsEnabled = true;
     }
 
@@ -506,21 +506,9 @@ public sealed partial class MainWindow : Window
     /// given ticket as delivered.</summary>
     private void OnQueuedReportDelivered(string ticket, Action updateUi)
     {
-        // A new subscription is added on each call and is matched by ticket. The handler removes a
-        // new empty lambda, which was never subscribed, so this one stays attached.
-        BugReportQueueService.Instance.QueuedReportDelivered += queuedTicket =>
-        {
-            if (queuedTicket != ticket)
-            {
-                return;
-            }
-
-            _ = DispatcherQueue.TryEnqueue(() =>
-            {
-                BugReportQueueService.Instance.QueuedReportDelivered -= _ => { };
-                updateUi();
-            });
-        };
+        // Each call adds a watch matched by ticket, which unsubscribes itself on its delivery.
+        var watch = new QueuedReportWatch { Ticket = ticket, Owner = this, UpdateUi = updateUi };
+        BugReportQueueService.Instance.QueuedReportDelivered += watch.OnQueuedReportDelivered;
     }
 
     /// <summary>

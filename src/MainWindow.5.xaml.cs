@@ -236,6 +236,12 @@ public sealed partial class MainWindow
         ApplyComposerWidth(animate: true);
     }
 
+    /// <summary>
+    /// Quick-reply mode shows the composer at full width and opacity, ready to type; otherwise it
+    /// follows the turn: dimmed while a task is active.
+    /// </summary>
+    private void UpdateComposerMode() => SetChatInputReplyingVisual(!_quickReplyMode && IsTaskActive);
+
     // The composer card's full, uncompressed width: the chat panel's width
     // minus 16px of padding on each side. The compressed width is derived
     // from it.

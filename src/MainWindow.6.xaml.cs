@@ -120,7 +120,7 @@ namespace QuataLix
             // Not awaited, so logging never holds up the reminder or the return of focus.
             new AuditLogService().LogAppEventAsync("intro-tour", completed ? "success" : "skipped");
             if (isFirstFinish)
-                await ShowFundReminderIfEmptyAsync();
+                await EnsureBalanceReminderDismissed();
             FocusChatInput();
         }
 
@@ -518,7 +518,7 @@ namespace QuataLix
             var capturedMessage = errorMessage;
             reportLink.Click += async (s, e) =>
             {
-                await SendCrashReportAsync(capturedTitle, capturedMessage);
+                await ShowDiagnosticReportDialogAsync(capturedTitle, capturedMessage);
             };
             panel.Children.Add(reportLink);
             ChatMessagesPanel.Children.Add(panel);

@@ -125,8 +125,13 @@ public sealed partial class MainWindow : Window
         Motion.AttachInteractiveScale(skipButton, 1.03f, 0.97f);
         // The check boxes are passed with their check ids so the handler can read which findings
         // are ticked at click time, not at build time.
-        fixButton.Click += async (_, _) => await ApplyPostFixFindingsAsync(summary, persisted, checkBoxes, fixButton, skipButton);
-        skipButton.Click += async (_, _) => await SkipPostFixFindingsAsync(summary, persisted, fixButton, skipButton);
+        var findingsCard = new PostFixFindingsCard
+        {
+            persisted = persisted, window = this, summary = summary,
+            checkBoxes = checkBoxes, fixButton = fixButton, skipButton = skipButton
+        };
+        fixButton.Click += findingsCard.OnFixClick;
+        skipButton.Click += findingsCard.OnSkipClick;
 
         buttonRow.Children.Add(fixButton);
         buttonRow.Children.Add(skipButton);

@@ -249,6 +249,50 @@ public sealed partial class MainWindow
         navItem.ContextFlyout = new MenuFlyout { Items = { deleteItem } };
         return navItem;
     }
+    private async void OnChatHistoryNavSelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)
+    {
+        // Selections made by SyncNavSelection are not the user's; the header items have no
+        // session id.
+        if (_suppressNavSelectionChanged || args.SelectedItem is not NavigationViewItem { Tag: string sessionId })
+            return;
+        if (_sessionStore.HasSession && _sessionStore.CurrentSession.SessionId == sessionId)
+            return;
+        if (IsTaskActive && !await ConfirmStopTaskAsync(Loc.Get("Dialog_OpeningPastChat")))
+        {
+            SyncNavSelection();
+            return;
+        }
+        AbortActiveTaskForTransition();
+        if (_isSettingsOpen)
+            CloseSettingsPage();
+        await OpenSessionFromHistoryAsync(sessionId);
+    }
+
+    // Once the navigation view has its parts, the open chat is shown selected.
+    private void OnChatHistoryNavLoaded(object sender, RoutedEventArgs e) => SyncNavSelection();
+
+    /// <summary>
+    /// Opens a past chat: loads it (reconciled with the backend's history), makes it current,
+    /// redraws it and resumes the agent on it. A chat that is gone leaves the list refreshed.
+    /// </summary>
+    private async Task OpenSessionFromHistoryAsync(string sessionId)
+    {
+        var session = await LoadOrFetchSessionAsync(sessionId);
+        if (session == null)
+        {
+            await PopulateSessionListAsync();
+            return;
+        }
+        _sessionStore.SetCurrentSession(session);
+        _activeChatNavId = session.SessionId;
+        await AnimateNewChatTransition();
+        RenderSessionMessages(session);
+        if (_agent != null)
+            await _agent.ResumeSessionAsync(session);
+        ApplyChatEndedLock(session.IsEnded);
+        SyncNavSelection();
+    }
+
     /// <summary>
     /// Formats a UTC timestamp as a relative date string:
     /// "Just now", "3m ago", "2h ago", "3d ago", or a short date.

@@ -351,13 +351,7 @@ public sealed partial class MainWindow : Window
             Content = content,
             Padding = new Thickness(4, 2, 4, 2)
         };
-        link.Click += async (s, e) =>
-        {
-            // A new window opens on every click, with no check for an existing one.
-            var win = new BugReportWindow(title, detail);
-            win.Activate();
-            await System.Threading.Tasks.Task.CompletedTask;
-        };
+        link.Click += async (s, e) => await ShowDiagnosticReportDialogAsync(title, detail);
         return link;
     }
 

@@ -197,6 +197,27 @@ namespace QuataLix
         /// <summary>The chat input box's opacity while an agent call is in flight.</summary>
         private const double ChatInputBusyOpacity = 0.55;
 
+        /// <summary>Height caps of the reply bubble whose thinking strip is collapsed or expanded.</summary>
+        private const double ChatBubbleCollapsedMaxHeight = 1600;
+        private const double ChatBubbleExpandedMaxHeight = 2000;
+
+        /// <summary>The hints shown in turn above the composer; the dictation hint is skipped while the mic is hidden.</summary>
+        private static readonly string[] ChatHintKeys =
+        {
+            "ChatHint_ShiftEnter",
+            "ChatHint_Dictate",
+            "ChatHint_CopyMessage",
+            "ChatHint_PastChats",
+            "ChatHint_StopAutopilot",
+        };
+
+        /// <summary>Compact autopilot panel's status dot and glow: the accent green while it runs, amber while paused.</summary>
+        private readonly Windows.UI.Color _glowRunningColor = Windows.UI.Color.FromArgb(255, 16, 185, 129);
+        private readonly Windows.UI.Color _glowPausedColor = Windows.UI.Color.FromArgb(255, 245, 158, 11);
+
+        /// <summary>The composer is shown ready to type a short reply (after the autopilot consent card) rather than dimmed for the running turn.</summary>
+        private bool _quickReplyMode;
+
         /// <summary>Delay before the busy state of the input box is cleared.</summary>
         private const int ChatInputBusyClearDelayMs = 400;
 

@@ -249,7 +249,7 @@ namespace QuataLix
 
             // The comment step appears only after the server returns feedback details, because
             // comments are later attached to details.Id.
-            if (status == LannetecApiService.FeedbackApiStatus.Success && details != null)
+            if (status == LannetecApiService.FeedbackApiStatus.Ok && details != null)
             {
                 ApplySessionFeedback(sessionId, details);
                 _feedbackPanelFeedbackId = details.Id;
@@ -294,7 +294,7 @@ namespace QuataLix
                 SetFeedbackSending(true);
                 var (status, details) = await _apiService.UpdateFeedbackTextAsync(_feedbackPanelFeedbackId, comments, CancellationToken.None);
                 SetFeedbackSending(false);
-                if (status == LannetecApiService.FeedbackApiStatus.Success && details != null)
+                if (status == LannetecApiService.FeedbackApiStatus.Ok && details != null)
                 {
                     ApplySessionFeedback(details.SessionId, details);
                 }

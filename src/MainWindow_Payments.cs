@@ -160,7 +160,7 @@ partial class MainWindow
         dialog.Closing += (_, args) => args.Cancel = !allowClose;
 
         string? outcomeMessage = null;
-        dialog.PrimaryButtonClick += async (_, args) =>
+        dialog.PrimaryButtonClick += async (s, args) =>
         {
             // Keeps the dialog open while the update runs; without this the primary click would
             // close it before the awaits below finish.
@@ -275,7 +275,7 @@ partial class MainWindow
         bool allowClose = false;
         dialog.Closing += (_, args) => args.Cancel = !allowClose;
 
-        dialog.PrimaryButtonClick += async (_, args) =>
+        dialog.PrimaryButtonClick += async (s, args) =>
         {
             args.Cancel = true;
             dialog.IsPrimaryButtonEnabled = false;

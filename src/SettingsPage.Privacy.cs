@@ -83,9 +83,9 @@ namespace QuataLix
       };
 
       var dialog = new DiagnosticReportDialog(
-        latestError: "Example: Action script not found",
-        errorGuidance: "The requested script could not be fetched from the server. Check your connection and try again.",
-        recentActions: sampleEntries)
+        errorTitle: "Example: Action script not found",
+        errorMessage: "The requested script could not be fetched from the server. Check your connection and try again.",
+        recentAuditLog: sampleEntries)
       {
         XamlRoot = XamlRoot,
         Title = Loc.Get("DiagnosticsLearnMore_Title"),
@@ -113,9 +113,9 @@ namespace QuataLix
         var recentActions = await new AuditLogService().GetBugReportEntriesAsync();
 
         var dialog = new DiagnosticReportDialog(
-          latestError: string.Empty,
-          errorGuidance: string.Empty,
-          recentActions: recentActions)
+          errorTitle: string.Empty,
+          errorMessage: string.Empty,
+          recentAuditLog: recentActions)
         {
           XamlRoot = (App.MainWindow?.Content as FrameworkElement)?.XamlRoot ?? XamlRoot
         };

@@ -62,7 +62,7 @@ namespace QuataLix.Components;
         // clicks can't race out two records before the first returns.
         sender.IsReadOnly = true;
         (LannetecApiService.FeedbackApiStatus status, LannetecApiService.FeedbackDetails? details) =
-            await _api.CreateFeedbackAsync((int)Math.Round(sender.Value));
+            await _api.CreateFeedbackAsync((int)Math.Round(sender.Value), null);
 
         // Cleared before the status check so a failed post lets the next star change try again.
         _scorePosting = false;
