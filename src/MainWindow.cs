@@ -244,64 +244,55 @@ public sealed partial class MainWindow
         // the item was created.
         var capturedId      = summary.SessionId;
         var capturedPreview = summary.ProblemPreview;
-        deleteItem.Click += async (s, e) => await DeleteSessionFromHistoryAsync(capturedId, capturedPreview);
+        deleteItem.Click += async (s, e) => await ConfirmDeleteSessionAsync(capturedId, capturedPreview);
 
         navItem.ContextFlyout = new MenuFlyout { Items = { deleteItem } };
         return navItem;
     }
-    private async Task DeleteSessionFromHistoryAsync(string sessionId, string preview)
+    private async void OnChatHistoryNavSelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)
     {
-        var dialog = new ConfirmDeleteDialog
+        // Selections made by SyncNavSelection are not the user's; the header items have no
+        // session id.
+        if (_suppressNavSelectionChanged || args.SelectedItem is not NavigationViewItem { Tag: string sessionId })
+            return;
+        if (_sessionStore.HasSession && _sessionStore.CurrentSession.SessionId == sessionId)
+            return;
+        if (IsTaskActive && !await ConfirmStopTaskAsync(Loc.Get("Dialog_OpeningPastChat")))
         {
-            Title             = Loc.Get("Chat_DeleteConfirmTitle"),
-            Message           = Loc.Get("Chat_DeleteConfirmMessage"),
-            ScorchText        = Loc.Get(ConfirmDeleteDialog.ScorchLocKey),
-            DimissText        = Loc.Get(ConfirmDeleteDialog.DimissLocKey),
-            Preview           = preview,
-            PrimaryButtonText = Loc.Get("Chat_DeleteConfirmButton"),
-            CloseButtonText   = Loc.Get("Common_Cancel"),
-            DefaultButton     = ContentDialogButton.Close,
-        };
-        dialog.BindTheme(this);
-
-        await dialog.BindAsync().ApiAwaiter();
-        var result   = await dialog.ShowAsync();
-        // Read this after the dialog closes. Scorch deletes the session, while the other choice
-        // only dismisses its problem text.
-        var scorched = dialog.ChoseScorch;
-
-        if (result == ContentDialogResult.Primary)
-        {
-            if (scorched)
-                await _sessionStore.DeleteSessionAsync(sessionId);
-            else
-                await _sessionStore.DismissSessionProblemAsync(sessionId);
-
-            // When the deleted chat was the open one, the current session and the compose state
-            // are reset before the list is rebuilt, so SyncNavSelection finds no session and
-            // clears the highlight.
-            if (_sessionStore.HasSession && _sessionStore.CurrentSession.SessionId == sessionId)
-            {
-                _sessionStore.CurrentSession = null!;
-                _activeChatNavId = null;
-                ClearNavViewSelection();
-                State.CurrentProblem = "";
-                ProblemBox.Text      = "";
-                _scorchedEarth       = false;
-                ApplyScorchedEarthVisuals();
-            }
-
-            await PopulateSessionListAsync();
-            if (scorched)
-                ShowToast(Loc.Get("Session_ScorchedEarth"));
-
-            HideContinueChatFab(animate: true);
-            // The Start label is restored only when no agent run or post-stop download still owns
-            // that button.
-            if (!_agentRunning && !_postStopDownloadInProgress)
-                SetStartButtonState(Loc.Get("Button_Start"), isStopButton: false);
+            SyncNavSelection();
+            return;
         }
+        AbortActiveTaskForTransition();
+        if (_isSettingsOpen)
+            CloseSettingsPage();
+        await OpenSessionFromHistoryAsync(sessionId);
     }
+
+    // Once the navigation view has its parts, the open chat is shown selected.
+    private void OnChatHistoryNavLoaded(object sender, RoutedEventArgs e) => SyncNavSelection();
+
+    /// <summary>
+    /// Opens a past chat: loads it (reconciled with the backend's history), makes it current,
+    /// redraws it and resumes the agent on it. A chat that is gone leaves the list refreshed.
+    /// </summary>
+    private async Task OpenSessionFromHistoryAsync(string sessionId)
+    {
+        var session = await LoadOrFetchSessionAsync(sessionId);
+        if (session == null)
+        {
+            await PopulateSessionListAsync();
+            return;
+        }
+        _sessionStore.SetCurrentSession(session);
+        _activeChatNavId = session.SessionId;
+        await AnimateNewChatTransition();
+        RenderSessionMessages(session);
+        if (_agent != null)
+            await _agent.ResumeSessionAsync(session);
+        ApplyChatEndedLock(session.IsEnded);
+        SyncNavSelection();
+    }
+
     /// <summary>
     /// Formats a UTC timestamp as a relative date string:
     /// "Just now", "3m ago", "2h ago", "3d ago", or a short date.
@@ -499,7 +490,7 @@ public sealed partial class MainWindow
         {
             RateFlyoutSavedInline.Text        = "\u2713 " + Loc.Get("Feedback_RatingSaved");
             RateFlyoutSavedInline.Visibility   = Visibility.Visible;
-            Motion.FadeIn(RateFlyoutSavedInline, durationMs: 260, delayMs: 0);
+            Motion.FadeIn(RateFlyoutSavedInline, ms: 260, delayMs: 0);
         }
     }
     private void OnRateFlyoutCommentsChanged(object sender, TextChangedEventArgs e)
