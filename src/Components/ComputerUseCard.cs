@@ -315,7 +315,7 @@ public sealed partial class ComputerUseCard : UserControl
 				? TrustBannerText.Visibility == Visibility.Collapsed
 				: TrustBannerText.Text == subline && TrustBannerText.Visibility == Visibility.Visible);
 		if (!contentUnchanged)
-			Motion.CrossFade(TrustBannerContent, swapContent, outDuration: 120, inDuration: 200);
+			Motion.CrossFade(TrustBannerContent, swapContent, outMs: 120, inMs: 200);
 		else
 			swapContent();
 	}
@@ -398,7 +398,7 @@ public sealed partial class ComputerUseCard : UserControl
 			_scriptDwell = false;
 			IsScriptRunning = false;
 			// Collapse the dwell panel, THEN re-show the restored steps.
-			Motion.FadeOutCollapse(ScriptProgressPanel, duration: 200);
+			Motion.FadeOutCollapse(ScriptProgressPanel, ms: 200);
 			if (_completedStepCount > 0 || _inProgressRow != null)
 			{
 				StepsExpander.Visibility = Visibility.Visible;
