@@ -775,8 +775,10 @@ public sealed class LauncherBundleService
     }
 
     /// <summary>
-    /// Verify an ES256P1363 signature against the PINNED public key for <paramref name="keyId"/>.
-    /// Unknown key ids reject (the backend never asserts keys — the pin is the whole trust decision).
+    /// Verify an ES256P1363 signature against the PINNED public key for <paramref name="keyId"/>,
+    /// or, for another key id, against the development key that DevConfig.BundleDevPublicKey sets.
+    /// Unknown key ids reject otherwise (the backend never asserts keys — the pin is the whole
+    /// trust decision).
     /// </summary>
     private static bool VerifySignature(string keyId, byte[] payloadBytes, byte[] signature, out string reason)
     {
@@ -785,6 +787,7 @@ public sealed class LauncherBundleService
         {
             spkiBase64 = pinned;
         }
+        spkiBase64 ??= DevConfig.BundleDevPublicKey;
 
         if (spkiBase64 is null)
         {
