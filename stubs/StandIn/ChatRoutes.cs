@@ -45,12 +45,12 @@ public sealed partial class StandInServer
 
     private readonly Dictionary<string, Session> _sessions = new();
     private readonly List<Feedback> _feedback = new();
-    private readonly List<JsonElement> _bugReports = new();
+    private readonly Dictionary<string, JsonElement> _bugReports = new();
 
     /// <summary>Feedback stored so far (POST and PATCH /api/v1/info/feedback).</summary>
     public IReadOnlyList<Feedback> StoredFeedback { get { lock (_gate) return _feedback.ToList(); } }
-    /// <summary>Bug report bodies stored so far (POST /api/v1/info/bugreport).</summary>
-    public IReadOnlyList<JsonElement> StoredBugReports { get { lock (_gate) return _bugReports.ToList(); } }
+    /// <summary>Bug report bodies stored so far by the id given them (POST /api/v1/info/bugreport).</summary>
+    public IReadOnlyDictionary<string, JsonElement> StoredBugReports { get { lock (_gate) return new Dictionary<string, JsonElement>(_bugReports); } }
 
     private void MapChat(RouteGroupBuilder api)
     {
@@ -111,8 +111,9 @@ public sealed partial class StandInServer
 
         api.MapPost("/info/bugreport", (JsonElement body) =>
         {
-            lock (_gate) _bugReports.Add(body.Clone());
-            return Results.Json(new { id = "br_" + Guid.CreateVersion7().ToString("N") }, Json);
+            var id = "br_" + Guid.CreateVersion7().ToString("N");
+            lock (_gate) _bugReports[id] = body.Clone();
+            return Results.Json(new { id }, Json);
         });
     }
 

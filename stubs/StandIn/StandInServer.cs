@@ -48,6 +48,8 @@ public sealed partial class StandInServer : IAsyncDisposable, IDisposable
     /// <summary>Balance in micro-USD that GET /api/v1/info/balance and every turn report: 0 (unpaid)
     /// until a test sets it.</summary>
     public long Balance { get; set; }
+    /// <summary>While true every backend route answers 503, as a backend that is down for a while.</summary>
+    public bool Unavailable { get; set; }
 
     private StandInServer(StandInOptions options, WebApplication app)
     {
@@ -67,7 +69,8 @@ public sealed partial class StandInServer : IAsyncDisposable, IDisposable
         MapSignIn(app);
         // Every backend route but the version check refuses a request without a live token it issued.
         var api = app.MapGroup("/api/v1").AddEndpointFilter(async (context, next) =>
-            UserOf(context.HttpContext) is null
+            Unavailable ? Results.Json(new { error = "service unavailable", errorCode = "UNAVAILABLE" }, Json, statusCode: 503)
+            : UserOf(context.HttpContext) is null
                 ? Results.Json(new { error = "missing or expired bearer token", errorCode = "UNAUTHORIZED" }, Json, statusCode: 401)
                 : await next(context));
         api.MapGet("/info/balance", () => Results.Json(new { balance = Balance }, Json));
