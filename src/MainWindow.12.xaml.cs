@@ -563,6 +563,9 @@ public sealed partial class MainWindow : Window
         // mode and return focus to the input.
         void Answer(ComputerUseConsent consent)
         {
+            // Only the lasting answers are remembered.
+            if (consent == ComputerUseConsent.SessionOnly || consent == ComputerUseConsent.AlwaysAllow)
+                ComputerUseSettings.Consent = consent;
             RetireLiveChoicePrompt();
             request.Completion.TrySetResult(consent);
             _quickReplyMode = true;

@@ -516,10 +516,7 @@ namespace QuataLix
             // text.
             var capturedTitle = errorTitle;
             var capturedMessage = errorMessage;
-            reportLink.Click += async (s, e) =>
-            {
-                await ShowDiagnosticReportDialogAsync(capturedTitle, capturedMessage);
-            };
+            reportLink.Click += new BugReportLink { reportLink = reportLink, window = this, capturedTitle = capturedTitle, capturedMessage = capturedMessage, linkText = linkText, iconGlyph = iconGlyph }.OnReportLinkClick;
             panel.Children.Add(reportLink);
             ChatMessagesPanel.Children.Add(panel);
             ScrollChatToBottom();

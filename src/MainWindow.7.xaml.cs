@@ -92,11 +92,11 @@ namespace QuataLix
                 {
                     entry.Button.IsEnabled = false;
                 }
-                // Labels are joined with ", " for the readable chat bubble, while values are
-                // joined with "," alone as the reply sent to the agent; picking two choices whose
-                // values are a and b sends "a,b".
+                // Labels are joined with ", " for the readable chat bubble, while the values go
+                // to the agent as a JSON array; picking two choices whose values are a and b
+                // sends ["a","b"].
                 var labels = string.Join(", ", picked.Select(c => c.Label));
-                var values = string.Join(",", picked.Select(c => c.Value));
+                var values = System.Text.Json.JsonSerializer.Serialize(picked.Select(c => c.Value));
                 AddChatMessage(labels, true);
                 await ProcessAgentResponseAsync(values, true, labels);
             };

@@ -351,7 +351,7 @@ public sealed partial class MainWindow : Window
             Content = content,
             Padding = new Thickness(4, 2, 4, 2)
         };
-        link.Click += async (s, e) => await ShowDiagnosticReportDialogAsync(title, detail);
+        link.Click += new FailureReportLink { link = link, window = this, title = title, detail = detail, linkText = linkText, iconGlyph = iconGlyph }.OnLinkClick;
         return link;
     }
 

@@ -72,6 +72,7 @@ public static class SettingsStore
     public static bool GetIntroTourSeen() => GetBool("introTourSeen", false);
     public static void SaveIntroTourSeen(bool seen) => SaveString("introTourSeen", seen.ToString());
 
-    public static int GetChatHintIndex() => int.TryParse(GetString("chatHintIndex"), out var i) ? i : 0;
+    /// <summary>The hint last shown; -1 before any, so the first showing starts at the first hint.</summary>
+    public static int GetChatHintIndex() => int.TryParse(GetString("chatHintIndex"), out var i) ? i : -1;
     public static void SaveChatHintIndex(int index) => SaveString("chatHintIndex", index.ToString());
 }
