@@ -27,6 +27,13 @@ public sealed partial class StandInServer
     public string DevPublicKey => Convert.ToBase64String(_signingKey.ExportSubjectPublicKeyInfo());
     /// <summary>The bundleVersion served; a test may lower it to serve an older bundle.</summary>
     public long BundleVersion { get; set; }
+    /// <summary>The signing key (PKCS#8, base64); a test may set another so that the bundle served
+    /// no longer verifies with the key the program was given.</summary>
+    public string SigningKeyPkcs8
+    {
+        get => Convert.ToBase64String(_signingKey.ExportPkcs8PrivateKey());
+        set => _signingKey.ImportPkcs8PrivateKey(Convert.FromBase64String(value), out _);
+    }
 
     private void MapBundle(RouteGroupBuilder api)
     {

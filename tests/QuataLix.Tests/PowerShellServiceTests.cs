@@ -73,4 +73,23 @@ public class PowerShellServiceTests
         Assert.False(notAScan.Success);
         Assert.Single(notAScan.Errors);
     }
+
+    [Fact]
+    public async Task A_post_fix_scan_gives_the_findings_the_scanner_printed()
+    {
+        const string scanner = "param([string]$EnabledCheckIds, [string]$ExcludedScriptIds)\r\n"
+            + "'scanning'\r\n"
+            + "[ordered]@{ schemaVersion = '1.0'; findings = @(foreach ($id in $EnabledCheckIds -split ',') { @{ checkId = $id; scriptId = \"fix-$id\"; severity = 'high' } }); "
+            + "partialFailures = @(@{ checkId = 'disk'; error = 'access denied' }) } | ConvertTo-Json -Depth 4";
+
+        // The caller's scanner script is used as-is, so no bundle service is needed.
+        var scan = await new DetectionService(null!, new PowerShellService()).ScanAsync(["dns", "disk"],
+            preFetchedScannerScript: scanner);
+
+        Assert.NotNull(scan);
+        Assert.Equal("1.0", scan.SchemaVersion);
+        Assert.Equal(new[] { ("dns", "fix-dns", "high"), ("disk", "fix-disk", "high") },
+            scan.Findings.Select(f => (f.CheckId, f.ActionId, f.Severity)));
+        Assert.Equal("access denied", Assert.Single(scan.PartialFailures).Error);
+    }
 }
