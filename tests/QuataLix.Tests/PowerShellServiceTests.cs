@@ -6,7 +6,7 @@ namespace QuataLix.Tests;
 
 public class PowerShellServiceTests
 {
-    // The shape LannetecAgent gives a bundle script (it builds the wrapper inline, in ExecuteVettedActionAsync).
+    // The shape LannetecAgent gives a bundle script (it builds the wrapper inline, in ExecuteVettedAction).
     private static string WrapLikeTheAgent(string script) =>
         "\r\nparam([hashtable]$__LannetecParams = @{})\r\n$scriptBlock = {\r\n" + script
         + "\r\n}\r\n& $scriptBlock @__LannetecParams | ForEach-Object { Write-Information $_ -InformationAction Continue }";
