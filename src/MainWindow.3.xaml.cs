@@ -369,7 +369,7 @@ public sealed partial class MainWindow : Window
         Motion.EnterPanel(ErrorPanel);
         if (ErrorContentStack != null)
         {
-            Motion.StaggerChildren(ErrorContentStack, baseDelayMs: 70, stepMs: 120);
+            Motion.StaggerChildren(ErrorContentStack, stepMs: 120);
         }
     }
 
@@ -451,7 +451,7 @@ public sealed partial class MainWindow : Window
         Motion.EnterPanel(SignInPanel);
         if (SignInContentStack != null)
         {
-            Motion.StaggerChildren(SignInContentStack, baseDelayMs: 90, stepMs: 100);
+            Motion.StaggerChildren(SignInContentStack, stepMs: 100);
         }
     }
 
