@@ -101,17 +101,17 @@ internal static class Motion
 
 	/// <summary>A card/bubble lifting into place under its surface: fade up with no scale, so it
 	/// doesn't look like a layout resize. Skipped when a cached screen is being restored
-	/// (SuppressEntrances). It rises from <paramref name="fromY"/> pixels below; 0 fades in place.</summary>
-	public static void FadeRise(FrameworkElement element, int delayMs = 0, double fromY = 14)
+	/// (SuppressEntrances).</summary>
+	public static void FadeRise(FrameworkElement element, int delayMs = 0)
 	{
 		if (!Enabled || SuppressEntrances) { element.Opacity = 1; return; }
 		element.Opacity = 0;
 		var transform = EnsureCompositeTransform(element);
-		transform.TranslateY = fromY;
+		transform.TranslateY = 14;
 
 		var sb = new Storyboard { BeginTime = TimeSpan.FromMilliseconds(delayMs) };
 		AddDouble(sb, element, "Opacity", 0, 1, 280, StateEase);
-		AddDouble(sb, transform, "TranslateY", fromY, 0, 400, EnterEase);
+		AddDouble(sb, transform, "TranslateY", 14, 0, 400, EnterEase);
 		sb.Begin();
 	}
 
