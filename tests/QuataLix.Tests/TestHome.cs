@@ -19,6 +19,11 @@ internal static class TestHome
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
         Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Root, ".local", "share"));
+        // The temp folder too (TMPDIR here, TMP on Windows): the stand-in bundle's scripts work in
+        // <temp>/lannetec-standin, which another test run must not share.
+        Directory.CreateDirectory(Path.Combine(Root, "tmp"));
+        Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(Root, "tmp"));
+        Environment.SetEnvironmentVariable("TMP", Path.Combine(Root, "tmp"));
     }
 
     /// <summary>The Lannetec folder of local application data, as the program computes it.</summary>

@@ -1,0 +1,190 @@
+using QuataLix.Agent;
+using QuataLix.Services;
+using Xunit;
+
+namespace QuataLix.Tests;
+
+/// <summary>
+/// The agent's jobs end to end: LannetecAgent built as the window builds it (no UI thread, so no
+/// DispatcherQueue), against the stand-in, whose agent answers "/tool NAME {json}" lines by calling
+/// that tool and echoes the tool results it gets back ("Tool results: NAME: output").
+/// </summary>
+[Collection(StandInCollection.Name)]
+public class AgentJobsTests(StandInFixture standIn)
+{
+    /// <summary>Where the stand-in bundle's scripts leave their files.</summary>
+    private static readonly string StandInFolder = Path.Combine(Path.GetTempPath(), "lannetec-standin");
+
+    /// <summary>
+    /// The window's services (MainWindow.2 ctor) and its agent (MainWindow.3 CreateAndWireAgent),
+    /// initialized as InitializeChatModeAsync does; returns once the agent holds the bundle's catalog.
+    /// </summary>
+    private async Task<(LannetecAgent Agent, SessionStoreService Store)> NewAgentAsync()
+    {
+        await standIn.SignInAsync();
+        var api = new LannetecApiService();
+        var store = new SessionStoreService();
+        var bundle = new LauncherBundleService(api, new DeviceKeyService());
+        var agent = new LannetecAgent(store, new PowerShellService(), api, bundle, null, null);
+        await agent.InitializeAsync();
+        for (var i = 0; i < 300 && !agent.IsActionVerifiable("clear-standin-marker"); i++)
+            await Task.Delay(50);
+        Assert.True(agent.IsActionVerifiable("clear-standin-marker"), bundle.UnavailableReason);
+        await agent.StartNewSessionAsync(null, false, "startup");
+        return (agent, store);
+    }
+
+    private static List<string> Messages(LannetecAgent agent)
+    {
+        var messages = new List<string>();
+        agent.OnAgentMessage += (_, m) => messages.Add(m);
+        return messages;
+    }
+
+    [Fact]
+    public async Task A_chat_turn_streams_its_reply_adopts_the_backend_session_and_saves_it()
+    {
+        var (agent, store) = await NewAgentAsync();
+        var messages = Messages(agent);
+        var streamed = "";
+        string? backendId = null;
+        agent.OnAssistantTextDelta += (_, d) => streamed += d;
+        agent.OnBackendSessionStarted += (_, id) => backendId = id;
+
+        await agent.ProcessUserInputAsync("My printer is offline");
+
+        Assert.Equal("You said: My printer is offline", streamed);
+        Assert.Equal(streamed, messages[^1]);
+        Assert.StartsWith("sess_", backendId);
+        Assert.Equal(backendId, agent.CurrentJobId);
+        var saved = await new SessionStoreService().LoadSessionAsync(backendId!);
+        Assert.True(saved!.ServerSessionEstablished);
+        Assert.Contains(saved.ConversationHistory, m => m.Content == streamed);
+    }
+
+    [Fact]
+    public async Task A_question_is_put_to_the_user_and_the_answer_goes_back_as_its_tool_result()
+    {
+        var (agent, _) = await NewAgentAsync();
+        var messages = Messages(agent);
+        var asked = new TaskCompletionSource<AgentChoicePrompt>();
+        agent.OnChoicePrompt += (_, p) => asked.TrySetResult(p);
+
+        var turn = agent.ProcessUserInputAsync(
+            """/tool AskUserQuestion {"question":"Which printer?","choices":[{"label":"Office","value":"office"},{"label":"Home","value":"home"}]}""");
+        var prompt = await asked.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal("Which printer?", prompt.Question);
+        Assert.Equal(["office", "home"], prompt.Choices.Select(c => c.Value));
+        while (!agent.TrySubmitToolAnswer("office"))
+            await Task.Delay(10);
+        await turn;
+
+        Assert.Equal("Tool results: AskUserQuestion: office", messages[^1]);
+        Assert.False(agent.TrySubmitToolAnswer("home"));
+    }
+
+    [Fact]
+    public async Task A_high_risk_fix_runs_only_with_consent_and_a_parameter_outside_its_schema_is_refused_first()
+    {
+        var (agent, _) = await NewAgentAsync();
+        var messages = Messages(agent);
+        var answers = new Queue<bool>([false, true]);
+        var asked = 0;
+        agent.OnRiskConsentRequired += (_, request) =>
+        {
+            asked++;
+            request.Completion.SetResult(answers.Dequeue());
+        };
+        Directory.CreateDirectory(StandInFolder);
+
+        await agent.ProcessUserInputAsync("/tool reset-standin-folder {\"everything\":true}\n/tool reset-standin-folder {}");
+
+        Assert.Equal(1, asked);
+        Assert.True(Directory.Exists(StandInFolder));
+        Assert.Contains("\"refused\":\"invalid-parameters\"", messages[^1]);
+        Assert.Contains("\"refused\":\"user-declined\"", messages[^1]);
+
+        await agent.ProcessUserInputAsync("/tool reset-standin-folder {}");
+
+        Assert.Equal(2, asked);
+        Assert.False(Directory.Exists(StandInFolder));
+        Assert.StartsWith("Tool results: reset-standin-folder: {\"scriptId\":\"reset-standin-folder\",\"success\":true", messages[^1]);
+        Assert.Contains("Reset the stand-in folder", messages[^1]);
+    }
+
+    [Fact]
+    public async Task Detect_issues_and_the_post_fix_scan_report_the_detection_scripts_findings()
+    {
+        var (agent, _) = await NewAgentAsync();
+        var messages = Messages(agent);
+        var scanned = new TaskCompletionSource<PostFixFindingsEvent>();
+        agent.OnPostFixFindings += (_, e) => scanned.TrySetResult(e);
+
+        await agent.ProcessUserInputAsync("/tool set-standin-marker {\"note\":\"paper jam\"}\n/tool detect_issues {}");
+
+        Assert.Contains("set-standin-marker: {\"scriptId\":\"set-standin-marker\",\"success\":true", messages[^1]);
+        Assert.Contains("detect_issues: {\"checksRun\":[\"standin-marker\"],\"findings\":[{\"checkId\":\"standin-marker\",\"actionId\":\"clear-standin-marker\"", messages[^1]);
+        Assert.Contains("\"note\":\"paper jam\"", messages[^1]);
+
+        await agent.RunPostFixScanAsync();
+
+        var findings = await scanned.Task;
+        Assert.False(findings.ScannerUnavailable);
+        var finding = Assert.Single(findings.Findings);
+        Assert.Equal(("standin-marker", "clear-standin-marker"), (finding.CheckId, finding.ActionId));
+        Assert.Empty(findings.PartialFailures);
+    }
+
+    [Fact]
+    public async Task A_restart_request_is_raised_after_the_turns_reply()
+    {
+        var (agent, _) = await NewAgentAsync();
+        var events = new List<string>();
+        agent.OnAgentMessage += (_, m) => events.Add(m);
+        agent.OnRestartRequired += (_, attempt) => events.Add("restart: " + attempt.RestartReason);
+
+        await agent.ProcessUserInputAsync("/tool RestartComputer {\"reason\":\"finish the driver update\"}");
+
+        Assert.Equal("restart: finish the driver update", events[^1]);
+        Assert.StartsWith("Tool results: RestartComputer: The restart prompt will be shown", events[^2]);
+    }
+
+    [Fact]
+    public async Task Backend_refusals_reach_the_user_as_typed_errors()
+    {
+        var (agent, _) = await NewAgentAsync();
+        var errors = new List<AgentErrorKind>();
+        agent.OnError += (_, e) => errors.Add(e.Kind);
+
+        await agent.ProcessUserInputAsync("/error 402");
+        await agent.ProcessUserInputAsync("/error 401");
+
+        Assert.Equal([AgentErrorKind.OutOfCredits, AgentErrorKind.AuthExpired], errors);
+    }
+
+    [Fact]
+    public async Task Stop_during_a_script_ends_the_turn_and_the_next_message_closes_the_stopped_call()
+    {
+        var (agent, _) = await NewAgentAsync();
+        var messages = Messages(agent);
+        using var cts = new CancellationTokenSource();
+        // The window's stop (StopAutopilotNow): the agent stops the turn, then the turn's token is cancelled.
+        agent.OnActionExecuting += (_, _) =>
+        {
+            agent.StopCurrentTurnNow();
+            cts.Cancel();
+        };
+        File.Delete(Path.Combine(StandInFolder, "issue.flag"));
+
+        await agent.ProcessUserInputAsync("/tool set-standin-marker {\"note\":\"stopped\"}", cts.Token);
+
+        Assert.Equal("[Agent_Stopped]", messages[^1]);
+        Assert.Equal(AgentState.WaitingForUser, agent.Session!.State);
+        Assert.False(File.Exists(Path.Combine(StandInFolder, "issue.flag")));
+
+        await agent.ProcessUserInputAsync("Did it work?");
+
+        Assert.StartsWith("Tool results: set-standin-marker: " + LannetecAgent.CancelledToolResultText, messages[^1]);
+        Assert.EndsWith("You said: Did it work?", messages[^1]);
+    }
+}
