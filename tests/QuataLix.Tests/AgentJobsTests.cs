@@ -19,7 +19,7 @@ public class AgentJobsTests(StandInFixture standIn)
     /// The window's services (MainWindow.2 ctor) and its agent (MainWindow.3 CreateAndWireAgent),
     /// initialized as InitializeChatModeAsync does; returns once the agent holds the bundle's catalog.
     /// </summary>
-    private async Task<(LannetecAgent Agent, SessionStoreService Store)> NewAgentAsync()
+    private async Task<LannetecAgent> NewAgentAsync()
     {
         await standIn.SignInAsync();
         var api = new LannetecApiService();
@@ -31,7 +31,7 @@ public class AgentJobsTests(StandInFixture standIn)
             await Task.Delay(50);
         Assert.True(agent.IsActionVerifiable("clear-standin-marker"), bundle.UnavailableReason);
         await agent.StartNewSessionAsync(null, false, "startup");
-        return (agent, store);
+        return agent;
     }
 
     private static List<string> Messages(LannetecAgent agent)
@@ -44,7 +44,7 @@ public class AgentJobsTests(StandInFixture standIn)
     [Fact]
     public async Task A_chat_turn_streams_its_reply_adopts_the_backend_session_and_saves_it()
     {
-        var (agent, store) = await NewAgentAsync();
+        var agent = await NewAgentAsync();
         var messages = Messages(agent);
         var streamed = "";
         string? backendId = null;
@@ -65,7 +65,7 @@ public class AgentJobsTests(StandInFixture standIn)
     [Fact]
     public async Task A_question_is_put_to_the_user_and_the_answer_goes_back_as_its_tool_result()
     {
-        var (agent, _) = await NewAgentAsync();
+        var agent = await NewAgentAsync();
         var messages = Messages(agent);
         var asked = new TaskCompletionSource<AgentChoicePrompt>();
         agent.OnChoicePrompt += (_, p) => asked.TrySetResult(p);
@@ -75,8 +75,9 @@ public class AgentJobsTests(StandInFixture standIn)
         var prompt = await asked.Task.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal("Which printer?", prompt.Question);
         Assert.Equal(["office", "home"], prompt.Choices.Select(c => c.Value));
-        while (!agent.TrySubmitToolAnswer("office"))
+        for (var i = 0; i < 300 && !agent.HasPendingToolAnswer; i++)
             await Task.Delay(10);
+        Assert.True(agent.TrySubmitToolAnswer("office"));
         await turn;
 
         Assert.Equal("Tool results: AskUserQuestion: office", messages[^1]);
@@ -86,7 +87,7 @@ public class AgentJobsTests(StandInFixture standIn)
     [Fact]
     public async Task A_high_risk_fix_runs_only_with_consent_and_a_parameter_outside_its_schema_is_refused_first()
     {
-        var (agent, _) = await NewAgentAsync();
+        var agent = await NewAgentAsync();
         var messages = Messages(agent);
         var answers = new Queue<bool>([false, true]);
         var asked = 0;
@@ -115,7 +116,7 @@ public class AgentJobsTests(StandInFixture standIn)
     [Fact]
     public async Task Detect_issues_and_the_post_fix_scan_report_the_detection_scripts_findings()
     {
-        var (agent, _) = await NewAgentAsync();
+        var agent = await NewAgentAsync();
         var messages = Messages(agent);
         var scanned = new TaskCompletionSource<PostFixFindingsEvent>();
         agent.OnPostFixFindings += (_, e) => scanned.TrySetResult(e);
@@ -138,7 +139,7 @@ public class AgentJobsTests(StandInFixture standIn)
     [Fact]
     public async Task A_restart_request_is_raised_after_the_turns_reply()
     {
-        var (agent, _) = await NewAgentAsync();
+        var agent = await NewAgentAsync();
         var events = new List<string>();
         agent.OnAgentMessage += (_, m) => events.Add(m);
         agent.OnRestartRequired += (_, attempt) => events.Add("restart: " + attempt.RestartReason);
@@ -152,7 +153,7 @@ public class AgentJobsTests(StandInFixture standIn)
     [Fact]
     public async Task Backend_refusals_reach_the_user_as_typed_errors()
     {
-        var (agent, _) = await NewAgentAsync();
+        var agent = await NewAgentAsync();
         var errors = new List<AgentErrorKind>();
         agent.OnError += (_, e) => errors.Add(e.Kind);
 
@@ -165,16 +166,18 @@ public class AgentJobsTests(StandInFixture standIn)
     [Fact]
     public async Task Stop_during_a_script_ends_the_turn_and_the_next_message_closes_the_stopped_call()
     {
-        var (agent, _) = await NewAgentAsync();
+        var agent = await NewAgentAsync();
         var messages = Messages(agent);
         using var cts = new CancellationTokenSource();
-        // The window's stop (StopAutopilotNow): the agent stops the turn, then the turn's token is cancelled.
+        // Stop pressed as the script starts, as the window stops (StopAutopilotNow): the agent stops
+        // the turn, then the turn's token is cancelled.
         agent.OnActionExecuting += (_, _) =>
         {
             agent.StopCurrentTurnNow();
             cts.Cancel();
         };
-        File.Delete(Path.Combine(StandInFolder, "issue.flag"));
+        if (Directory.Exists(StandInFolder))
+            Directory.Delete(StandInFolder, true);
 
         await agent.ProcessUserInputAsync("/tool set-standin-marker {\"note\":\"stopped\"}", cts.Token);
 
