@@ -24,6 +24,7 @@ internal static class TestHome
         Directory.CreateDirectory(Path.Combine(Root, "tmp"));
         Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(Root, "tmp"));
         Environment.SetEnvironmentVariable("TMP", Path.Combine(Root, "tmp"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } };
     }
 
     /// <summary>The Lannetec folder of local application data, as the program computes it.</summary>
