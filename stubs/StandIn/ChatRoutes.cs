@@ -10,7 +10,8 @@ namespace QuataLix.StandIn;
 /// <item>a message is answered with "You said: …";</item>
 /// <item>a line <c>/tool NAME {json}</c> makes the turn call that tool (one per line);</item>
 /// <item>tool results are answered with text made from them;</item>
-/// <item><c>/end</c> closes the session; <c>/error STATUS</c> answers with that status and an error body.</item>
+/// <item><c>/end</c> closes the session; <c>/error STATUS</c> answers with that status and an error body;</item>
+/// <item>while the balance is unpaid (0) every turn is refused with 402.</item>
 /// </list>
 /// </summary>
 public sealed partial class StandInServer
@@ -133,6 +134,13 @@ public sealed partial class StandInServer
             var status = int.TryParse(error.Groups[2].Value.Trim(), out var s) ? s : 500;
             await Results.Json(new { error = $"stand-in error {status}", errorCode = $"STANDIN_{status}", traceId = Guid.NewGuid().ToString("N") },
                 Json, statusCode: status).ExecuteAsync(context);
+            return;
+        }
+        // Unpaid (the balance a test has not set) answers as the backend does with no credits left.
+        if (Balance <= 0)
+        {
+            await Results.Json(new { error = "Insufficient credits", errorCode = "INSUFFICIENT_CREDITS", traceId = Guid.NewGuid().ToString("N") },
+                Json, statusCode: 402).ExecuteAsync(context);
             return;
         }
 

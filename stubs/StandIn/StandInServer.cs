@@ -45,7 +45,7 @@ public sealed partial class StandInServer : IAsyncDisposable, IDisposable
     public WebApplication App { get; }
     /// <summary>e.g. http://127.0.0.1:5055 (no trailing slash): the program's ApiBaseUrl and OAuthOrigin.</summary>
     public string BaseUrl { get; }
-    /// <summary>Balance in micro-USD that GET /api/v1/info/balance and every turn report: 0 (unpaid)
+    /// <summary>Balance in micro-USD that GET /api/v1/info/balance and every turn report: 0 (unpaid, and turns are refused)
     /// until a test sets it.</summary>
     public long Balance { get; set; }
     /// <summary>While true every backend route answers 503, as a backend that is down for a while.</summary>

@@ -20,6 +20,8 @@ public sealed class StandInFixture : IDisposable
     public StandInFixture()
     {
         Server = StandInServer.Start();
+        // The stand-in answers unpaid; the tests' own call gives the signed-in user credits.
+        Server.Balance = 5_000_000;
         Directory.CreateDirectory(TestHome.DataFolder);
         File.WriteAllText(Path.Combine(TestHome.DataFolder, "dev-config.json"), Server.DevConfigJson);
         if (DevConfig.ApiBaseUrl != BaseUrl)
