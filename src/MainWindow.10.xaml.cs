@@ -816,6 +816,18 @@ namespace QuataLix
         // Restart wall: a newer launcher is already installed.
         private async Task ShowRestartToUpdateDialogAsync(Version required)
         {
+            if (await ConfirmRestartForUpdateAsync(Loc.Get("Update_RestartChatbot")))
+            {
+                await OfferRestartOnNewVersionAsync(shouldOfferProgramOnly: true);
+            }
+        }
+
+        /// <summary>
+        /// The restart prompt of the update walls; true when the user chose
+        /// <paramref name="primaryButtonText"/>.
+        /// </summary>
+        private async Task<bool> ConfirmRestartForUpdateAsync(string primaryButtonText)
+        {
             var header = new TextBlock
             {
                 Text = Loc.Get("Lannetec_Restart_Heading"),
@@ -833,18 +845,14 @@ namespace QuataLix
             {
                 Title = Loc.Get("Update_PromptTitle"),
                 Content = new StackPanel { Spacing = 12, Children = { header, body } },
-                PrimaryButtonText = Loc.Get("Update_RestartChatbot"),
+                PrimaryButtonText = primaryButtonText,
                 SecondaryButtonText = Loc.Get("Update_Cancel"),
                 DefaultButton = ContentDialogButton.Primary,
                 CornerRadius = new Microsoft.UI.Xaml.CornerRadius(18),
                 XamlRoot = Content.XamlRoot
             };
 
-            var result = await dialog.ShowAsync();
-            if (result == ContentDialogResult.Primary)
-            {
-                await OfferRestartOnNewVersionAsync(shouldOfferProgramOnly: true);
-            }
+            return await dialog.ShowAsync() == ContentDialogResult.Primary;
         }
 
         /// <summary>
@@ -1090,30 +1098,7 @@ namespace QuataLix
         private async Task<BundleUpdateChoice> ShowBundleUpdateDialogAsync(StagedBundle bundle)
         {
             VersionLog.Info($"[Prompt] Offering staged bundle v{bundle.Manifest.Version}.");
-            var dialog = new ContentDialog
-            {
-                Title = Loc.Get("Update_PromptTitle"),
-                Content = new StackPanel
-                {
-                    Spacing = 12,
-                    Children =
-                    {
-                        new TextBlock
-                        {
-                            Text = Loc.Get("Lannetec_Restart_Heading"),
-                            TextWrapping = TextWrapping.Wrap,
-                            FontWeight = Microsoft.UI.Text.FontWeights.SemiBold
-                        },
-                        new TextBlock { Text = Loc.Get("Lannetec_Restart_Body"), TextWrapping = TextWrapping.Wrap }
-                    }
-                },
-                PrimaryButtonText = Loc.Get("Update_Now"),
-                SecondaryButtonText = Loc.Get("Update_Cancel"),
-                DefaultButton = ContentDialogButton.Primary,
-                CornerRadius = new Microsoft.UI.Xaml.CornerRadius(18),
-                XamlRoot = Content.XamlRoot
-            };
-            return await dialog.ShowAsync() == ContentDialogResult.Primary
+            return await ConfirmRestartForUpdateAsync(Loc.Get("Update_Now"))
                 ? BundleUpdateChoice.UpdateNow
                 : BundleUpdateChoice.Later;
         }
