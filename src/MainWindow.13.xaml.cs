@@ -354,14 +354,7 @@ namespace QuataLix
                 captionCtrl.ButtonInactiveBackgroundColor = _savedCaptionInactiveBg;
                 // Caption buttons are re-themed from the stored theme setting rather than the
                 // saved foreground; any value other than Light or Dark follows the system.
-                var themeVal = SettingsStore.GetTheme();
-                ElementTheme captionTheme = themeVal switch
-                {
-                    "Light" => ElementTheme.Light,
-                    "Dark"  => ElementTheme.Dark,
-                    _       => ElementTheme.Default
-                };
-                ApplyCaptionButtonTheme(captionTheme);
+                ApplyCaptionButtonTheme(SavedElementTheme());
             }
             catch { }
 
@@ -419,16 +412,18 @@ namespace QuataLix
         /// </summary>
         private void ApplySavedTheme()
         {
-            ElementTheme theme = SettingsStore.GetTheme() switch
-            {
-                "Light" => ElementTheme.Light,
-                "Dark"  => ElementTheme.Dark,
-                _       => ElementTheme.Default
-            };
+            ElementTheme theme = SavedElementTheme();
             if (Content is FrameworkElement root)
                 root.RequestedTheme = theme;
             ApplyCaptionButtonTheme(theme);
         }
+
+        private static ElementTheme SavedElementTheme() => SettingsStore.GetTheme() switch
+        {
+            "Light" => ElementTheme.Light,
+            "Dark"  => ElementTheme.Dark,
+            _       => ElementTheme.Default
+        };
 
         /// <summary>
         /// The content extends into the title bar, so the caption buttons' glyphs are coloured to
