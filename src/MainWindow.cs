@@ -272,8 +272,9 @@ public sealed partial class MainWindow
     private void OnChatHistoryNavLoaded(object sender, RoutedEventArgs e) => SyncNavSelection();
 
     /// <summary>
-    /// Opens a past chat: loads it (reconciled with the backend's history), makes it current,
-    /// redraws it and resumes the agent on it. A chat that is gone leaves the list refreshed.
+    /// Opens a past chat: loads it (reconciled with the backend's history; loading makes it the
+    /// current session), redraws it and resumes the agent on it. A chat that is gone leaves the
+    /// list refreshed.
     /// </summary>
     private async Task OpenSessionFromHistoryAsync(string sessionId)
     {
@@ -283,7 +284,6 @@ public sealed partial class MainWindow
             await PopulateSessionListAsync();
             return;
         }
-        _sessionStore.SetCurrentSession(session);
         _activeChatNavId = session.SessionId;
         await AnimateNewChatTransition();
         RenderSessionMessages(session);
