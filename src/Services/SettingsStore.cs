@@ -5,11 +5,13 @@ namespace QuataLix.Services;
 
 /// <summary>
 /// The program's own settings, kept as one JSON file under the Lannetec folder of local
-/// application data. Reads never throw: a missing or unreadable file gives the defaults.
+/// application data. Reads never throw: a missing or unreadable file gives the defaults. The file
+/// is read once and kept in memory (every log line asks for the verbosity); saves write it through.
 /// </summary>
 public static class SettingsStore
 {
     private static readonly object Gate = new();
+    private static JsonObject? _settings;
 
     private static string SettingsPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lannetec", "settings.json");
@@ -41,11 +43,11 @@ public static class SettingsStore
     {
         try
         {
-            return File.Exists(SettingsPath) && JsonNode.Parse(File.ReadAllText(SettingsPath)) is JsonObject o ? o : new JsonObject();
+            return _settings ??= File.Exists(SettingsPath) && JsonNode.Parse(File.ReadAllText(SettingsPath)) is JsonObject o ? o : new JsonObject();
         }
         catch (Exception)
         {
-            return new JsonObject();
+            return _settings = new JsonObject();
         }
     }
 
