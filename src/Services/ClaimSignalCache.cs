@@ -20,4 +20,7 @@ public static class ClaimSignalCache
     internal static void Record(JsonElement userInfo) =>
         ArtifactCachingEntitled = userInfo.TryGetProperty("artifact_caching", out var claim)
             && claim.ValueKind == JsonValueKind.True;
+
+    /// <summary>Signing out ends what the user's service said.</summary>
+    internal static void Clear() => ArtifactCachingEntitled = false;
 }

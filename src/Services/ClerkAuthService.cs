@@ -112,6 +112,7 @@ public sealed class ClerkAuthService
     {
         _tokens = null;
         CurrentUser = null;
+        ClaimSignalCache.Clear();
         try { File.Delete(SessionPath); } catch (Exception) { }
         AuthStateChanged?.Invoke(this, null);
     }
