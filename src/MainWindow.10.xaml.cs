@@ -919,8 +919,10 @@ namespace QuataLix
         {
             Version required = _bundleFloor;
 
-            // A newer launcher is already installed: restarting onto it is enough.
-            bool offerRestart = InstalledLauncher.IsEstablished
+            // A newer launcher is already installed: restarting onto it is enough. Without a
+            // bundle floor (the backend's minimum-version wall) there is nothing to compare it to.
+            bool offerRestart = required != null
+                && InstalledLauncher.IsEstablished
                 && InstalledLauncher.Exists
                 && InstalledLauncher.Version >= required;
             if (offerRestart)

@@ -9,7 +9,8 @@ namespace QuataLix.Services
     /// development stack instead of the production defaults.
     ///
     /// Every property below returns null (or false) when no override is
-    /// set, and its call sites fall back to the production values.
+    /// set, and always in a Release build; its call sites then fall back to
+    /// the production values.
     ///
     /// Deliberately NOT writable: this is development tooling, not an
     /// end-user settings surface.
@@ -41,6 +42,7 @@ namespace QuataLix.Services
             public string? OAuthClientId { get; init; }
             public string? OAuthOrigin { get; init; }
             public string? BundleDevPublicKey { get; init; }
+            public string? ReleasesBaseUrl { get; init; }
             /// <summary>
             /// False means the normal device-key path is used.
             /// </summary>
@@ -51,12 +53,13 @@ namespace QuataLix.Services
         private static readonly Lazy<Snapshot> _snapshot = new(Load);
 
         /// <summary>
-        /// Reads <see cref="ConfigPath"/> (JSON with the snapshot's property names, any case) when it
-        /// exists. Without the file, or when it can't be read, every property is unset, so each
-        /// getter below yields null or false.
+        /// In a Debug build, reads <see cref="ConfigPath"/> (JSON with the snapshot's property names,
+        /// any case) when it exists. In a Release build, without the file, or when it can't be read,
+        /// every property is unset, so each getter below yields null or false.
         /// </summary>
         private static Snapshot Load()
         {
+#if DEBUG
             try
             {
                 if (File.Exists(ConfigPath))
@@ -64,6 +67,7 @@ namespace QuataLix.Services
                         new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new Snapshot();
             }
             catch (Exception) { }
+#endif
 
             // A new instance leaves all strings null and the bool false.
             return new Snapshot();
@@ -97,6 +101,12 @@ namespace QuataLix.Services
         /// verification only.
         /// </summary>
         public static string? BundleDevPublicKey => _snapshot.Value.BundleDevPublicKey;
+
+        /// <summary>
+        /// OPTIONAL releasesBaseUrl override: where the release manifest
+        /// (latest.json) and the release binaries are fetched.
+        /// </summary>
+        public static string? ReleasesBaseUrl => _snapshot.Value.ReleasesBaseUrl;
 
         /// <summary>
         /// OPTIONAL forceSoftwareDeviceKey — dev/test hook that forces the

@@ -26,8 +26,8 @@ public class LannetecApiService
     /// <summary>Compiled-in production backend.</summary>
     internal const string ProductionApiBaseUrl = "https://api.example";
 
-    /// <summary>Resolves the API base URL: DevConfig's ApiBaseUrl when set, else the compiled-in
-    /// production endpoint.</summary>
+    /// <summary>Resolves the API base URL: DevConfig's ApiBaseUrl when set (Debug builds only), else
+    /// the compiled-in production endpoint.</summary>
     internal static string ResolveApiBaseUrl()
     {
         return string.IsNullOrEmpty(DevConfig.ApiBaseUrl) ? ProductionApiBaseUrl : DevConfig.ApiBaseUrl;

@@ -11,11 +11,12 @@ namespace QuataLix.Services;
 /// </summary>
 public sealed class UpdateService
 {
-    public static UpdateService Instance { get; } = new();
-
     private static readonly LannetecLogger Log = LannetecLogger.For("updates.log");
 
-    private static readonly string UpdateDirectory = Path.Combine(InstallationService.InstallDirectory, "update");
+    private static readonly string UpdateDirectory = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+        "Lannetec",
+        "update");
 
     private static readonly string StagedExePath = Path.Combine(UpdateDirectory, "staged.exe");
     private static readonly string PendingInfoPath = Path.Combine(UpdateDirectory, "pending.json");
@@ -31,6 +32,9 @@ public sealed class UpdateService
 
     // Hard ceiling against a corrupt/hostile Content-Length: the exe is ~45 MB, so 512 MB is generous.
     private const long MaxUpdateBytes = 512L * 1024 * 1024;
+
+    // Written after the static fields above: its constructor reads DownloadTimeout.
+    public static UpdateService Instance { get; } = new();
 
     private readonly HttpClient _httpClient;
     private readonly HttpClient _downloadClient;
@@ -230,7 +234,8 @@ public sealed class UpdateService
 
     private async Task<UpdateInfo?> FetchLatestReleaseAsync()
     {
-        var latestUrl = $"{ReleasesBaseUrl}/latest.json";
+        var releasesBaseUrl = string.IsNullOrEmpty(DevConfig.ReleasesBaseUrl) ? ReleasesBaseUrl : DevConfig.ReleasesBaseUrl;
+        var latestUrl = $"{releasesBaseUrl}/latest.json";
         using var response = await _httpClient.GetAsync(latestUrl);
 
         if (response.StatusCode == HttpStatusCode.NotFound) return null;
@@ -259,7 +264,7 @@ public sealed class UpdateService
 
         return new UpdateInfo(
             Version.Parse(pending.Version),
-            $"{ReleasesBaseUrl}/{pending.Version}/quatalix.exe",
+            $"{releasesBaseUrl}/{pending.Version}/quatalix.exe",
             pending.Sha256,
             sizeBytes,
             pending.Signature,

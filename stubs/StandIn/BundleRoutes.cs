@@ -35,6 +35,29 @@ public sealed partial class StandInServer
         set => _signingKey.ImportPkcs8PrivateKey(Convert.FromBase64String(value), out _);
     }
 
+    private static string OwnVersion => typeof(StandInServer).Assembly.GetName().Version!.ToString(3);
+
+    /// <summary>
+    /// The release channel (DevConfig's ReleasesBaseUrl): latest.json names the release of the
+    /// version check's latest version, signed as UpdateService checks it (ES256 over
+    /// "version\nsha256") but with the stand-in's own key, which no build pins, so the program
+    /// refuses it. The "binary" is a short text, not a program.
+    /// </summary>
+    private void MapReleases(WebApplication app)
+    {
+        static byte[] Binary(string version) => Encoding.UTF8.GetBytes($"QuataLix stand-in release {version}\n");
+
+        app.MapGet("/releases/latest.json", () =>
+        {
+            var version = _options.Latest ?? OwnVersion;
+            var binary = Binary(version);
+            var sha256 = Convert.ToHexString(SHA256.HashData(binary)).ToLowerInvariant();
+            var signature = _signingKey.SignData(Encoding.UTF8.GetBytes(version + "\n" + sha256), HashAlgorithmName.SHA256);
+            return Results.Json(new { version, sha256, sizeBytes = binary.Length, keyId = KeyId, signature = Convert.ToBase64String(signature) }, Json);
+        });
+        app.MapGet("/releases/{version}/quatalix.exe", (string version) => Results.Bytes(Binary(version), "application/octet-stream"));
+    }
+
     private void MapBundle(RouteGroupBuilder api)
     {
         api.MapPost("/launcher/devices", (JsonElement body) =>

@@ -1,8 +1,9 @@
 // STAND-IN: a small local server that stands in for the two outside services QuataLix talks to
 // and that cannot be had here: the Lannetec backend (chat agent, history, feedback, bug reports,
-// script bundle, version check) and the OAuth sign-in service. It is not the real backend: its
-// "agent" only answers from what it is sent (see ChatRoutes), its sign-in signs one user in at
-// once, and its script bundle is signed with its own development key, not a pinned one.
+// script bundle, version check, release channel) and the OAuth sign-in service. It is not the real
+// backend: its "agent" only answers from what it is sent (see ChatRoutes), its sign-in signs one
+// user in at once, and its script bundle and release are signed with its own development key, not
+// a pinned one.
 //
 //   dotnet run --project stubs/StandIn -- --port 5055
 //

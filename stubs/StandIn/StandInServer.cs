@@ -13,7 +13,8 @@ public sealed class StandInOptions
     /// <summary>The expires_in of every access token issued; the token stops working after it too.
     /// The program refreshes 60 seconds early, so anything below 60 makes it refresh on each use.</summary>
     public int ExpiresInSeconds { get; set; } = 3600;
-    /// <summary>GET /api/v1/launcher/version answers; null: the stand-in's own version.</summary>
+    /// <summary>GET /api/v1/launcher/version answers, and Latest is the version of the release
+    /// under /releases; null: the stand-in's own version.</summary>
     public string? Latest { get; set; }
     public string? MinSupported { get; set; }
     /// <summary>The bundle's ES256 development key (PKCS#8, base64); null: a new key each start.</summary>
@@ -45,6 +46,8 @@ public sealed partial class StandInServer : IAsyncDisposable, IDisposable
     public WebApplication App { get; }
     /// <summary>e.g. http://127.0.0.1:5055 (no trailing slash): the program's ApiBaseUrl and OAuthOrigin.</summary>
     public string BaseUrl { get; }
+    /// <summary>The options it started with; a test may change what the version check answers.</summary>
+    public StandInOptions Options => _options;
     /// <summary>Balance in micro-USD that GET /api/v1/info/balance and every turn report: 0 (unpaid, and turns are refused)
     /// until a test sets it.</summary>
     public long Balance { get; set; }
@@ -63,10 +66,10 @@ public sealed partial class StandInServer : IAsyncDisposable, IDisposable
 
         app.MapGet("/api/v1/launcher/version", () =>
         {
-            var own = typeof(StandInServer).Assembly.GetName().Version!.ToString(3);
-            return Results.Json(new { latest = options.Latest ?? own, minSupported = options.MinSupported ?? own }, Json);
+            return Results.Json(new { latest = options.Latest ?? OwnVersion, minSupported = options.MinSupported ?? OwnVersion }, Json);
         });
         MapSignIn(app);
+        MapReleases(app);
         // Every backend route but the version check refuses a request without a live token it issued.
         var api = app.MapGroup("/api/v1").AddEndpointFilter(async (context, next) =>
             Unavailable ? Results.Json(new { error = "service unavailable", errorCode = "UNAVAILABLE" }, Json, statusCode: 503)
@@ -98,6 +101,7 @@ public sealed partial class StandInServer : IAsyncDisposable, IDisposable
         OAuthOrigin = BaseUrl,
         OAuthClientId = "standin-client",
         BundleDevPublicKey = DevPublicKey,
+        ReleasesBaseUrl = BaseUrl + "/releases",
         ForceSoftwareDeviceKey = true
     }, new JsonSerializerOptions { Encoder = Json.Encoder });
 
