@@ -28,8 +28,7 @@ public sealed class ClerkAuthService
     });
     private OAuthTokens? _tokens;
 
-    // Internal so that a test can start afresh, as the next run of the program would.
-    internal ClerkAuthService() { }
+    private ClerkAuthService() { }
 
     public ClerkUser? CurrentUser { get; private set; }
     public bool IsSignedIn => CurrentUser is not null;
@@ -84,7 +83,10 @@ public sealed class ClerkAuthService
 
         if (saved?.Tokens is null || saved.User is null) return;
         SetSession(saved.Tokens, saved.User);
-        await GetFreshAccessTokenAsync(CancellationToken.None);
+        // The licence signals are read from userinfo, as at sign-in; offline they stay unknown.
+        var accessToken = await GetFreshAccessTokenAsync(CancellationToken.None);
+        if (accessToken is not null)
+            await _client.FetchUserInfoAsync(accessToken, CancellationToken.None);
     }
 
     /// <summary>

@@ -296,7 +296,7 @@ namespace QuataLix.Services
             }
         }
 
-        private async Task<ClerkUser?> FetchUserInfoAsync(string accessToken, CancellationToken ct)
+        internal async Task<ClerkUser?> FetchUserInfoAsync(string accessToken, CancellationToken ct)
         {
             try
             {

@@ -15,12 +15,9 @@ public sealed partial class StandInServer
     private readonly Dictionary<string, DateTimeOffset> _accessTokens = new();
     private readonly HashSet<string> _refreshTokens = new();
 
-    /// <summary>Forgets every token it issued: the next call or refresh is refused, as after the
-    /// session was ended on the sign-in service.</summary>
-    public void RevokeTokens()
-    {
-        lock (_gate) { _accessTokens.Clear(); _refreshTokens.Clear(); }
-    }
+    /// <summary>Whether userinfo states the licence claim "artifact_caching" true: false (not
+    /// entitled) until a test's own call sets it.</summary>
+    public bool ArtifactCachingEntitled { get; set; }
 
     /// <summary>The user of the request's bearer token, or null when it has none that is live.</summary>
     private string? UserOf(HttpContext context)
@@ -90,7 +87,7 @@ public sealed partial class StandInServer
         // program would fetch it.
         app.MapGet("/oauth/userinfo", (HttpContext context) => UserOf(context) is null
             ? Results.Json(new { error = "invalid_token" }, statusCode: 401)
-            : Results.Json(new { sub = UserId, email = UserEmail, given_name = "Stan", family_name = "Din" }));
+            : Results.Json(new { sub = UserId, email = UserEmail, given_name = "Stan", family_name = "Din", artifact_caching = ArtifactCachingEntitled }));
     }
 
     private static string NewSecret() => Base64Url(RandomNumberGenerator.GetBytes(32));

@@ -9,11 +9,14 @@ namespace QuataLix.Tests;
 [Collection(StandInCollection.Name)]
 public class SignInTests(StandInFixture standIn)
 {
+    /// <summary>The service as the next start of the program creates it.</summary>
+    private static ClerkAuthService NextStart() => (ClerkAuthService)Activator.CreateInstance(typeof(ClerkAuthService), nonPublic: true)!;
+
     private static JsonObject ReadSavedSession() =>
         JsonNode.Parse(DpapiBlob.UnprotectToString(File.ReadAllBytes(ClerkAuthService.SessionPath), "session"))!.AsObject();
 
     [Fact]
-    public async Task Signing_in_in_the_browser_keeps_the_user_for_the_next_start()
+    public async Task Signing_in_in_the_browser_keeps_the_user_and_the_entitlement_for_the_next_start_until_sign_out()
     {
         var auth = ClerkAuthService.Instance;
         auth.SignOut();
@@ -32,12 +35,29 @@ public class SignInTests(StandInFixture standIn)
         Assert.Equal(StandInServer.UserId, auth.CurrentUser?.UserId);
         Assert.Equal(StandInServer.UserEmail, announced?.Email);
 
-        // The next start: a fresh service restores the saved session without a browser.
-        var next = new ClerkAuthService();
-        await next.TryRestoreSessionAsync();
+        Assert.False(ClaimSignalCache.ArtifactCachingEntitled);
+
+        // The next start: a fresh service restores the saved session without a browser, and takes
+        // the entitlement that the user's service states now.
+        standIn.Server.ArtifactCachingEntitled = true;
+        var next = NextStart();
+        try
+        {
+            await next.TryRestoreSessionAsync();
+        }
+        finally
+        {
+            standIn.Server.ArtifactCachingEntitled = false;
+        }
         Assert.True(next.IsSignedIn);
         Assert.Equal(StandInServer.UserEmail, next.CurrentUser?.Email);
+        Assert.True(ClaimSignalCache.ArtifactCachingEntitled);
         Assert.Equal(await auth.GetFreshAccessTokenAsync(default), await next.GetFreshAccessTokenAsync(default));
+
+        next.SignOut();
+        Assert.False(next.IsSignedIn);
+        Assert.False(File.Exists(ClerkAuthService.SessionPath));
+        Assert.False(ClaimSignalCache.ArtifactCachingEntitled);
     }
 
     [Fact]
@@ -50,7 +70,7 @@ public class SignInTests(StandInFixture standIn)
         tokens["AccessTokenExpiresAtUtc"] = DateTimeOffset.UtcNow.AddMinutes(-5);
         File.WriteAllBytes(ClerkAuthService.SessionPath, DpapiBlob.ProtectString(saved.ToJsonString(), "session"));
 
-        var next = new ClerkAuthService();
+        var next = NextStart();
         await next.TryRestoreSessionAsync();
         var fresh = await next.GetFreshAccessTokenAsync(default);
 
