@@ -364,8 +364,15 @@ public sealed partial class MainWindow : Window
                 ChatMessagesPanel.Children.Add(WrapChoicePromptCard(card));
                 Motion.PopIn(card, 0, 0.96);
                 ScrollChatToBottom();
-                // Typing stays off until the card is answered.
+                // Typing stays off until the request is settled: answered on the card, or answered
+                // false by Stop or the agent's timeout. It comes back where the chat can still
+                // accept it (not compact, not ended).
                 ChatInputTextBox.IsEnabled = false;
+                request.Completion.Task.ContinueWith(_ => DispatcherQueue.TryEnqueue(() =>
+                {
+                    if (!_inCompactMode && !_chatEnded)
+                        ChatInputTextBox.IsEnabled = true;
+                }));
             }
             catch (Exception)
             {
@@ -413,7 +420,7 @@ public sealed partial class MainWindow : Window
             onAnswered();
             request.Completion.TrySetResult(false);
             ResetChoicePromptFooter();
-            // Only declining restores the chat input here; allowing leaves the composer to the
+            // Only declining puts the focus back in the chat input; allowing leaves it to the
             // running action.
             await RestoreChatInputAfterHardAsync();
         }));
@@ -566,8 +573,9 @@ public sealed partial class MainWindow : Window
             // Only the lasting answers are remembered.
             if (consent == ComputerUseConsent.SessionOnly || consent == ComputerUseConsent.AlwaysAllow)
                 ComputerUseSettings.Consent = consent;
-            RetireLiveChoicePrompt();
+            // Settled first: retiring the card answers a request still open with the default.
             request.Completion.TrySetResult(consent);
+            RetireLiveChoicePrompt();
             _quickReplyMode = true;
             ChatInputTextBox.IsEnabled = true;
             UpdateComposerMode();

@@ -237,12 +237,24 @@ namespace QuataLix
                         case MessageRole.ChoicePrompt:
                         case MessageRole.PostFixScanOffer:
                             var prompt = JsonSerializer.Deserialize<ChoicePromptSummary>(message.Content);
+                            // A scan offer still unanswered is offered again; any other card shows
+                            // the answer it was given, a typed one as the user's message.
+                            if (message.Role == MessageRole.PostFixScanOffer && prompt.Selected.Count == 0 && prompt.TypedAnswer == null)
+                            {
+                                BuildPostFixScanConsentPrompt(prompt, message);
+                                break;
+                            }
                             AddChoicePromptMessage(new AgentChoicePrompt(prompt.Question,
-                                prompt.Choices.Select(c => new AgentChoice(c.Label, c.Value)).ToList()), _ => Task.CompletedTask);
+                                prompt.Choices.Select(c => new AgentChoice(c.Label, c.Value)).ToList(), prompt.AllowMultiple),
+                                answered: prompt.Selected);
                             RetireLiveChoicePrompt();
+                            if (prompt.TypedAnswer != null)
+                                AddChatMessage(prompt.TypedAnswer, isUser: true);
                             break;
                         case MessageRole.PostFixFindings:
-                            BuildPostFixFindingsCard(JsonSerializer.Deserialize<PostFixFindingsSummary>(message.Content), message, interactive: false, animate: false);
+                            // Findings not yet fixed or skipped can still be acted on.
+                            var findings = JsonSerializer.Deserialize<PostFixFindingsSummary>(message.Content);
+                            BuildPostFixFindingsCard(findings, message, interactive: !findings.Resolved, animate: false);
                             break;
                         case MessageRole.PostFixOutcome:
                             var outcome = JsonSerializer.Deserialize<PostFixOutcomeSummary>(message.Content);

@@ -31,7 +31,11 @@ namespace QuataLix
 {
     public sealed partial class MainWindow : Window
     {
-        private void AddMultiChoicePromptMessage(AgentChoicePrompt prompt)
+        /// <summary>
+        /// A card redrawn from history passes the values it was <paramref name="answered"/> with: they
+        /// are shown checked, and the card takes no answer.
+        /// </summary>
+        private void AddMultiChoicePromptMessage(AgentChoicePrompt prompt, IReadOnlyCollection<string>? answered = null)
         {
             var card = BuildChoicePromptCard(prompt.Question, out var body, "\uE897");
 
@@ -64,7 +68,9 @@ namespace QuataLix
                 var toggle = new ToggleButton
                 {
                     Content = new TextBlock { Text = choice.Label, TextWrapping = TextWrapping.Wrap },
-                    Style = (Style)Application.Current.Resources["ChoiceOptionToggleStyle"]
+                    Style = (Style)Application.Current.Resources["ChoiceOptionToggleStyle"],
+                    IsChecked = answered?.Contains(choice.Value) == true,
+                    IsEnabled = answered == null
                 };
                 AutomationProperties.SetAutomationId(toggle, $"ChoiceCheckBox_{choice.Value}");
                 AutomationProperties.SetName(toggle, choice.Label);
@@ -106,7 +112,8 @@ namespace QuataLix
 
             ChatMessagesPanel.Children.Add(WrapChoicePromptCard(card));
             Motion.PopIn(card);
-            TrackLiveChoicePrompt(RefreshSubmit);
+            if (answered == null)
+                TrackLiveChoicePrompt(RefreshSubmit);
             ScrollChatToBottom();
         }
 

@@ -273,15 +273,20 @@ public sealed partial class MainWindow
 
     /// <summary>
     /// Opens a past chat: loads it (reconciled with the backend's history; loading makes it the
-    /// current session), redraws it and resumes the agent on it. A chat that is gone leaves the
-    /// list refreshed.
+    /// current session), redraws it and resumes the agent on it. A chat that is gone (or can't be
+    /// had) gives way to a fresh chat, and the list is refreshed.
     /// </summary>
     private async Task OpenSessionFromHistoryAsync(string sessionId)
     {
         var session = await LoadOrFetchSessionAsync(sessionId);
         if (session == null)
         {
+            await AnimateNewChatTransition();
+            if (_agent != null)
+                await _agent.StartNewSessionAsync(null, false, "past-chat-gone");
+            ApplyChatEndedLock(false);
             await PopulateSessionListAsync();
+            SyncNavSelection();
             return;
         }
         _activeChatNavId = session.SessionId;

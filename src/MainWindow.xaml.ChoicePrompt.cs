@@ -403,8 +403,7 @@ public sealed partial class MainWindow : Window
         iconHost.Child = icon;
         grid.Children.Add(iconHost);
 
-        // The question is rendered through the same markdown path as agent bubbles, with link
-        // scrolling turned off.
+        // The question is rendered through the same markdown path as agent bubbles.
         var questionRun = CreateBubbleTextBlock(isUser: false);
         ParseMarkdownToRichText(question, questionRun, BubbleForeground(isUser: false), isUser: false);
         // The SemiBold weight on the block alone does not reach runs that carry their own weight,
@@ -468,13 +467,18 @@ public sealed partial class MainWindow : Window
         return inner;
     }
 
-    private void AddChoicePromptMessage(AgentChoicePrompt prompt, Func<AgentChoice, Task>? onSelected = null)
+    /// <summary>
+    /// A card redrawn from history passes the values it was <paramref name="answered"/> with, which
+    /// are shown picked.
+    /// </summary>
+    private void AddChoicePromptMessage(AgentChoicePrompt prompt, Func<AgentChoice, Task>? onSelected = null,
+        IReadOnlyCollection<string>? answered = null)
     {
         // Multi-choice prompts without a callback take a separate path. With a callback, a prompt
         // marked AllowMultiple is still rendered as single choice here.
         if (prompt.AllowMultiple && onSelected == null)
         {
-            AddMultiChoicePromptMessage(prompt);
+            AddMultiChoicePromptMessage(prompt, answered);
             return;
         }
         var card = BuildChoicePromptCard(prompt.Question, out var body, "\uE897");
@@ -483,9 +487,10 @@ public sealed partial class MainWindow : Window
         int rowIndex = 0;
         foreach (var choice in prompt.Choices)
         {
-            // Primary styling applies only to the first button of an exactly two-option prompt.
+            // Primary styling applies only to the first button of an exactly two-option prompt; a
+            // card from history highlights its answer instead.
             var button = BuildChoiceButton(choice, optionsPanel,
-                                  isAccent: prompt.Choices.Count == 2 && choice == prompt.Choices[0],
+                                  isAccent: answered?.Contains(choice.Value) ?? (prompt.Choices.Count == 2 && choice == prompt.Choices[0]),
                                   onSelected);
             optionsPanel.Children.Add(button);
             // playful staggered pop-in: each choice rises into view one after another

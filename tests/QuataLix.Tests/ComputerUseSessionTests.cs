@@ -1,4 +1,5 @@
 using System.Text.Json;
+using QuataLix.Agent;
 using QuataLix.Services;
 using Xunit;
 
@@ -66,5 +67,22 @@ public class ComputerUseSessionTests(StandInFixture standIn)
 
         Assert.Equal(ComputerUseOutcome.Cancelled, outcome);
         Assert.Null(summary);
+    }
+
+    [Fact]
+    public async Task A_run_whose_turn_the_backend_refuses_as_unpaid_reaches_the_caller_as_that_failure()
+    {
+        var (sessionId, results) = await HandOverAsync();
+        using var session = new ComputerUseSession(new LannetecApiService(), null, new AuditLogService(),
+            (_, _) => throw new InvalidOperationException("no script was asked for"));
+        var balance = standIn.Server.Balance;
+        standIn.Server.Balance = 0;
+        try
+        {
+            var failure = await Assert.ThrowsAnyAsync<Exception>(() => session.RunAsync(sessionId, results, "Fixing the screen", null,
+                "en-US", new TurnStreamHandlers(), CancellationToken.None));
+            Assert.Equal(AgentErrorKind.OutOfCredits, AgentErrorClassifier.Classify(failure, null).Kind);
+        }
+        finally { standIn.Server.Balance = balance; }
     }
 }
