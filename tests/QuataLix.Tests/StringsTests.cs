@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using QuataLix.Services;
 using Xunit;
 
 namespace QuataLix.Tests;
@@ -18,13 +19,35 @@ public class StringsTests
     // A whole literal; a piece joined with + (pluralKey + "Singular") is not a key by itself.
     private static readonly Regex Literal = new(@"(?<!\+\s*)""(\w+)""(?!\s*\+)");
 
-    [Fact]
-    public void Every_key_the_code_asks_for_by_name_has_an_English_string()
+    private static string Src()
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "QuataLix.slnx")))
             root = root.Parent!;
-        var src = Path.Combine(root.FullName, "src");
+        return Path.Combine(root.FullName, "src");
+    }
+
+    private static readonly Regex Placeholder = new(@"\{\d+[^}]*\}");
+
+    private static List<(string Key, string Placeholders)> Strings(string file) =>
+        XDocument.Load(file).Root!.Elements("data")
+            .Select(d => ((string)d.Attribute("name")!, string.Join(" ", Placeholder.Matches(d.Element("value")!.Value).Select(m => m.Value).Order())))
+            .ToList();
+
+    [Fact]
+    public void Every_display_language_has_the_English_keys_each_with_the_same_placeholders()
+    {
+        var strings = Path.Combine(Src(), "Strings");
+        var english = Strings(Path.Combine(strings, "en-US", "Resources.resw"));
+
+        foreach (var language in LocalizationService.SupportedLanguages.Where(l => l.BCP47Tag != "en-US"))
+            Assert.Equal(english, Strings(Path.Combine(strings, language.BCP47Tag, "Resources.resw")));
+    }
+
+    [Fact]
+    public void Every_key_the_code_asks_for_by_name_has_an_English_string()
+    {
+        var src = Src();
 
         // An empty value counts as missing, as it does for LocalizationService.
         var strings = XDocument.Load(Path.Combine(src, "Strings", "en-US", "Resources.resw")).Root!
