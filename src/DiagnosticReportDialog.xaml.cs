@@ -228,6 +228,10 @@ public sealed partial class DiagnosticReportDialog : ContentDialog
 
     private static string GetAppVersion()
     {
+        // The unpackaged program (WindowsPackageType None) has no package version; it reports its
+        // own instead of the fallback below.
+        if (!AppVersion.IsPackaged)
+            return AppVersion.DisplayString;
         try
         {
 #pragma warning disable CA1416

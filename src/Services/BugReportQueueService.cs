@@ -60,7 +60,7 @@ public sealed class BugReportQueueService
     }
 
     /// <summary>Sends each queued report once; a refused one is dropped, a failing one stays.</summary>
-    internal async Task FlushAsync()
+    private async Task FlushAsync()
     {
         if (!await _flushGate.WaitAsync(0)) return;
         try

@@ -55,11 +55,16 @@ public sealed class InstallationService
                 await source.CopyToAsync(target);
             }
 
+            // The uninstall entry: how Windows lists the program and the command that removes it.
             using var key = Registry.CurrentUser.CreateSubKey(UninstallKeyPath);
-            foreach (var (name, value) in UninstallEntryValues())
-            {
-                key.SetValue(name, value);
-            }
+            key.SetValue("DisplayName", "Lannetec");
+            key.SetValue("DisplayVersion", AppVersion.DisplayString);
+            key.SetValue("Publisher", "Lannetec");
+            key.SetValue("DisplayIcon", InstalledExePath);
+            key.SetValue("InstallLocation", InstallDirectory);
+            key.SetValue("UninstallString", $"\"{InstalledExePath}\" --uninstall");
+            key.SetValue("NoModify", 1);
+            key.SetValue("NoRepair", 1);
         }
         catch (UnauthorizedAccessException) when (!Environment.IsPrivilegedProcess)
         {
@@ -75,19 +80,6 @@ public sealed class InstallationService
         Log.Info($"Installed {AppVersion.DisplayString} into {InstallDirectory}.");
         return HandOver(InstalledExePath, userArgs, elevate: false);
     }
-
-    /// <summary>The uninstall entry: how Windows lists the program and the command that removes it.</summary>
-    internal static (string Name, object Value)[] UninstallEntryValues() =>
-    [
-        ("DisplayName", "Lannetec"),
-        ("DisplayVersion", AppVersion.DisplayString),
-        ("Publisher", "Lannetec"),
-        ("DisplayIcon", InstalledExePath),
-        ("InstallLocation", InstallDirectory),
-        ("UninstallString", $"\"{InstalledExePath}\" --uninstall"),
-        ("NoModify", 1),
-        ("NoRepair", 1),
-    ];
 
     /// <summary>
     /// Keeps the uninstall entry's version at this build's, after an update swapped a new exe in.
@@ -157,12 +149,6 @@ public sealed class InstallationService
     /// </summary>
     public static void RunCleanupAndExit(int parentPid, bool purge)
     {
-        RemoveAfterExit(parentPid, purge);
-        Environment.Exit(0);
-    }
-
-    internal static void RemoveAfterExit(int parentPid, bool purge)
-    {
         try
         {
             using var parent = Process.GetProcessById(parentPid);
@@ -182,6 +168,7 @@ public sealed class InstallationService
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Thread.Sleep(500); }
             }
         }
+        Environment.Exit(0);
     }
 
     /// <summary>Starts <paramref name="exe"/> and ends this process, which the new one replaces.</summary>

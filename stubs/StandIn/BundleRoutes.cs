@@ -1,3 +1,6 @@
+// STAND-IN (part of stubs/StandIn, see Program.cs): device enrolment, the script bundle and the
+// release channel, signed with the stand-in's own development key, which no build pins.
+
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;

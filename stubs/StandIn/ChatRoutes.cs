@@ -1,3 +1,7 @@
+// STAND-IN (part of stubs/StandIn, see Program.cs): the backend's chat agent, chat history,
+// feedback and bug reports, kept in memory. Not the real backend's agent: it answers only from
+// what it is sent.
+
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -9,9 +13,14 @@ namespace QuataLix.StandIn;
 /// <list type="bullet">
 /// <item>a message is answered with "You said: …";</item>
 /// <item>a line <c>/tool NAME {json}</c> makes the turn call that tool (one per line);</item>
+/// <item>the selected findings of an <c>additionalContext</c> make it call each finding's actionId;</item>
+/// <item>a <c>start-autopilot</c> call's input <c>{"steps": ["/tool NAME {json}", …]}</c> gives the
+/// steps that the autopilot turns then call, one a turn, before a closing text;</item>
 /// <item>tool results are answered with text made from them;</item>
 /// <item><c>/end</c> closes the session; <c>/error STATUS</c> answers with that status and an error body;</item>
-/// <item>while the balance is unpaid (0) every turn is refused with 402.</item>
+/// <item>each turn costs <see cref="ChargePerTurn"/> plus <see cref="ChargePerChar"/> for each character it
+/// carried (message, context, tool results), taken from the balance; a turn that costs more than the
+/// balance is refused with 402, so while the balance is unpaid (0) every turn is.</item>
 /// </list>
 /// </summary>
 public sealed partial class StandInServer
@@ -21,11 +30,16 @@ public sealed partial class StandInServer
     private sealed record Message(string Role, string Text, DateTime CreatedAt, string Runner,
         IReadOnlyList<ToolCall>? ToolUse = null, IReadOnlyList<ToolAnswer>? ToolResults = null);
 
+    public const long ChargePerTurn = 1_000, ChargePerChar = 10;
+
     private sealed class Session
     {
         public required string Id { get; init; }
         public required string Title { get; init; }
         public string Status { get; set; } = "open";
+        public long SpentMicroUsd { get; set; }
+        /// <summary>The autopilot steps still to call, from the start-autopilot call's input.</summary>
+        public Queue<string> AutopilotSteps { get; } = new();
         public DateTime CreatedAt { get; } = DateTime.UtcNow;
         public DateTime? ClosedAt { get; set; }
         public List<Message> Messages { get; } = new();
@@ -61,7 +75,9 @@ public sealed partial class StandInServer
         api.MapGet("/info/sessions", () =>
         {
             lock (_gate)
-                return Results.Json(new { sessions = _sessions.Values.Select(s => Summary(s, "id")) }, Json);
+                return Results.Json(new { sessions = _sessions.Values
+                    .OrderByDescending(s => s.Messages.Count > 0 ? s.Messages[^1].CreatedAt : s.CreatedAt)
+                    .Select(s => Summary(s, "id")) }, Json);
         });
         api.MapGet("/info/sessions/{id}", (string id) =>
         {
@@ -124,10 +140,12 @@ public sealed partial class StandInServer
         using var doc = await JsonDocument.ParseAsync(context.Request.Body);
         var root = doc.RootElement;
         var message = Str(root, "message");
+        var additionalContext = Str(root, "additionalContext");
         var results = root.TryGetProperty("toolResults", out var r) && r.ValueKind == JsonValueKind.Array
             ? r.EnumerateArray().Select(t => new ToolAnswer(Str(t, "toolUseId") ?? "", Str(t, "output") ?? "")).ToList()
             : new List<ToolAnswer>();
         var commands = message is null ? new List<Match>() : Command.Matches(message).ToList();
+        var charge = ChargePerTurn + ChargePerChar * ((message?.Length ?? 0) + (additionalContext?.Length ?? 0) + results.Sum(t => t.Output.Length));
 
         if (commands.Find(c => c.Groups[1].Value == "error") is { } error)
         {
@@ -136,27 +154,35 @@ public sealed partial class StandInServer
                 Json, statusCode: status).ExecuteAsync(context);
             return;
         }
-        // Unpaid (the balance a test has not set) answers as the backend does with no credits left.
-        if (Balance <= 0)
+        // A turn past the balance (and every turn while unpaid) answers as the backend does with no
+        // credits left.
+        if (charge > Balance)
         {
             await Results.Json(new { error = "Insufficient credits", errorCode = "INSUFFICIENT_CREDITS", traceId = Guid.NewGuid().ToString("N") },
                 Json, statusCode: 402).ExecuteAsync(context);
             return;
         }
 
-        var toolUses = commands.Where(c => c.Groups[1].Value == "tool").Select(c =>
+        static ToolCall Call(string name, string input) =>
+            new("toolu_" + Guid.NewGuid().ToString("N"), name, JsonDocument.Parse(input).RootElement.Clone());
+        static ToolCall Parse(Match c)
         {
             var rest = c.Groups[2].Value.Trim();
             var space = rest.IndexOfAny([' ', '\t']);
-            var input = space < 0 ? "{}" : rest[(space + 1)..];
-            return new ToolCall("toolu_" + Guid.NewGuid().ToString("N"), space < 0 ? rest : rest[..space], JsonDocument.Parse(input).RootElement.Clone());
-        }).ToList();
+            return Call(space < 0 ? rest : rest[..space], space < 0 ? "{}" : rest[(space + 1)..]);
+        }
+        var toolUses = commands.Where(c => c.Groups[1].Value == "tool").Select(Parse).ToList();
+        // "Fix selected": the findings the user picked, each fixed by its action.
+        if (additionalContext is not null && JsonDocument.Parse(additionalContext).RootElement.TryGetProperty("findings", out var findings))
+            toolUses.AddRange(findings.EnumerateArray().Select(f => Str(f, "actionId")).OfType<string>().Select(id => Call(id, "{}")));
         var end = commands.Exists(c => c.Groups[1].Value == "end");
+        var autopilotDone = false;
 
         Session? session;
         IResult? refusal = null;
         bool first;
         string text = "";
+        long newBalance = 0;
         lock (_gate)
         {
             var sessionId = Str(root, "sessionId");
@@ -176,6 +202,17 @@ public sealed partial class StandInServer
                 refusal = Results.Json(new { error = "session is closed", errorCode = "SESSION_CLOSED" }, Json, statusCode: 409);
             else
             {
+                foreach (var start in toolUses.Where(t => t.Name == "start-autopilot"))
+                    if (start.Input.TryGetProperty("steps", out var steps))
+                        foreach (var step in steps.EnumerateArray())
+                            session.AutopilotSteps.Enqueue(step.GetString()!);
+                if (runner == "autopilot")
+                {
+                    if (session.AutopilotSteps.TryDequeue(out var next))
+                        toolUses.Add(Parse(Command.Match(next)));
+                    else
+                        autopilotDone = true;
+                }
                 // Results carry only their tool_use id; the name comes from the turn that asked.
                 var names = session.Messages.SelectMany(m => m.ToolUse ?? []).ToDictionary(t => t.Id, t => t.Name);
                 var parts = new List<string>();
@@ -186,12 +223,16 @@ public sealed partial class StandInServer
                     parts.Add("You said: " + said);
                 if (toolUses.Count > 0)
                     parts.Add("Calling " + string.Join(", ", toolUses.Select(t => t.Name)) + ".");
+                if (autopilotDone)
+                    parts.Add("The autopilot steps are done.");
                 if (end)
                     parts.Add("Closing this session.");
                 text = parts.Count > 0 ? string.Join(" ", parts) : "OK.";
 
+                newBalance = Balance -= charge;
+                session.SpentMicroUsd += charge;
                 var now = DateTime.UtcNow;
-                session.Messages.Add(new Message("user", message ?? "", now, runner, ToolResults: results.Count > 0 ? results : null));
+                session.Messages.Add(new Message("user", message ?? additionalContext ?? "", now, runner, ToolResults: results.Count > 0 ? results : null));
                 session.Messages.Add(new Message("assistant", text, now, runner, ToolUse: toolUses.Count > 0 ? toolUses : null));
                 if (end)
                 {
@@ -211,6 +252,11 @@ public sealed partial class StandInServer
         await Event("message_start", new { sessionId = session.Id });
         if (first)
             await Event("session_title", new { title = session.Title });
+        // The autopilot captures the display of interest at its own size.
+        if (root.TryGetProperty("screens", out var screens) && screens.ValueKind == JsonValueKind.Array
+            && root.TryGetProperty("screenOfInterest", out var soi) && soi.TryGetInt32(out var displayNumber)
+            && screens.EnumerateArray().FirstOrDefault(s => s.GetProperty("displayNumber").GetInt32() == displayNumber) is { ValueKind: JsonValueKind.Object } screen)
+            await Event("capture_config", new { displayNumber, width = screen.GetProperty("width").GetInt32(), height = screen.GetProperty("height").GetInt32() });
         foreach (var piece in Regex.Split(text, @"(?<=\s)"))
             if (piece.Length > 0)
                 await Event("text_delta", new { delta = piece });
@@ -218,7 +264,7 @@ public sealed partial class StandInServer
         {
             sessionId = session.Id,
             sessionStatus = session.Status,
-            chat = new { text, toolUse = toolUses, chargeMicroUsd = 0, newBalance = Balance, graceGranted = false }
+            chat = new { text, toolUse = toolUses, chargeMicroUsd = charge, newBalance, graceGranted = false }
         });
 
         async Task Event(string name, object data)
@@ -233,7 +279,7 @@ public sealed partial class StandInServer
     {
         [idName] = s.Id,
         ["status"] = s.Status,
-        ["spentMicroUsd"] = 0,
+        ["spentMicroUsd"] = s.SpentMicroUsd,
         ["messageCount"] = s.Messages.Count,
         ["title"] = s.Title,
         ["createdAt"] = s.CreatedAt,

@@ -1,3 +1,6 @@
+// STAND-IN (part of stubs/StandIn, see Program.cs): the OAuth sign-in service. Not the real one: one
+// user signs in at once, with no password or consent page.
+
 using System.Security.Cryptography;
 using System.Text;
 

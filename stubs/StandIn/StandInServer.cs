@@ -1,3 +1,6 @@
+// STAND-IN (part of stubs/StandIn, see Program.cs): how the stand-in starts and the running server,
+// its address, the dev-config.json that points the program at it, and what a test may change.
+
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;

@@ -18,20 +18,26 @@ public class BackendTests(StandInFixture standIn)
         Assert.Equal(BackendProbeResult.Ok, await api.ProbeBackendAsync());
     }
 
+    /// <summary>As the window lists past chats (BuildSessionSummariesAsync), opens one
+    /// (LoadOrFetchSessionAsync) and deletes one (ConfirmDeleteSessionAsync).</summary>
     [Fact]
-    public async Task A_chat_turn_streams_its_text_and_opens_a_session()
+    public async Task Past_chats_are_listed_newest_first_with_their_spend_opened_and_deleted_at_the_backend()
     {
         await standIn.SignInAsync();
-        var streamed = "";
-        string? started = null;
+        standIn.Server.Balance = StandInFixture.Credit;
+        var api = new LannetecApiService();
+        var older = await api.SendChatTurnAsync(null, "My printer is offline");
+        var newer = await api.SendChatTurnAsync(null, "No sound after the update");
 
-        var turn = await new LannetecApiService().SendChatTurnAsync(null, "My printer is offline",
-            stream: new TurnStreamHandlers { OnTextDelta = d => streamed += d, OnMessageStart = id => started = id });
+        var listed = await api.GetSessionsAsync();
+        Assert.Equal([newer.SessionId, older.SessionId], listed!.Take(2).Select(s => s.SessionId));
+        Assert.Equal(older.TurnChargeMicroUsd, listed[1].SpentMicroUsd);
+        var (status, history) = await api.GetSessionHistoryAsync(older.SessionId);
+        Assert.Equal(LannetecApiService.SessionHistoryStatus.Ok, status);
+        Assert.Equal("My printer is offline", history!.Messages[0].Text);
 
-        Assert.StartsWith("sess_", turn.SessionId);
-        Assert.Equal(turn.SessionId, started);
-        Assert.Contains("My printer is offline", turn.AssistantText);
-        Assert.Equal(turn.AssistantText, streamed);
-        Assert.False(turn.SessionClosed);
+        Assert.True(await api.DeleteSessionAsync(older.SessionId));
+        Assert.Equal(LannetecApiService.SessionHistoryStatus.Gone, (await api.GetSessionHistoryAsync(older.SessionId)).Status);
+        Assert.DoesNotContain(await api.GetSessionsAsync(), s => s.SessionId == older.SessionId);
     }
 }

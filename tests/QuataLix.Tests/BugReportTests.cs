@@ -13,17 +13,20 @@ public class BugReportTests(StandInFixture standIn)
     {
         await standIn.SignInAsync();
         var title = "Action failed " + Guid.NewGuid().ToString("N");
-        // DiagnosticReportDialog.BuildPayload asks WinRT for the package version, which crashes the test host here.
-        var payload = new BugReportPayload { Text = title, ErrorTrace = "exit code 1" };
+        // As the report dialog builds it (ShowDiagnosticReportDialogAsync).
+        var payload = DiagnosticReportDialog.BuildPayload(title, "exit code 1", []);
         var queue = Instance;
         int Stored() => standIn.Server.StoredBugReports.Values.Count(r => r.GetProperty("text").GetString() == title);
 
         var (outcome, _, id) = await queue.SubmitAsync(payload);
         Assert.Equal(SubmitOutcome.Sent, outcome);
-        Assert.Equal(title, standIn.Server.StoredBugReports[id!].GetProperty("text").GetString());
+        var stored = standIn.Server.StoredBugReports[id!];
+        Assert.Contains("exit code 1", stored.GetProperty("errorTrace").GetString());
+        Assert.Equal(AppVersion.DisplayString, stored.GetProperty("environment").GetProperty("launcherVersion").GetString());
 
-        var delivered = new List<string>();
-        queue.QueuedReportDelivered += delivered.Add;
+        var delivered = new TaskCompletionSource<string>();
+        Action<string> onDelivered = ticket => delivered.TrySetResult(ticket);
+        queue.QueuedReportDelivered += onDelivered;
         try
         {
             standIn.Server.Unavailable = true;
@@ -31,24 +34,24 @@ public class BugReportTests(StandInFixture standIn)
             try
             {
                 (outcome, _, ticket) = await queue.SubmitAsync(payload);
-                await queue.FlushAsync();
             }
             finally { standIn.Server.Unavailable = false; }
             Assert.Equal(SubmitOutcome.Queued, outcome);
-            Assert.Empty(delivered);
             Assert.Equal(1, Stored());
 
-            await queue.FlushAsync();
-            Assert.Equal(ticket, Assert.Single(delivered));
+            // As App.OnLaunched starts the queue: what waits is sent at once.
+            queue.Start();
+            Assert.Equal(ticket, await delivered.Task.WaitAsync(TimeSpan.FromSeconds(30)));
             Assert.Equal(2, Stored());
         }
-        finally { queue.QueuedReportDelivered -= delivered.Add; }
+        finally { queue.QueuedReportDelivered -= onDelivered; }
     }
 
     [Fact]
     public async Task A_chat_rating_and_its_comment_reach_the_backend_and_are_recorded_on_the_stored_session()
     {
         await standIn.SignInAsync();
+        standIn.Server.Balance = StandInFixture.Credit;
         var api = new LannetecApiService();
         var store = new SessionStoreService();
         await store.CreateSessionAsync("Wi-Fi drops every hour");

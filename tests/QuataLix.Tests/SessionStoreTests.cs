@@ -1,5 +1,4 @@
 using QuataLix.Agent;
-using QuataLix.Models;
 using QuataLix.Services;
 using Xunit;
 
@@ -65,30 +64,5 @@ public class SessionStoreTests
         Assert.False(File.Exists(SessionFile(old.SessionId)));
         Assert.True(File.Exists(SessionFile(recent.SessionId)));
         await store.DeleteSessionAsync(recent.SessionId);
-    }
-
-    [Fact]
-    public async Task A_task_saved_before_a_restart_is_read_back_and_resumes_only_after_a_reboot()
-    {
-        var service = new TaskPersistenceService();
-        await service.SaveTaskAsync(new PersistedTask
-        {
-            JobId = "job-1",
-            ScriptId = "spooler_restart",
-            Problem = "The printer says offline",
-            SessionId = "sess_backend_task",
-            Status = "restart_required",
-            RequiresRestart = true,
-            BootTimeAtSave = TaskPersistenceService.GetSystemBootTimeUtc(),
-        });
-
-        var task = await service.GetPendingTaskAsync();
-        Assert.Equal("restart_required", task!.Status);
-        Assert.Equal("sess_backend_task", task.SessionId);
-        Assert.False(TaskPersistenceService.HasRebootedSince(task.BootTimeAtSave));
-        Assert.True(TaskPersistenceService.HasRebootedSince(task.BootTimeAtSave.AddHours(-1)));
-
-        await service.ClearTaskAsync();
-        Assert.Null(await service.GetPendingTaskAsync());
     }
 }

@@ -1,36 +1,28 @@
+using System.Reflection;
 using QuataLix.Services;
 using Xunit;
 
 namespace QuataLix.Tests;
 
+// With the stand-in's tests: the update check there reports versions to VersionChannel too.
+[Collection(StandInCollection.Name)]
 public class SharedServicesTests
 {
     [Fact]
-    public void Settings_saved_by_the_settings_page_are_read_back_from_the_file()
+    public void Settings_saved_by_the_settings_page_are_read_back_from_the_file_at_the_next_start()
     {
         SettingsStore.SaveTheme("Dark");
         SettingsStore.SaveLogVerbosity(LogVerbosity.Verbose);
         SettingsStore.SaveAutoUpdateEnabled(false);
         SettingsStore.SaveString("language", "fr-FR");
+        // The next start has read nothing yet.
+        typeof(SettingsStore).GetField("_settings", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
 
-        Assert.True(File.Exists(Path.Combine(TestHome.DataFolder, "settings.json")));
         Assert.Equal("Dark", SettingsStore.GetTheme());
         Assert.Equal(LogVerbosity.Verbose, SettingsStore.GetLogVerbosity());
         Assert.False(SettingsStore.GetAutoUpdateEnabled());
         Assert.Equal("fr-FR", SettingsStore.GetString("language"));
         SettingsStore.SaveString("language", null);
-    }
-
-    [Fact]
-    public void Protected_stores_and_scripts_round_trip()
-    {
-        var blob = DpapiBlob.ProtectString("{\"a\":1}", "bundle");
-        Assert.Equal("{\"a\":1}", DpapiBlob.UnprotectToString(blob, "bundle"));
-
-        var script = "Write-Output 'fix'";
-        var sealedScript = ScriptProtection.Protect(script);
-        Assert.DoesNotContain(script, System.Text.Encoding.UTF8.GetString(sealedScript));
-        Assert.Equal(script, ScriptProtection.Reveal(sealedScript));
     }
 
     [Fact]

@@ -13,6 +13,9 @@ namespace QuataLix.Tests;
 /// </summary>
 public sealed class StandInFixture : IDisposable
 {
+    /// <summary>What a test that needs credit gives the user; the stand-in starts unpaid.</summary>
+    public const long Credit = 5_000_000;
+
     public StandInServer Server { get; }
     /// <summary>e.g. http://127.0.0.1:40123: the program's ApiBaseUrl and OAuthOrigin.</summary>
     public string BaseUrl => Server.BaseUrl;
@@ -20,8 +23,6 @@ public sealed class StandInFixture : IDisposable
     public StandInFixture()
     {
         Server = StandInServer.Start();
-        // The stand-in answers unpaid; the tests' own call gives the signed-in user credits.
-        Server.Balance = 5_000_000;
         Directory.CreateDirectory(TestHome.DataFolder);
         File.WriteAllText(Path.Combine(TestHome.DataFolder, "dev-config.json"), Server.DevConfigJson);
         if (DevConfig.ApiBaseUrl != BaseUrl)

@@ -13,8 +13,8 @@ public class StringsTests
         new(@"(?:Loc|LocalizationService\.Instance)\.(?:Get\(([^()]*)\)|GetOr\(([^,()]*),)");
 
     // Keys kept in a table and looked up by index: string[] suggestionKeys = new[] { ... },
-    // string[] ChatHintKeys = [ ... ].
-    private static readonly Regex KeyTable = new(@"string\[\]\s+\w*Keys\s*=\s*(?:new[^{;]*\{([^}]*)\}|\[([^\]]*)\])");
+    // string[] ChatHintKeys = { ... } or [ ... ].
+    private static readonly Regex KeyTable = new(@"string\[\]\s+\w*Keys\s*=\s*(?:(?:new[^{;]*)?\{([^}]*)\}|\[([^\]]*)\])");
 
     // A whole literal; a piece joined with + (pluralKey + "Singular") is not a key by itself.
     private static readonly Regex Literal = new(@"(?<!\+\s*)""(\w+)""(?!\s*\+)");

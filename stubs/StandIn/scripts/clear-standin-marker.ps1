@@ -1,4 +1,4 @@
-# Stand-in action (low risk): removes the marker file that set-standin-marker leaves in the temp
+# STAND-IN (stubs/StandIn) action (low risk): removes the marker file that set-standin-marker leaves in the temp
 # folder, the issue that detect.ps1's "standin-marker" check finds.
 $marker = Join-Path (Join-Path ([System.IO.Path]::GetTempPath()) 'lannetec-standin') 'issue.flag'
 $found = Test-Path -LiteralPath $marker

@@ -1,27 +1,34 @@
-# Stand-in detection script: one check, "standin-marker", which finds the marker file that
-# set-standin-marker leaves in the temp folder and points at clear-standin-marker to fix it.
+# STAND-IN (stubs/StandIn) detection script: two checks, each finding a file that set-standin-marker
+# leaves in the temp folder and pointing at the action that fixes it: "standin-marker" (issue.flag,
+# clear-standin-marker) and "standin-leftover" (leftover.tmp, clear-standin-leftover).
 # Prints one JSON object: schemaVersion, scannedAt, durationMs, findings[], partialFailures[].
 param([string]$EnabledCheckIds = '', [string]$ExcludedScriptIds = '')
 
 $started = Get-Date
 $enabled = @($EnabledCheckIds -split ',' | Where-Object { $_ })
 $excluded = @($ExcludedScriptIds -split ',' | Where-Object { $_ })
-$marker = Join-Path (Join-Path ([System.IO.Path]::GetTempPath()) 'lannetec-standin') 'issue.flag'
+$folder = Join-Path ([System.IO.Path]::GetTempPath()) 'lannetec-standin'
+$checks = @{
+    'standin-marker'   = @{ file = 'issue.flag'; scriptId = 'clear-standin-marker'; title = 'A stand-in issue marker is present' }
+    'standin-leftover' = @{ file = 'leftover.tmp'; scriptId = 'clear-standin-leftover'; title = 'A stand-in leftover file is present' }
+}
 $findings = [System.Collections.Generic.List[object]]::new()
 $failures = [System.Collections.Generic.List[object]]::new()
 
 foreach ($checkId in $enabled) {
-    if ($checkId -ne 'standin-marker') {
+    $check = $checks[$checkId]
+    if (-not $check) {
         $failures.Add([ordered]@{ checkId = $checkId; error = 'This check is not known to the stand-in bundle.' })
         continue
     }
-    if ($excluded -notcontains 'clear-standin-marker' -and (Test-Path -LiteralPath $marker)) {
+    $path = Join-Path $folder $check.file
+    if ($excluded -notcontains $check.scriptId -and (Test-Path -LiteralPath $path)) {
         $findings.Add([ordered]@{
-            checkId  = 'standin-marker'
-            scriptId = 'clear-standin-marker'
+            checkId  = $checkId
+            scriptId = $check.scriptId
             severity = 'low'
-            title    = 'A stand-in issue marker is present'
-            evidence = [ordered]@{ path = $marker; note = [string](Get-Content -LiteralPath $marker -Raw) }
+            title    = $check.title
+            evidence = [ordered]@{ path = $path; note = [string](Get-Content -LiteralPath $path -Raw) }
         })
     }
 }

@@ -1,4 +1,4 @@
-# Stand-in action (high risk, so the program asks for consent first): deletes the stand-in's whole
+# STAND-IN (stubs/StandIn) action (high risk, so the program asks for consent first): deletes the stand-in's whole
 # folder in the temp folder.
 $folder = Join-Path ([System.IO.Path]::GetTempPath()) 'lannetec-standin'
 $found = Test-Path -LiteralPath $folder
