@@ -252,8 +252,12 @@ namespace QuataLix
                                 AddChatMessage(prompt.TypedAnswer, isUser: true);
                             break;
                         case MessageRole.PostFixFindings:
-                            // Findings not yet fixed or skipped can still be acted on.
+                            // Findings not yet fixed or skipped can still be acted on: they are the
+                            // session's latest findings again, which "Fix selected" picks from.
                             var findings = JsonSerializer.Deserialize<PostFixFindingsSummary>(message.Content);
+                            if (!findings.Resolved)
+                                session.LatestFindings = findings.Findings.Select(f => new Finding
+                                    { CheckId = f.CheckId, ActionId = f.ActionId, Severity = f.Severity, Title = f.Title }).ToList();
                             BuildPostFixFindingsCard(findings, message, interactive: !findings.Resolved, animate: false);
                             break;
                         case MessageRole.PostFixOutcome:
