@@ -172,8 +172,9 @@ public sealed partial class StandInServer
             return Call(space < 0 ? rest : rest[..space], space < 0 ? "{}" : rest[(space + 1)..]);
         }
         var toolUses = commands.Where(c => c.Groups[1].Value == "tool").Select(Parse).ToList();
-        // "Fix selected": the findings the user picked, each fixed by its action.
-        if (additionalContext is not null && JsonDocument.Parse(additionalContext).RootElement.TryGetProperty("findings", out var findings))
+        // "Fix selected": the findings the user picked, each fixed by its action. Other context (a
+        // context-limit notice) is plain text.
+        if (additionalContext is ['{', ..] && JsonDocument.Parse(additionalContext).RootElement.TryGetProperty("findings", out var findings))
             toolUses.AddRange(findings.EnumerateArray().Select(f => Str(f, "actionId")).OfType<string>().Select(id => Call(id, "{}")));
         var end = commands.Exists(c => c.Groups[1].Value == "end");
         var autopilotDone = false;
