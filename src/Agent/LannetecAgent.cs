@@ -1660,8 +1660,8 @@ namespace QuataLix.Agent
                 return false;
             }
 
-            // A returned Ask is read as no decision, not as consent.
-            return granted != ComputerUseConsent.Ask;
+            // A returned Ask is read as no decision and Never as a refusal, neither as consent.
+            return granted != ComputerUseConsent.Ask && granted != ComputerUseConsent.Never;
         }
 
         /// <summary>

@@ -229,8 +229,9 @@ public class AuditLogService
 
         var info = new FileInfo(LogFilePath);
 
-        // Rotate if file is 30+ days old or exceeds 10 MB
-        bool ageRotation = (DateTime.UtcNow - info.LastWriteTimeUtc).TotalDays >= RotateAfterDays;
+        // Rotate if file is 30+ days old or exceeds 10 MB. Its age runs from its creation: every
+        // append refreshes the last-write time.
+        bool ageRotation = (DateTime.UtcNow - info.CreationTimeUtc).TotalDays >= RotateAfterDays;
         // 10 * 1024 * 1024 = 10,485,760 bytes.
         bool sizeRotation = info.Length >= MaxLogSizeBytes;
 
@@ -253,6 +254,10 @@ public class AuditLogService
         try
         {
             File.Move(LogFilePath, rotatedPath);
+            // The new file's creation time is set here, so it does not take over the moved file's
+            // (file-system tunneling) and rotate again at once.
+            File.WriteAllText(LogFilePath, string.Empty);
+            File.SetCreationTimeUtc(LogFilePath, DateTime.UtcNow);
         }
         catch (Exception)
         {

@@ -98,7 +98,8 @@ internal static class JsonSchemaLite
         "null" => instance.ValueKind == JsonValueKind.Null,
         "number" => instance.ValueKind == JsonValueKind.Number,
         "integer" => instance.ValueKind == JsonValueKind.Number && instance.TryGetDouble(out var d) && double.IsFinite(d) && Math.Floor(d) == d,
-        _ => true,
+        // A type this validator does not know is refused rather than passed unchecked.
+        _ => false,
     };
 
     private static void ValidateEnumAndConst(JsonElement schema, JsonElement instance, string path, List<string> errors)

@@ -429,8 +429,9 @@ public sealed class LauncherBundleService
             return null;
         }
 
+        // A catalog cached from an older bundle by a read that raced a swap is rebuilt.
         var cached = _catalog;
-        if (cached is not null)
+        if (cached is not null && cached.Version == bundle.BundleVersion.ToString())
         {
             return cached;
         }
@@ -1072,6 +1073,7 @@ public sealed class LauncherBundleService
             // written after a successful network swap.
             _lastVerifiedVersion = bundle.BundleVersion;
             _current = bundle;
+            UnavailableReason = null;
             _catalog = null;
 
             if (bundle.IsStale)

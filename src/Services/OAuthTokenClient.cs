@@ -284,10 +284,10 @@ namespace QuataLix.Services
                     },
                 };
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                // Cancellation is rethrown so callers can tell it apart from an unreachable
-                // server.
+                // The caller's cancellation is rethrown so callers can tell it apart from an
+                // unreachable server; the client's own timeout is a network failure below.
                 throw;
             }
             catch (Exception)
@@ -323,7 +323,7 @@ namespace QuataLix.Services
                     ImageUrl = Str(root, "picture"),
                 };
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }

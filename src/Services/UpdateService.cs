@@ -120,11 +120,11 @@ public sealed class UpdateService
     /// </summary>
     public void NotifyAutoUpdatePreferenceChanged(bool enabled)
     {
-        // Ready and Downloading are skipped, but any other in-flight check is left to the gate in
-        // CheckAndStageAsync.
+        // Ready and Downloading are skipped; any other in-flight check (one that may not download)
+        // is waited for, then this one runs.
         if (enabled && State != UpdateState.Ready && State != UpdateState.Downloading)
         {
-            _ = CheckAndStageAsync();
+            _ = CheckAndStageAsync(waitForRunningCheck: true);
         }
     }
 
@@ -137,7 +137,7 @@ public sealed class UpdateService
     {
         if (State != UpdateState.Ready)
         {
-            await CheckAndStageAsync();
+            await CheckAndStageAsync(waitForRunningCheck: true);
         }
 
         if (State == UpdateState.Ready) return true;
@@ -153,11 +153,12 @@ public sealed class UpdateService
     /// When allowDownload is false (auto-update preference off) the update is detected
     /// and its version recorded, but never staged.
     /// </summary>
-    public async Task CheckAndStageAsync(bool allowDownload = true)
+    public async Task CheckAndStageAsync(bool allowDownload = true, bool waitForRunningCheck = false)
     {
         // A zero timeout makes overlapping callers return at once instead of queuing, so a
-        // concurrent caller may see the state from the check still running.
-        if (!await _gate.WaitAsync(0)) return;
+        // concurrent caller may see the state from the check still running. A caller that needs
+        // its own check (the user's) waits for the running one instead.
+        if (!await _gate.WaitAsync(waitForRunningCheck ? Timeout.Infinite : 0)) return;
 
         try
         {

@@ -192,6 +192,19 @@ public class AgentJobsTests(StandInFixture standIn)
     }
 
     [Fact]
+    public async Task Screen_control_refused_at_the_consent_prompt_closes_the_autopilot_call_as_declined()
+    {
+        standIn.Server.Balance = StandInFixture.Credit;
+        var agent = await NewAgentAsync();
+        var messages = Messages(agent);
+        agent.OnConsentRequired += (_, request) => request.Completion.SetResult(ComputerUseConsent.Never);
+
+        await agent.ProcessUserInputAsync("/tool start-autopilot {}");
+
+        Assert.Equal("Tool results: start-autopilot: " + LannetecAgent.DeniedToolResult, messages[^1]);
+    }
+
+    [Fact]
     public async Task Backend_refusals_reach_the_user_as_typed_errors()
     {
         var agent = await NewAgentAsync();

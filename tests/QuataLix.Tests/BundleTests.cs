@@ -29,6 +29,9 @@ public class BundleTests(StandInFixture standIn)
         var listed = Assert.Single(service.GetActionCatalog()!.Actions, a => a.Id == "set-standin-marker");
         Assert.Equal("Leave a stand-in issue marker", listed.Name);
         Assert.True(Assert.Single(listed.Parameters).Required);
+
+        // The next start holds the saved bundle, which the stand-in answers as not modified.
+        Assert.Null((await StartBundleServiceAsync()).UnavailableReason);
     }
 
     [Fact]

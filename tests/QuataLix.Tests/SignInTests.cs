@@ -1,4 +1,7 @@
+using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using QuataLix.Services;
 using QuataLix.StandIn;
@@ -58,6 +61,28 @@ public class SignInTests(StandInFixture standIn)
         Assert.False(next.IsSignedIn);
         Assert.False(File.Exists(ClerkAuthService.SessionPath));
         Assert.False(ClaimSignalCache.ArtifactCachingEntitled);
+    }
+
+    [Fact]
+    public async Task A_token_endpoint_that_does_not_answer_in_time_is_a_transient_failure_of_the_refresh()
+    {
+        // Takes connections and never answers.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var client = new OAuthTokenClient(new OAuthConfig { Origin = "http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port });
+        // The client's own timeout, cut from 30 s.
+        ((HttpClient)typeof(OAuthTokenClient).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(client)!)
+            .Timeout = TimeSpan.FromSeconds(1);
+        var expired = new OAuthTokens { AccessToken = "a", RefreshToken = "r", AccessTokenExpiresAtUtc = DateTimeOffset.UtcNow.AddMinutes(-5) };
+
+        try
+        {
+            Assert.Equal(OAuthRefreshStatus.TransientFailure, (await client.GetFreshAccessTokenAsync(expired, () => { })).Status);
+        }
+        finally
+        {
+            silent.Stop();
+        }
     }
 
     [Fact]
