@@ -295,9 +295,9 @@ public partial class App : Application
         // A redirected lannetec:// URI may carry a web-handoff session. Bind the pending consent dialog
         // before surfacing the window; ordinary activations return null and keep normal focus flow.
         var protocolUrl = ExtractProtocolUrl(e);
-        // Runs on the activation thread and updates the static launch fields before the UI work is
-        // queued.
-        if (protocolUrl != null) ParseProtocolUrl(protocolUrl);
+        // With a window, the static launch fields are updated on its UI thread, where the pending
+        // handoff ids are read and cleared; without one, here on the activation thread.
+        if (protocolUrl != null && _window is null) ParseProtocolUrl(protocolUrl);
 
         // When no window exists yet, the activation is dropped after the URL has been parsed.
         _window?.DispatcherQueue.TryEnqueue(() =>
@@ -305,6 +305,7 @@ public partial class App : Application
             try
             {
                 if (_window is null) return;
+                if (protocolUrl != null) ParseProtocolUrl(protocolUrl);
                 // A consent flow starts only when the URI actually set web-handoff mode; a plain
                 // relaunch just brings the window forward.
                 if (protocolUrl != null && CurrentLaunchMode == LaunchMode.WebHandoff && _window is MainWindow mainWindow)

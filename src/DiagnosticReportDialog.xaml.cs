@@ -258,7 +258,7 @@ public sealed partial class DiagnosticReportDialog : ContentDialog
         try
         {
 #pragma warning disable CA1416 // registry is Windows-only
-            var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+            using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                 @"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
 
             // Missing registry values fall back to "Windows" and "unknown" instead of throwing, so

@@ -57,6 +57,9 @@ namespace QuataLix
         /// </summary>
         private async Task<bool> ConfirmStopTaskAsync(string action)
         {
+            // One prompt at a time (ShowAsync throws while another dialog is open): a second ask,
+            // such as a second click on close, is answered "keep".
+            if (_stopTaskPromptOpen) return false;
             var dialog = new ContentDialog
             {
                 Title = Loc.Get("Dialog_StopTask_Title"),
@@ -70,8 +73,16 @@ namespace QuataLix
                 DefaultButton = ContentDialogButton.Secondary,
                 XamlRoot = Content.XamlRoot
             };
-            var choice = await dialog.ShowAsync();
-            return choice == ContentDialogResult.Primary;
+            _stopTaskPromptOpen = true;
+            try
+            {
+                var choice = await dialog.ShowAsync();
+                return choice == ContentDialogResult.Primary;
+            }
+            finally
+            {
+                _stopTaskPromptOpen = false;
+            }
         }
         #endregion closing the app
 

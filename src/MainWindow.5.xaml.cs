@@ -114,6 +114,7 @@ public sealed partial class MainWindow
         storyboard.Children.Add(fadeOutSlide);
         storyboard.Children.Add(fadeInOpacity);
         storyboard.Children.Add(fadeInSlide);
+        _statusFlipStoryboard = storyboard;
         storyboard.Begin();
     }
 
@@ -122,6 +123,8 @@ public sealed partial class MainWindow
         // Nulling after Stop lets callers test the field to learn whether a timer is still live.
         _longRunningTimer?.Stop();
         _longRunningTimer = null;
+        // The last flip holds its end values until stopped; the callers then reset the lines.
+        _statusFlipStoryboard?.Stop();
     }
 
     private void ResetChatProgressUI()
@@ -335,7 +338,8 @@ public sealed partial class MainWindow
         SetChatHeader(statusText, subtext);
 
         // Forcibly reset animation state & texts on EVERY status transition
-        // so a reminder never remains visible.
+        // so a reminder never remains visible; the last flip would hold its values over these.
+        _statusFlipStoryboard?.Stop();
         ChatStatusSubtext.Opacity = 1;
         ChatStatusSubtextTranslate.Y = 0;
         ChatStatusSubtextReminder.Opacity = 0;

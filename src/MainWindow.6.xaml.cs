@@ -454,8 +454,9 @@ namespace QuataLix
                 Anim(t, nameof(CompositeTransform.ScaleY), 1.0, 1.10);
             }
             Anim(glow, nameof(UIElement.Opacity), 0.9, 0);
-            // Makes sure the glow ends fully hidden once the animation is done.
-            sb.Completed += (_, _) => glow.Opacity = 0;
+            // Makes sure the glow ends fully hidden once the animation is done, and lets go of the
+            // 1.10 scale so the next StartComposerGlow's reset to 1 takes effect.
+            sb.Completed += (_, _) => { sb.Stop(); glow.Opacity = 0; };
             sb.Begin();
         }
 

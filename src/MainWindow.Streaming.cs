@@ -473,6 +473,7 @@ public sealed partial class MainWindow
         // tracking the next thinking bubble the moment this one detaches.
         var textScroller = _thinkingScroller;
         var textRtb = _thinkingRtb;
+        var stripParagraph = _thinkingParagraph;
         var topFade = _thinkingTopFade;
         var bubble = _streamingBubble;
         var expanded = false;
@@ -480,10 +481,10 @@ public sealed partial class MainWindow
         void ToggleExpanded()
         {
             expanded = !expanded;
-            // The live paragraph is read from the field, so filling happens only while this strip
-            // is still the current one and its paragraph is empty.
+            // The live paragraph is read from the field and must be this strip's own, so filling
+            // happens only while this strip is still the current one and its paragraph is empty.
             if (expanded && textRtb is not null && _thinkingText.Length > 0
-                && _thinkingParagraph is { Inlines.Count: 0 } liveParagraph)
+                && _thinkingParagraph is { Inlines.Count: 0 } liveParagraph && liveParagraph == stripParagraph)
             {
                 // Expanding mid-settle: the body is still empty, fill it once — the live
                 // paragraph included, or revelation would type its text in twice.
@@ -498,6 +499,8 @@ public sealed partial class MainWindow
             if (textScroller is not null)
             {
                 textScroller.Visibility = expanded ? Visibility.Visible : Visibility.Collapsed;
+                // The scroller's host grid starts collapsed too, and shows or hides with it.
+                textHost.Visibility = textScroller.Visibility;
                 if (expanded)
                     textScroller.ChangeView(null, textScroller.ScrollableHeight, null, disableAnimation: true);
             }

@@ -194,8 +194,8 @@ public sealed partial class MainWindow : Window
         // Universal bug report link - always below (hibara barmely esetben)
         if (err.Kind != AgentErrorKind.OutOfCredits)
         {
-            // The report falls back to Detail when there is no raw message.
-            actionPanel.Children.Add(BuildBugReportLink(err.Title, err.RawMessage ?? err.Detail));
+            // The report falls back to Detail when there is no raw message, or an empty one.
+            actionPanel.Children.Add(BuildBugReportLink(err.Title, string.IsNullOrEmpty(err.RawMessage) ? err.Detail : err.RawMessage));
         }
 
         container.Children.Add(actionPanel);

@@ -79,6 +79,8 @@ namespace QuataLix
         // shimmer label for an action-aware long-running message and updates the
         // persistent current-action pill and its counter.
         private DispatcherTimer? _longRunningTimer;
+        // The long-running status line's last flip (AnimateProgressStatusFlip).
+        private Storyboard? _statusFlipStoryboard;
         private int _longRunningTickCount;
         private TextBlock? _currentActionPillText;
         private string? _currentActionPillName;
@@ -275,6 +277,8 @@ namespace QuataLix
         // concurrent confirmation while the one-click handoff is still in
         // flight.
         private bool _restartToUpdatePromptOpen;
+        // The stop-task confirmation is open (ConfirmStopTaskAsync).
+        private bool _stopTaskPromptOpen;
         // Effective launcher-version floor, raised to the bundle's version
         // marker whenever that is newer.
         private Version _bundleFloor;

@@ -144,7 +144,9 @@ namespace QuataLix
             Clipboard.SetContent(package);
 
             var button = (Button)sender;
-            object originalContent = button.Content;
+            // The content before the first click is kept on the button, so a click while
+            // "Copied" still shows does not take "Copied" for the content to restore.
+            object originalContent = button.Tag ??= button.Content;
 
             var copiedContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             copiedContent.Children.Add(new FontIcon

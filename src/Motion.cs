@@ -171,6 +171,9 @@ internal static class Motion
 		var sb = new Storyboard();
 		// Starts from the element's current opacity, so it never pops.
 		AddDouble(sb, element, "Opacity", element.Opacity, 0, ms, ExitEase);
+		// The finished storyboard lets go of the property and leaves the 0 as a local value, which
+		// a later local opacity (RevealPanel) can replace.
+		sb.Completed += (_, _) => { sb.Stop(); element.Opacity = 0; };
 		sb.Begin();
 	}
 
@@ -184,8 +187,9 @@ internal static class Motion
 		sb.Completed += (_, _) =>
 		{
 			element.Visibility = Visibility.Collapsed;
-			// Reset so the NEXT fade-in starts from the element's own value and never
-			// inherits a held 0 from this exit.
+			// Stopped and reset so the NEXT fade-in or a plain show starts from the element's own
+			// value and never inherits a held 0 from this exit.
+			sb.Stop();
 			element.Opacity = 1;
 		};
 		sb.Begin();
@@ -610,15 +614,17 @@ internal static class Motion
 	{
 		// Starts from the card's current rendered width, so a disclose triggered mid-animation
 		// continues from where the card is.
-		AnimateWidth(card, card.ActualWidth, toCardWidth, ms);
+		var widthAnimation = AnimateWidth(card, card.ActualWidth, toCardWidth, ms);
 		// Only the height completion releases the sizes; both animations use the same ms, so the
 		// width is finished by then too.
 		AnimateHeight(content, fromContentHeight, toContentHeight, ms, () =>
 		{
 			// Content height is released before the callback, but the card width stays pinned at
-			// toCardWidth until after it returns.
+			// toCardWidth until after it returns. The width storyboard is stopped so that it no
+			// longer holds the width over the automatic one.
 			content.Height = double.NaN;
 			onContentSettled?.Invoke();
+			widthAnimation?.Stop();
 			card.Width = double.NaN;
 		});
 	}
@@ -634,7 +640,9 @@ internal static class Motion
 		Storyboard.SetTargetProperty(anim, "Height");
 		var sb = new Storyboard();
 		sb.Children.Add(anim);
-		if (onComplete != null) sb.Completed += (_, _) => onComplete();
+		// Stopped before the callback, so the height the callback sets (or clears) is not held
+		// over by the finished animation.
+		if (onComplete != null) sb.Completed += (_, _) => { sb.Stop(); onComplete(); };
 		sb.Begin();
 	}
 

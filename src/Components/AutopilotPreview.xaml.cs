@@ -14,6 +14,8 @@ namespace QuataLix.Components;
 public sealed partial class AutopilotPreview : UserControl
 {
     private Storyboard? _activeStoryboard;
+    // Every storyboard of the current cycle: each holds its end values until stopped.
+    private readonly List<Storyboard> _cycleStoryboards = new();
     private DispatcherTimer? _caretTimer;
     private readonly List<DispatcherTimer> _timers = new();
     private bool _running, _disposed;
@@ -52,7 +54,12 @@ public sealed partial class AutopilotPreview : UserControl
         if (!string.IsNullOrWhiteSpace(typeText)) _typeText = typeText;
     }
 
-    private void OnLoaded(object sender, RoutedEventArgs e) => StartLoop();
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        // Loaded again after an unload (a tab switch): the preview runs again.
+        _disposed = false;
+        StartLoop();
+    }
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
@@ -87,7 +94,7 @@ public sealed partial class AutopilotPreview : UserControl
     /// </summary>
     private void After(int ms, Action action)
     {
-        // Once _disposed is set, nothing clears it, so this and RunOnce do nothing from then on.
+        // While _disposed is set (unloaded, until loaded again), this and RunOnce do nothing.
         if (!_running || _disposed) return;
         var gen = _gen;
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(Math.Max(1, ms * TimeScale)) };
@@ -113,6 +120,10 @@ public sealed partial class AutopilotPreview : UserControl
         _gen++;
         foreach (var t in _timers) t.Stop();
         _timers.Clear();
+        // The last cycle's storyboards still hold their end values (the step log faded out, the
+        // cursor on the toggle), which would override the local values ResetFrame sets.
+        foreach (var sb in _cycleStoryboards) sb.Stop();
+        _cycleStoryboards.Clear();
         // Layout is forced here so that PointInside can read real ActualWidth and ActualHeight
         // values instead of falling back to the stage fractions.
         UpdateLayout();
@@ -454,11 +465,13 @@ public sealed partial class AutopilotPreview : UserControl
     }
 
     /// <summary>
-    /// Only the most recent storyboard is tracked, so StopLoop can stop only that one.
+    /// Only the most recent storyboard is tracked for StopLoop, which can stop only that one; the
+    /// next RunOnce stops all of the cycle's.
     /// </summary>
     private void Play(Storyboard sb)
     {
         _activeStoryboard = sb;
+        _cycleStoryboards.Add(sb);
         sb.Begin();
     }
 

@@ -115,6 +115,9 @@ namespace QuataLix.Components;
             BusyRing.Opacity  = 1;
             IsPrimaryButtonEnabled = false;
 
+            // A star post still in flight is waited for, so that its record takes the text.
+            while (_scorePosting) await Task.Delay(50);
+
             if (_feedbackId is not null)
             {
                 // Stars came first: attach the text instead of opening a
@@ -122,13 +125,14 @@ namespace QuataLix.Components;
                 LannetecApiService.FeedbackApiStatus st =
                     (await _api.UpdateFeedbackTextAsync(_feedbackId, text)).Status;
 
-                // On failure the method falls through, so the dialog stays open with the send
+                // On failure the close is cancelled, so the dialog stays open with the send
                 // button disabled until the text changes again.
                 if (st == LannetecApiService.FeedbackApiStatus.Ok)
                 {
                     SubmittedAnything = true;
                     return;
                 }
+                args.Cancel = true;
             }
             else
             {
@@ -142,6 +146,10 @@ namespace QuataLix.Components;
                 {
                     _feedbackId     = details.Id;
                     SubmittedAnything = true;
+                }
+                else
+                {
+                    args.Cancel = true;   // keep the dialog and the typed text
                 }
             }
         }

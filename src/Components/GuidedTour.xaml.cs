@@ -214,7 +214,8 @@ public sealed partial class GuidedTour : UserControl
         AddDouble(sb, SpotlightGlow, "Opacity", SpotlightGlow.Opacity, 0, 180);
         // Finished is raised only after the fade completes, or at once when motion is off; the
         // flag is already cleared, so a second End or Cancel does nothing.
-        sb.Completed += (_, _) => CompleteEnd();
+        // Stopped first, so the held fade-out does not override the next tour's values.
+        sb.Completed += (_, _) => { sb.Stop(); CompleteEnd(); };
         sb.Begin();
 
         void CompleteEnd()

@@ -29,7 +29,7 @@ public sealed partial class LannetecMorph : UserControl
 
     bool _loaded;
     double _progress, _dotsAmount;
-    EventHandler<object>? _renderTween;
+    EventHandler<object>? _renderTween, _dotsTween;
     bool _staticsBuilt;
     double _wordW, _wordH;
     const double WordFontSize = 42.10526315789474;   // 42.105 px at 96dpi, fractional
@@ -60,14 +60,15 @@ public sealed partial class LannetecMorph : UserControl
         };
         // CompositionTarget.Rendering is a static event, so the handler must be removed on unload
         // or it keeps firing and keeps this control reachable.
-        Unloaded += (_, _) => { _loaded = false; StopRenderTween(); StopBreath(); };
+        Unloaded += (_, _) => { _loaded = false; StopRenderTween(); StopRenderTween(dots: true); StopBreath(); };
     }
 
-    void StartRenderTween(double durationMs, Action<double> onFrame, Action? onDone = null)
+    void StartRenderTween(double durationMs, Action<double> onFrame, Action? onDone = null, bool dots = false)
     {
-        // Only one tween runs at a time. A replaced tween is dropped without its onDone ever being
-        // invoked.
-        StopRenderTween();
+        // Only one tween runs at a time in each slot, the morph's and the dots', so a DotCount
+        // change never drops a running morph. A replaced tween is dropped without its onDone ever
+        // being invoked.
+        StopRenderTween(dots);
         var start = DateTimeOffset.UtcNow;
         EventHandler<object> h = (_, _) =>
         {
@@ -75,18 +76,19 @@ public sealed partial class LannetecMorph : UserControl
             onFrame(t);
             // Unsubscribe before onDone so that an onDone which starts a new tween is not removed
             // by this cleanup.
-            if (t >= 1) { StopRenderTween(); onDone?.Invoke(); }
+            if (t >= 1) { StopRenderTween(dots); onDone?.Invoke(); }
         };
-        _renderTween = h;
+        if (dots) _dotsTween = h; else _renderTween = h;
         CompositionTarget.Rendering += h;
     }
 
-    void StopRenderTween()
+    void StopRenderTween(bool dots = false)
     {
-        if (_renderTween != null)
+        ref var tween = ref dots ? ref _dotsTween : ref _renderTween;
+        if (tween != null)
         {
-            CompositionTarget.Rendering -= _renderTween;
-            _renderTween = null;
+            CompositionTarget.Rendering -= tween;
+            tween = null;
         }
     }
 
@@ -102,7 +104,7 @@ public sealed partial class LannetecMorph : UserControl
     void AnimateDotsAmount()
     {
         var target = DotCount >= 3 ? 1.0 : 0.0;
-        StopRenderTween();
+        StopRenderTween(dots: true);
         StopBreath();
         // With reduced motion, or before load, the value jumps straight to its target and the
         // pulse is re-applied at once.
@@ -111,7 +113,7 @@ public sealed partial class LannetecMorph : UserControl
         // ApplyLive waits for the tween to finish, since the pulse animates opacities that
         // Relayout rewrites on every frame.
         StartRenderTween(360, t => { _dotsAmount = Lerp(from, target, EaseInOut(t)); Relayout(); },
-            ApplyLive);
+            ApplyLive, dots: true);
     }
 
     public double Size
