@@ -1009,7 +1009,7 @@ namespace QuataLix.Agent
             return Task.FromResult(string.Format(Loc.Get("VerifiedClean_BatchFallbackFormat"), attempts.Count));
         }
 
-        private Task<string> GetOrFetchScannerScriptAsync() => Task.FromResult(_bundleService.DetectionScript);
+        private Task<string> GetScannerScriptAsync() => Task.FromResult(_bundleService.DetectionScript);
 
         /// <summary>
         /// Re-runs the action's own detection check after a fix: no finding means Verified,
@@ -1028,7 +1028,7 @@ namespace QuataLix.Agent
             }
 
             PostFixScanLog.Write($"VerifyActionAsync: actionId={actionId} checkId={checkId} — invoking single-check scan");
-            var scannerScript = await GetOrFetchScannerScriptAsync();
+            var scannerScript = await GetScannerScriptAsync();
 
             DetectionResult? scan;
             try
@@ -1121,7 +1121,7 @@ namespace QuataLix.Agent
             RaiseActionExecuting(myGen, scanActionName);
 
             PostFixScanLog.Write("RunPostFixScanAsync: invoking DetectionService.ScanAsync");
-            var scannerScript = await GetOrFetchScannerScriptAsync();
+            var scannerScript = await GetScannerScriptAsync();
             var scan = await _detectionService.ScanAsync(enabledChecks, excludedActions, cancellationToken, scannerScript);
             // A stale scan returns without updating state or raising findings.
             if (!IsCurrentTurn(myGen))
@@ -2209,11 +2209,11 @@ namespace QuataLix.Agent
                     cancellationResults = new List<ChatToolResult>(cancellation.ToolUses.Count);
                     foreach (var toolUse in cancellation.ToolUses)
                     {
-                        var stopped = cancellation.CompletedResults.FirstOrDefault(r => r.ToolUseId == toolUse.Id);
+                        var completedResult = cancellation.CompletedResults.FirstOrDefault(r => r.ToolUseId == toolUse.Id);
                         // A call that had completed keeps its real result; every other interrupted
                         // call gets the cancelled wording, so each tool use id gets exactly one
                         // result.
-                        cancellationResults.Add(stopped ?? new ChatToolResult(toolUse.Id, BuildCancelledToolResultText()));
+                        cancellationResults.Add(completedResult ?? new ChatToolResult(toolUse.Id, BuildCancelledToolResultText()));
                     }
                 }
                 else if (wireInput != null)
@@ -2679,7 +2679,7 @@ namespace QuataLix.Agent
 
             UpdateState(AgentState.Observing);
             var sw = Stopwatch.StartNew();
-            var scan = await _detectionService.ScanAsync(checkIds, null, cancellationToken, await GetOrFetchScannerScriptAsync());
+            var scan = await _detectionService.ScanAsync(checkIds, null, cancellationToken, await GetScannerScriptAsync());
             sw.Stop();
 
             var metadata = new Dictionary<string, string> { ["checksRun"] = checkIds.Count.ToString() };
