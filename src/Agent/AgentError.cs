@@ -50,7 +50,7 @@ internal static class AgentErrorClassifier
             // A TaskCanceledException counts as a timeout only when its own token was not
             // cancelled. A cancellation the caller requested falls through and ends as Unknown.
             if (current is TimeoutException ||
-                (current is TaskCanceledException tce && tce is OperationCanceledException oce && !oce.CancellationToken.IsCancellationRequested))
+                (current is TaskCanceledException tce && !tce.CancellationToken.IsCancellationRequested))
             {
                 return new AgentError(
                     AgentErrorKind.Timeout,

@@ -134,7 +134,7 @@ public class LannetecApiService
                 // that failed on an expired or not-yet-available token is queued again rather than
                 // dropped; other 4xx codes are permanent.
                 bool retryable = code >= 500 || code is 408 or 429 or 401 or 403;
-                return (retryable ? BugReportSendStatus.TransientFailure : BugReportSendStatus.Permanent, (string?)null);
+                return (retryable ? BugReportSendStatus.TransientFailure : BugReportSendStatus.Permanent, null);
             }
 
             // The backend returns the report id it assigned.
