@@ -523,7 +523,7 @@ public sealed class LauncherBundleService
                 }
             };
 
-            // Only non-empty string enum values become choices. In the integer example above the
+            // Only non-empty string enum values become choices. For an integer-valued enum the
             // list stays empty, and a "choice" whose enum holds no strings ends up with no
             // choices.
             if (schema.ValueKind == JsonValueKind.Object &&
