@@ -8,7 +8,6 @@ using System.Text;
 using Microsoft.Windows.AppLifecycle;
 using QuataLix.Models;
 using QuataLix.Services;
-using RawWindowActivation = QuataLix.Services.WindowActivation;
 using LannetecLogger = QuataLix.Services.LannetecLogger;
 
 namespace QuataLix;
@@ -183,7 +182,7 @@ public partial class App : Application
             CurrentLaunchMode = LaunchMode.Uninstall;
             _window = new MainWindow();
             App.MainWindow = _window;
-            RawWindowActivation.BringToFront(_window);
+            WindowActivation.BringToFront(_window);
             return;
         }
 
@@ -191,8 +190,8 @@ public partial class App : Application
         var installer = new InstallationService();
         // Drops element 0, the executable path, so only user arguments are passed on; a bare
         // launch passes an empty array.
-        var authArgs = cmdArgs.Length > 1 ? cmdArgs[1..] : [];
-        if (await installer.EnsureInstalledAndRelaunchAsync(authArgs))
+        var userArgs = cmdArgs.Length > 1 ? cmdArgs[1..] : [];
+        if (await installer.EnsureInstalledAndRelaunchAsync(userArgs))
         {
             return;
         }
@@ -247,7 +246,7 @@ public partial class App : Application
 
         _window = new MainWindow();
         App.MainWindow = _window;
-        RawWindowActivation.BringToFront(_window);
+        WindowActivation.BringToFront(_window);
         // Update checks start only after the main window exists; the early-return paths never
         // start them.
         QuataLix.Services.UpdateService.Instance.Start();
@@ -265,15 +264,15 @@ public partial class App : Application
         {
             // Every copy of the app uses this same key, so only the first one to register becomes
             // current.
-            var key = AppInstance.FindOrRegisterForKey("quatalix-singleton");
-            if (key.IsCurrent)
+            var keyInstance = AppInstance.FindOrRegisterForKey("quatalix-singleton");
+            if (keyInstance.IsCurrent)
             {
-                key.Activated += OnRedirectedActivation; // queued cross-instance activations are delivered here
+                keyInstance.Activated += OnRedirectedActivation; // queued cross-instance activations are delivered here
                 return false;
             }
 
             var currentArgs = Microsoft.Windows.AppLifecycle.AppInstance.GetCurrent().GetActivatedEventArgs();
-            await key.RedirectActivationToAsync(currentArgs);
+            await keyInstance.RedirectActivationToAsync(currentArgs);
             // The process is killed right after the redirect so no second window is created; the
             // true return value is only seen if Kill does not end it at once.
             Process.GetCurrentProcess().Kill();
@@ -310,7 +309,7 @@ public partial class App : Application
                 // relaunch just brings the window forward.
                 if (protocolUrl != null && CurrentLaunchMode == LaunchMode.WebHandoff && _window is MainWindow mainWindow)
                     _ = mainWindow.HandleWebHandoffActivationAsync();
-                RawWindowActivation.BringToFront(_window);
+                WindowActivation.BringToFront(_window);
             }
             catch (Exception)
             {
