@@ -225,8 +225,8 @@ public sealed partial class AutopilotPreview : UserControl
         AddPulse(sb, GhostCursorTransform, nameof(GhostCursorTransform.ScaleX), 1, scale, 0, 110, EaseOut());
         AddPulse(sb, GhostCursorTransform, nameof(GhostCursorTransform.ScaleY), 1, scale, 0, 110, EaseOut());
         AddKeyframes(sb, ClickRipple, nameof(ClickRipple.Opacity), EaseOut(), (0, 0.0), (60, 0.45), (320, 0.0));
-        Add(sb, ClickRippleScale, nameof(ClickRippleScale.ScaleX), 0.4, TimeScale, 0, 300, EaseOut());
-        Add(sb, ClickRippleScale, nameof(ClickRippleScale.ScaleY), 0.4, TimeScale, 0, 300, EaseOut());
+        Add(sb, ClickRippleScale, nameof(ClickRippleScale.ScaleX), 0.4, 1.2, 0, 300, EaseOut());
+        Add(sb, ClickRippleScale, nameof(ClickRippleScale.ScaleY), 0.4, 1.2, 0, 300, EaseOut());
         Play(sb);
     }
 

@@ -255,18 +255,18 @@ public sealed partial class ComputerUseCard : UserControl
 
 		if (state != ComputerUseCardState.Active)
 			RemoveInProgressRow();
-		string warnHtml = string.Format(Loc.Get("ComputerUse_TrustBanner"), HardStopCombo);
+		string warnText = string.Format(Loc.Get("ComputerUse_TrustBanner"), HardStopCombo);
 		switch (state)
 		{
 			case ComputerUseCardState.Active:
 				ApplyBannerState(BannerRunningBg, BannerRunningBorder, BannerRunningIcon,
 					AlertGlyph, BannerRunningHead, Loc.Get("ComputerUse_CardHeaderActive"),
-					BannerRunningBody, warnHtml, animate: true);
+					BannerRunningBody, warnText, animate: true);
 				break;
 			case ComputerUseCardState.Paused:
 				ApplyBannerState(BannerRunningBg, BannerRunningBorder, BannerRunningIcon,
 					PauseGlyph, BannerRunningHead, Loc.Get("ComputerUse_CardHeaderPaused"),
-					BannerRunningBody, warnHtml, animate: true);
+					BannerRunningBody, warnText, animate: true);
 				break;
 		}
 		// Every state other than Paused stops the blink, including states with no banner change.

@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Windows.Foundation;
-using UiPath = Microsoft.UI.Xaml.Automation.AutomationProperties;
 
 namespace QuataLix.Components;
 
@@ -179,7 +178,7 @@ public sealed partial class GuidedTour : UserControl
             MoveCard(hole, animate: false);
         }
 
-        UiPath.SetName(TipCard, $"{step.Title}. {step.Body}");
+        AutomationProperties.SetName(TipCard, $"{step.Title}. {step.Body}");
         // Focus goes to Next on every step so keyboard input, including Escape and the arrow keys
         // handled in OnTourKeyDown, keeps reaching this control.
         NextButton.Focus(FocusState.Programmatic);
@@ -239,14 +238,14 @@ public sealed partial class GuidedTour : UserControl
         {
             var origin = target.TransformToVisual(TourRoot)
                 .TransformPoint(new Point(0, 0));
-            // The hole starts SpotlightPadding (8) up and left of the target but grows by CardGap
+            // The hole starts SpotlightPadding (8) up and left of the target and grows by twice that
             // (16), so it reaches 8 past each far edge; a 100x40 control at (50,20) gives a 116x56
             // hole at (42,12).
             var rect = new Rect(
                 origin.X - SpotlightPadding,
                 origin.Y - SpotlightPadding,
-                target.ActualWidth + CardGap,
-                target.ActualHeight + CardGap);
+                target.ActualWidth + SpotlightPadding * 2,
+                target.ActualHeight + SpotlightPadding * 2);
             // A hole lying entirely outside the root is treated as having no target.
             if (rect.Right <= 0 || rect.Bottom <= 0 ||
                 rect.X >= TourRoot.ActualWidth || rect.Y >= TourRoot.ActualHeight)
@@ -388,7 +387,7 @@ public sealed partial class GuidedTour : UserControl
         _holeTweenFrame = (_, _) =>
         {
             double t = System.Math.Min(1, sw.Elapsed.TotalMilliseconds / durationMs);
-            // Exponential ease-out: about 98% of the way by t = 0.67 and snapped to exactly 1 at
+            // Exponential ease-out: about 94% of the way by t = 0.67 and snapped to exactly 1 at
             // the end, matching the ExponentialEase with Exponent 6 used by the card storyboards.
             double e = t >= 1 ? 1 : 1 - System.Math.Pow(2, -6 * t);
             var cur = new Rect(
@@ -568,7 +567,7 @@ public sealed partial class GuidedTour : UserControl
         }
         // The dots are hidden from screen readers because the counter text and step announcement
         // already give the position.
-        UiPath.SetAccessibilityView(StepDots,
+        AutomationProperties.SetAccessibilityView(StepDots,
             Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
     }
 
