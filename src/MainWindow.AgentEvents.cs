@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
         var chevronIcon = new FontIcon
         {
             Glyph = "\uE70D",
-            FontSize = SeverityBadgeTitleGap,
+            FontSize = 10,
             RenderTransformOrigin = new Point(0.5, 0.5),
             RenderTransform = new RotateTransform { Angle = 0 }
         };
@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
 
         var languageInfoIcon = BuildThinkingLanguageInfoIcon();
 
-        var headerRow = new Grid { ColumnSpacing = 8 };
+        var headerRow = new Grid { ColumnSpacing = ThinkingTextGap };
         headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

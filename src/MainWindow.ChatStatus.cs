@@ -295,7 +295,7 @@ public sealed partial class MainWindow
             ChatComposerCard,
             current,
             target,
-            14,
+            ComposerWidthOvershootPx,
             ComposerWidthAnimationMs,
             () =>
             {

@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
             Translation = new System.Numerics.Vector3(0, 0, 16)
         };
 
-        var cardStack = new StackPanel { Spacing = SeverityBadgeTitleGap };
+        var cardStack = new StackPanel { Spacing = 10 };
         // Every row shares one badge column as wide as the widest severity label plus the gap, so
         // titles line up whatever the severity of each row.
         var badgeColumnWidth = MeasureWidestSeverityBadge();
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
 
         var stack = new StackPanel
         {
-            Spacing = SeverityBadgeTitleGap,
+            Spacing = 10,
             HorizontalAlignment = HorizontalAlignment.Center
         };
 
@@ -268,7 +268,7 @@ public sealed partial class MainWindow : Window
                 IsClearEnabled = false,
                 Value = -1,
                 HorizontalAlignment = HorizontalAlignment.Center,
-                Margin = new Thickness(0, SeverityBadgeTitleGap, 0, 0)
+                Margin = new Thickness(0, 10, 0, 0)
             };
             ratingControl.Resources["RatingControlPointerOverPlaceholderForeground"] = Microsoft.UI.Xaml.Application.Current.Resources["AccentFillColorDefaultBrush"];
             ratingControl.Resources["RatingControlPointerOverUnselectedForeground"] = Microsoft.UI.Xaml.Application.Current.Resources["AccentFillColorDefaultBrush"];

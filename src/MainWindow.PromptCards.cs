@@ -37,7 +37,7 @@ namespace QuataLix
         /// </summary>
         private void AddMultiChoicePromptMessage(AgentChoicePrompt prompt, IReadOnlyCollection<string>? answered = null)
         {
-            var card = BuildChoicePromptCard(prompt.Question, out var body, "\uE897");
+            var card = BuildChoicePromptCard(prompt.Question, out var body, DecisionCardQuestionGlyph);
 
             var rowStack = new StackPanel { Spacing = 6 };
             AutomationProperties.SetAutomationId(rowStack, "ChoicePromptRow");
@@ -180,7 +180,7 @@ namespace QuataLix
         /// </summary>
         private void AddRestartRequiredCard(bool interactive = true, string? body = null)
         {
-            var card = BuildChoicePromptCard(Loc.Get("Chat_RestartCard_Title"), out var cardBody, "\uE777");
+            var card = BuildChoicePromptCard(Loc.Get("Chat_RestartCard_Title"), out var cardBody, DecisionCardRestartGlyph);
             cardBody.Children.Add(new TextBlock
             {
                 Text = string.IsNullOrWhiteSpace(body) ? Loc.Get("Chat_RestartCard_Body") : body,
@@ -253,7 +253,7 @@ namespace QuataLix
         /// </summary>
         private void AddPostRestartFeedbackCard(bool interactive = true)
         {
-            var card = BuildChoicePromptCard(Loc.Get("Chat_PostRestart_Question"), out var body, "\uE897");
+            var card = BuildChoicePromptCard(Loc.Get("Chat_PostRestart_Question"), out var body, DecisionCardQuestionGlyph);
             var stack = new StackPanel { Spacing = 6 };
 
             var yesBtn = new Button

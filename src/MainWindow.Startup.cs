@@ -94,7 +94,7 @@ public sealed partial class MainWindow
         }
 
         Motion.AttachInteractiveScale(ChatSendButton, 1.06f, 0.92f);
-        Motion.AttachSmoothLayoutShift(ChatTokensInfoButton, CompactWindowWidth);
+        Motion.AttachSmoothLayoutShift(ChatTokensInfoButton, 250);
 
         UpdateService.Instance.StateChanged += OnUpdateStateChanged;
         // An update that became ready before this window existed fires no StateChanged, so the
@@ -311,8 +311,8 @@ public sealed partial class MainWindow
         // 1425 physical pixels, capped at the work area size.
         var scale = GetDpiForWindow(hwnd) / 96d;
         var displayArea = DisplayArea.GetFromWindowId(windowId, DisplayAreaFallback.Primary);
-        var width = Math.Min((int)(950d * scale), displayArea.WorkArea.Width);
-        var height = Math.Min((int)(950d * scale), displayArea.WorkArea.Height);
+        var width = Math.Min((int)(PreferredWindowWidth * scale), displayArea.WorkArea.Width);
+        var height = Math.Min((int)(PreferredWindowHeight * scale), displayArea.WorkArea.Height);
         appWindow.Resize(new Windows.Graphics.SizeInt32(width, height));
 
         // Centres within the work area: a 1920-wide area with a 1425 window gives an offset of

@@ -370,7 +370,7 @@ public sealed partial class MainWindow
         FontIcon? chevronIcon = new()
         {
             Glyph = "\uE70D",
-            FontSize = SeverityBadgeTitleGap,
+            FontSize = 10,
             RenderTransformOrigin = new Windows.Foundation.Point(0.5, 0.5),
             RenderTransform = new RotateTransform { Angle = 0 },
         };
@@ -388,7 +388,7 @@ public sealed partial class MainWindow
         // Provider-default-language note, always built.
         var languageInfoIcon = BuildThinkingLanguageInfoIcon();
 
-        var headerRow = new Grid { ColumnSpacing = 8 };
+        var headerRow = new Grid { ColumnSpacing = ThinkingTextGap };
         headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -426,11 +426,11 @@ public sealed partial class MainWindow
         };
         _thinkingTopFade = new Microsoft.UI.Xaml.Shapes.Rectangle
         {
-            Height = 36,
+            Height = ThinkingFadeHeight,
             VerticalAlignment = VerticalAlignment.Top,
             IsHitTestVisible = false,
             Opacity = 0,
-            Margin = new Microsoft.UI.Xaml.Thickness(-14, 8, -14, 0),
+            Margin = new Microsoft.UI.Xaml.Thickness(-BubblePaddingX, 8, -BubblePaddingX, 0),
             Fill = BuildTopFadeBrush(),
         };
 
@@ -669,7 +669,7 @@ public sealed partial class MainWindow
         if (!hasThinking && !hasReply)
             return;
 
-        var column = new StackPanel { Spacing = SeverityBadgeTitleGap };
+        var column = new StackPanel { Spacing = 10 };
         if (hasThinking)
             column.Children.Add(BuildSettledThinkingStrip(thinking!, withDivider: hasReply));
         if (hasReply)

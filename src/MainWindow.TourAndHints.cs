@@ -472,7 +472,7 @@ namespace QuataLix
             var badge = new Border
             {
                 MaxWidth = 600,
-                Padding = new Thickness(14, SeverityBadgeTitleGap, 14, SeverityBadgeTitleGap),
+                Padding = new Thickness(14, 10, 14, 10),
                 CornerRadius = new CornerRadius(16, 16, 16, 4),
                 Background = new SolidColorBrush(Color.FromArgb(30, 239, 68, 68)),
                 BorderBrush = new SolidColorBrush(Color.FromArgb(80, 239, 68, 68)),
