@@ -18,7 +18,7 @@ public class AgentJobsTests(StandInFixture standIn)
     private static readonly string StandInFolder = Path.Combine(Path.GetTempPath(), "lannetec-standin");
 
     /// <summary>
-    /// The window's services (MainWindow.2 ctor) and its agent (MainWindow.3 CreateAndWireAgent),
+    /// The window's services (MainWindow.Startup.cs, the constructor) and its agent (MainWindow.AgentSetup.cs, CreateAndWireAgent),
     /// initialized as InitializeChatModeAsync does; returns once the agent holds the bundle's catalog.
     /// Without a <paramref name="store"/> holding a session to resume, the agent starts a new one.
     /// </summary>
