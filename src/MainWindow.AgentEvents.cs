@@ -15,12 +15,6 @@ using QuataLix.Agent;
 using QuataLix.Components;
 using QuataLix.Models;
 using QuataLix.Services;
-using StringLoc = QuataLix.Services.Loc;
-using IoFile = System.IO.File;
-using IoDirectory = System.IO.Directory;
-using WindowsApp = Microsoft.UI.Xaml.Application;
-using SystemTasks = System.Threading.Tasks;
-using SystemLinq = System.Linq;
 
 using Windows.UI;
 using Windows.Foundation;
@@ -39,16 +33,16 @@ public sealed partial class MainWindow : Window
         {
             Glyph = "\uE73E",
             FontSize = 12,
-            Foreground = (Brush)WindowsApp.Current.Resources["LannetecAccentTextBrush"],
+            Foreground = (Brush)Application.Current.Resources["LannetecAccentTextBrush"],
             VerticalAlignment = VerticalAlignment.Center
         };
 
         var header = new TextBlock
         {
-            Text = StringLoc.Get("Chat_ThinkingDoneHeader"),
+            Text = Loc.Get("Chat_ThinkingDoneHeader"),
             FontSize = 13,
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-            Foreground = (Brush)WindowsApp.Current.Resources["TextFillColorPrimaryBrush"],
+            Foreground = (Brush)Application.Current.Resources["TextFillColorPrimaryBrush"],
             VerticalAlignment = VerticalAlignment.Center
         };
 
@@ -67,8 +61,8 @@ public sealed partial class MainWindow : Window
             BorderThickness = new Thickness(0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        AutomationProperties.SetName(chevronButton, StringLoc.Get("Error_Action_ShowDetails"));
-        ToolTipService.SetToolTip(chevronButton, StringLoc.Get("Error_Action_ShowDetails"));
+        AutomationProperties.SetName(chevronButton, Loc.Get("Error_Action_ShowDetails"));
+        ToolTipService.SetToolTip(chevronButton, Loc.Get("Error_Action_ShowDetails"));
 
         var languageInfoIcon = BuildThinkingLanguageInfoIcon();
 
@@ -90,12 +84,12 @@ public sealed partial class MainWindow : Window
         {
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
-            Foreground = (Brush)WindowsApp.Current.Resources["TextFillColorSecondaryBrush"],
+            Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
             IsTextSelectionEnabled = true,
             ContextFlyout = BuildChatContextMenu()
         };
         rtb.SelectionChanged += OnChatBubbleSelectionChanged;
-        ParseMarkdownToRichText(text, rtb, (Brush)WindowsApp.Current.Resources["TextFillColorSecondaryBrush"], isUser: false);
+        ParseMarkdownToRichText(text, rtb, (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"], isUser: false);
 
         var scroller = new ScrollViewer
         {
@@ -108,7 +102,7 @@ public sealed partial class MainWindow : Window
         var divider = new Microsoft.UI.Xaml.Shapes.Rectangle
         {
             Height = 1,
-            Fill = (Brush)WindowsApp.Current.Resources["DividerStrokeColorDefaultBrush"],
+            Fill = (Brush)Application.Current.Resources["DividerStrokeColorDefaultBrush"],
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Margin = new Thickness(0, 8, 0, 0),
             Visibility = withDivider ? Visibility.Visible : Visibility.Collapsed
@@ -118,7 +112,7 @@ public sealed partial class MainWindow : Window
         strip.Children.Add(headerRow);
         strip.Children.Add(scroller);
         strip.Children.Add(divider);
-        AutomationProperties.SetName(strip, StringLoc.Get("Chat_ThinkingDoneHeader"));
+        AutomationProperties.SetName(strip, Loc.Get("Chat_ThinkingDoneHeader"));
 
         bool expanded = false;
 
@@ -428,9 +422,9 @@ public sealed partial class MainWindow : Window
             }
 
             var outcome = attempt.Success
-                ? StringLoc.Get("Exec_CompletedStatus")
-                : StringLoc.Get("Exec_FailedStatus");
-            var msg = string.Format(StringLoc.Get("Chat_ActionCompletedFormat"), attempt.ActionName, outcome);
+                ? Loc.Get("Exec_CompletedStatus")
+                : Loc.Get("Exec_FailedStatus");
+            var msg = string.Format(Loc.Get("Chat_ActionCompletedFormat"), attempt.ActionName, outcome);
 
             _actionRunning = false;
             FlourishComposerGlow(attempt.Success);
@@ -453,7 +447,7 @@ public sealed partial class MainWindow : Window
             if (!attempt.Success && attempt.IsUnexpected)
             {
                 var error = string.IsNullOrEmpty(attempt.Error)
-                    ? StringLoc.Get("Exec_FailedStatus")
+                    ? Loc.Get("Exec_FailedStatus")
                     : attempt.Error;
                 AddChatErrorWithReportButton(attempt.ActionName, error);
                 if (SettingsStore.GetDiagnosticsEnabled())
@@ -465,7 +459,7 @@ public sealed partial class MainWindow : Window
     private void OnAgentRestartRequired(ActionAttempt attempt)
     {
         var reason = string.IsNullOrWhiteSpace(attempt.RestartReason)
-            ? StringLoc.Get("Chat_RestartCard_Body")
+            ? Loc.Get("Chat_RestartCard_Body")
             : attempt.RestartReason;
 
         // The task is stored in _restartPersistTask so that code awaiting the save can observe it.
@@ -549,7 +543,7 @@ public sealed partial class MainWindow : Window
             // so each view stays on screen for 10 seconds.
             bool goingToReminder = _longRunningTickCount % 2 == 1;
 
-            reminderText.Text = string.Format(StringLoc.Get("Exec_StillRunningFormat"), FormatElapsed(seconds));
+            reminderText.Text = string.Format(Loc.Get("Exec_StillRunningFormat"), FormatElapsed(seconds));
 
             AnimateProgressStatusFlip(
                 primaryText,

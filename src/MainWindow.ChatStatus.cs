@@ -387,12 +387,12 @@ public sealed partial class MainWindow
     {
         // The same four states as _isChatProcessing. Any other state removes the processing
         // indicator and shows a single dot.
-        bool isObserving = state is AgentState.Observing or AgentState.Reasoning or AgentState.Executing or AgentState.Verifying;
+        bool isProcessing = state is AgentState.Observing or AgentState.Reasoning or AgentState.Executing or AgentState.Verifying;
 
         // Update the indicator's 3-dot animation based on active processing state.
-        ChatStatusIndicator.DotCount = isObserving ? 3 : 1;
+        ChatStatusIndicator.DotCount = isProcessing ? 3 : 1;
 
-        if (!isObserving)
+        if (!isProcessing)
         {
             RemoveChatProcessingIndicator();
         }

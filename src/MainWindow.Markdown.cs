@@ -596,8 +596,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         {
             // An outcome recorded earlier is kept. Cancelled is recorded only when none was set,
             // and this happens before the session is finalized.
-            var abortedOutcome = _cuLastOutcome ?? ComputerUseOutcome.Cancelled;
-            _cuLastOutcome = abortedOutcome;
+            _cuLastOutcome ??= ComputerUseOutcome.Cancelled;
             FinalizeComputerUseSession();
         }
 

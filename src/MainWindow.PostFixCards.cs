@@ -286,8 +286,8 @@ public sealed partial class MainWindow : Window
                 // Re-check at click time: FeedbackSubmitted may have changed since this card was built.
                 if (_sessionStore.HasSession)
                 {
-                    var s2 = _sessionStore.CurrentSession;
-                    if (!CanRateSession(s2) || s2.FeedbackSubmitted) return;
+                    var session = _sessionStore.CurrentSession;
+                    if (!CanRateSession(session) || session.FeedbackSubmitted) return;
                 }
                 // The value is rounded before the cast so a fractional rating becomes the nearest
                 // whole star rather than being truncated.

@@ -434,9 +434,9 @@ public sealed partial class MainWindow
             Fill = BuildTopFadeBrush(),
         };
 
-        Microsoft.UI.Xaml.FrameworkElement textHost = new Grid();
-        ((Grid)textHost).Children.Add(_thinkingScroller);
-        ((Grid)textHost).Children.Add(_thinkingTopFade);
+        var textHost = new Grid();
+        textHost.Children.Add(_thinkingScroller);
+        textHost.Children.Add(_thinkingTopFade);
 
         // The body starts collapsed; only the header row shows while thinking streams.
         _thinkingScroller.Visibility = Visibility.Collapsed;

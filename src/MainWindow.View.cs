@@ -11,7 +11,7 @@ public sealed partial class MainWindow
     /// <summary>
     /// Loads the window's view, MainWindow.xaml shipped beside the program, and makes it the
     /// content. The view is read at run time rather than compiled so that its named elements stay
-    /// the fields MainWindow.14 declares: each is filled from the element of the same name, then
+    /// the fields MainWindow.Elements.cs declares: each is filled from the element of the same name, then
     /// their events are wired.
     /// </summary>
     private void InitializeComponent()
