@@ -179,13 +179,13 @@ public sealed partial class MainWindow : Window
 	private sealed class ChoiceCard
 	{
 		public Button submitButton;
-		public List<(AgentChoice, ToggleButton)> selections;
+		public List<(AgentChoice Choice, ToggleButton Button)> selections;
 		public MainWindow window;
 
 		internal void UpdateSubmitEnabled()
 		{
 			// IsChecked is nullable, and a null (indeterminate) state counts as unchecked.
-			submitButton.IsEnabled = selections.Any(item => item.Item2.IsChecked ?? false);
+			submitButton.IsEnabled = selections.Any(item => item.Button.IsChecked ?? false);
 		}
 
 		internal void OnSelectionChecked(object sender, RoutedEventArgs e)
@@ -201,8 +201,8 @@ public sealed partial class MainWindow : Window
 		internal async void OnSubmitClick(object sender, RoutedEventArgs e)
 		{
 			var chosen = selections
-				.Where(item => item.Item2.IsChecked ?? false)
-				.Select(item => item.Item1)
+				.Where(item => item.Button.IsChecked ?? false)
+				.Select(item => item.Choice)
 				.ToList();
 			// Guards against a submit with nothing checked, which leaves the card editable.
 			if (chosen.Count == 0)
@@ -213,7 +213,7 @@ public sealed partial class MainWindow : Window
 			// cannot be submitted twice while the agent responds.
 			foreach (var selection in selections)
 			{
-				selection.Item2.IsEnabled = false;
+				selection.Button.IsEnabled = false;
 			}
 			submitButton.IsEnabled = false;
 			// For example, checked labels "Yes" and "Later" are echoed as "Yes, Later".
@@ -229,7 +229,7 @@ public sealed partial class MainWindow : Window
 		{
 			foreach (var selection in selections)
 			{
-				selection.Item2.IsEnabled = false;
+				selection.Button.IsEnabled = false;
 			}
 			submitButton.IsEnabled = false;
 		}
@@ -242,7 +242,7 @@ public sealed partial class MainWindow : Window
 		public ChatMessage persisted;
 		public MainWindow window;
 		public PostFixFindingsSummary summary;
-		public List<(CheckBox, string)> checkBoxes;
+		public List<(CheckBox Box, string CheckId)> checkBoxes;
 		public Button fixButton;
 		public Button skipButton;
 
@@ -270,8 +270,8 @@ public sealed partial class MainWindow : Window
 		internal async void OnFixClick(object s, RoutedEventArgs e)
 		{
 			var selected = checkBoxes
-				.Where(cb => cb.Item1.IsChecked ?? false)
-				.Select(cb => cb.Item2)
+				.Where(cb => cb.Box.IsChecked ?? false)
+				.Select(cb => cb.CheckId)
 				.ToList();
 			if (selected.Count == 0)
 			{
@@ -283,7 +283,7 @@ public sealed partial class MainWindow : Window
 			skipButton.IsEnabled = false;
 			foreach (var checkBox in checkBoxes)
 			{
-				checkBox.Item1.IsEnabled = false;
+				checkBox.Box.IsEnabled = false;
 			}
 			// The resolution is persisted before the agent turn, so it stays recorded even if that
 			// turn fails.
@@ -312,7 +312,7 @@ public sealed partial class MainWindow : Window
 			skipButton.IsEnabled = false;
 			foreach (var checkBox in checkBoxes)
 			{
-				checkBox.Item1.IsEnabled = false;
+				checkBox.Box.IsEnabled = false;
 			}
 			// An empty selection list records the findings as resolved with none chosen, which
 			// marks them as declined.

@@ -422,7 +422,7 @@ public sealed partial class MainWindow : Window
             ResetChoicePromptFooter();
             // Only declining puts the focus back in the chat input; allowing leaves it to the
             // running action.
-            await RestoreChatInputAfterHardAsync();
+            await RestoreChatInputAfterDeclineAsync();
         }));
 
         stack.Children.Add(buttons);
@@ -444,7 +444,7 @@ public sealed partial class MainWindow : Window
     /// Gives the chat input back after a declined consent card: re-enabled where the chat can
     /// still accept input (not in compact mode, not in an ended chat), then focused.
     /// </summary>
-    private async Task RestoreChatInputAfterHardAsync()
+    private async Task RestoreChatInputAfterDeclineAsync()
     {
         if (_inCompactMode || _chatEnded)
             return;

@@ -31,7 +31,7 @@ namespace QuataLix
         /// </summary>
         private async Task ConfirmDeleteSessionAsync(string sessionId, string preview)
         {
-            ContentDialogResult contentDialogResult = await new ContentDialog
+            ContentDialogResult choice = await new ContentDialog
             {
                 Title = Loc.Get("Dialog_DeleteConversationTitle"),
                 Content = string.Format(Loc.Get("Dialog_DeleteConversationContentFormat"), preview),
@@ -41,7 +41,7 @@ namespace QuataLix
                 XamlRoot = Content.XamlRoot,
                 PrimaryButtonStyle = (Style)Application.Current.Resources["DangerButtonStyle"]
             }.ShowAsync();
-            if (contentDialogResult != ContentDialogResult.Primary)
+            if (choice != ContentDialogResult.Primary)
             {
                 return;
             }
@@ -82,7 +82,7 @@ namespace QuataLix
 
         private async Task ShowEnableSpeechDialogAsync()
         {
-            ContentDialogResult contentDialogResult = await new ContentDialog
+            ContentDialogResult choice = await new ContentDialog
             {
                 Title = Loc.Get("Speech_EnableDialog_Title"),
                 Content = Loc.Get("Speech_EnableDialog_Body") + "\n\n" + MainWindow.BuildInputLanguageNote(),
@@ -91,7 +91,7 @@ namespace QuataLix
                 DefaultButton = ContentDialogButton.Primary,
                 XamlRoot = Content.XamlRoot
             }.ShowAsync();
-            if (contentDialogResult == ContentDialogResult.Primary)
+            if (choice == ContentDialogResult.Primary)
             {
                 // If online speech cannot be turned on here, the system speech privacy page opens
                 // so the user can do it by hand.
@@ -292,33 +292,33 @@ namespace QuataLix
             try
             {
                 List<AuditEntry> auditEntries = await new AuditLogService().GetBugReportEntriesAsync();
-                DiagnosticReportDialog diagnosticReportDialog = new DiagnosticReportDialog(errorTitle, errorMessage, auditEntries)
+                DiagnosticReportDialog dialog = new DiagnosticReportDialog(errorTitle, errorMessage, auditEntries)
                 {
                     XamlRoot = Content.XamlRoot
                 };
-                if (await diagnosticReportDialog.ShowAsync() == ContentDialogResult.Primary)
+                if (await dialog.ShowAsync() == ContentDialogResult.Primary)
                 {
                     // The button is disabled while sending and stays disabled afterwards, so one
                     // report is sent per dialog.
                     SendBugReportButton.IsEnabled = false;
                     SendBugReportButton.Content = Loc.Get("BugReport_Sending");
-                    var valueTuple = await BugReportQueueService.Instance.SubmitAsync(diagnosticReportDialog.Payload);
-                    BugReportQueueService.SubmitOutcome outcomeType = valueTuple.Item1;
-                    string text = valueTuple.Item3;
+                    var submission = await BugReportQueueService.Instance.SubmitAsync(dialog.Payload);
+                    BugReportQueueService.SubmitOutcome outcome = submission.Outcome;
+                    string reportId = submission.Id;
                     // Sent shows the sent text and Queued the queued text. Any other outcome,
                     // failure included, shows the failed text.
-                    SendBugReportButton.Content = outcomeType != BugReportQueueService.SubmitOutcome.Sent ? ((outcomeType != BugReportQueueService.SubmitOutcome.Queued) ? Loc.Get("BugReport_Failed") : Loc.Get("BugReport_Queued")) : Loc.Get("BugReport_Sent");
+                    SendBugReportButton.Content = outcome != BugReportQueueService.SubmitOutcome.Sent ? ((outcome != BugReportQueueService.SubmitOutcome.Queued) ? Loc.Get("BugReport_Failed") : Loc.Get("BugReport_Queued")) : Loc.Get("BugReport_Sent");
                     // A queued report with an id registers a callback that switches the button to
                     // the sent text once the queue delivers it. Without an id no callback is
                     // registered, and the button keeps showing the queued text.
-                    if (outcomeType == BugReportQueueService.SubmitOutcome.Queued && text != null)
+                    if (outcome == BugReportQueueService.SubmitOutcome.Queued && reportId != null)
                     {
-                        OnQueuedReportDelivered(text, delegate
+                        OnQueuedReportDelivered(reportId, delegate
                         {
                             SendBugReportButton.Content = Loc.Get("BugReport_Sent");
                         });
                     }
-                    return (outcomeType, text);
+                    return (outcome, reportId);
                 }
             }
             catch (Exception)
