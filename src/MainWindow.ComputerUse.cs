@@ -233,8 +233,8 @@ namespace QuataLix
             // Compact size is given in 96-DPI units and scaled to physical pixels, for example at
             // 144 DPI the scale is 1.5 and the panel is 375 by 330.
             double scale = dpi / 96.0;
-            int compactW = (int)(250 * scale);
-            int compactH = (int)(220 * scale);
+            int compactW = (int)(CompactWindowWidth * scale);
+            int compactH = (int)(CompactWindowHeight * scale);
 
             var windowId = Win32Interop.GetWindowIdFromWindow(windowHandle);
             var displayArea = DisplayArea.GetFromWindowId(windowId, DisplayAreaFallback.Primary);
@@ -283,9 +283,9 @@ namespace QuataLix
             }
             catch { }
 
-            // The value 2 is passed as the corner preference for the compact window and 0 on exit;
-            // any failure is left to the helper.
-            SetWindowCornerPreference(windowHandle, 2);
+            // Rounded corners for the compact window, default corners again on exit; any failure
+            // is left to the helper.
+            SetWindowCornerPreference(windowHandle, DWMWCP_ROUND);
 
             CompactTitleText.Text = Loc.Get("Autopilot_Compact_Title");
             AnimateCompactPanelEntry();
@@ -358,7 +358,7 @@ namespace QuataLix
             }
             catch { }
 
-            SetWindowCornerPreference(WindowNative.GetWindowHandle(this), 0);
+            SetWindowCornerPreference(WindowNative.GetWindowHandle(this), DWMWCP_DEFAULT);
 
             WindowActivation.BringToFront(this);
 
@@ -450,9 +450,8 @@ namespace QuataLix
                 _glowOuterStoryboard = BuildBreathingStoryboard(CompactGlowOuter, 0.25, 0.75, 1600);
                 _glowOuterStoryboard.Begin();
                 _glowInnerStoryboard?.Stop();
-                // The inner glow breathes from the busy-input opacity up to fully opaque, over
-                // 1600 ms each way.
-                _glowInnerStoryboard = BuildBreathingStoryboard(CompactGlowInner, ChatInputBusyOpacity, 1.0, 1600);
+                // The inner glow breathes from 0.55 up to fully opaque, over 1600 ms each way.
+                _glowInnerStoryboard = BuildBreathingStoryboard(CompactGlowInner, 0.55, 1.0, 1600);
                 _glowInnerStoryboard.Begin();
             });
         }

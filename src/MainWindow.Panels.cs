@@ -530,7 +530,7 @@ namespace QuataLix
             RemoveChatProcessingIndicator();
             // The processing indicator is removed before the agent bubble is added so both are
             // never shown together.
-            _streamingColumn = new StackPanel { Spacing = SeverityBadgeTitleGap };
+            _streamingColumn = new StackPanel { Spacing = 10 };
             _streamingBubble = CreateChatBubble(_streamingColumn, false);
             MarkConversationEngaged("agent-stream");
             ChatMessagesPanel.Children.Add(_streamingBubble);

@@ -388,7 +388,7 @@ public sealed partial class MainWindow : Window
         var card = BuildChoicePromptCard(
             string.Format(Loc.Get("RiskConsent_BodyFormat"), request.ActionName),
             out var stack,
-            "\uE897");
+            DecisionCardQuestionGlyph);
 
         // The context text is shown only in compact mode, where the card stands apart from the
         // chat.
@@ -480,7 +480,7 @@ public sealed partial class MainWindow : Window
         var card = BuildChoicePromptCard(
             Loc.Get("Autopilot_ConsentTitle"),
             out var stack,
-            "\uE897");
+            DecisionCardQuestionGlyph);
 
         {
             var caps = new StackPanel { Spacing = 12 };

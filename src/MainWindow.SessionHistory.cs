@@ -237,7 +237,7 @@ public sealed partial class MainWindow : Window
                     autopilot.AutopilotLog = new List<ComputerUseLogEntry>();
                     // The declined-screen-control text is checked first because
                     // IsToolResultSuccess would treat that plain sentence as success.
-                    autopilot.AutopilotOutcome = !result.Output.StartsWith("The user declined screen control, so the desktop cannot be seen or operated in this session.", StringComparison.Ordinal)
+                    autopilot.AutopilotOutcome = !result.Output.StartsWith(LannetecAgent.DeniedToolResult, StringComparison.Ordinal)
                         && IsToolResultSuccess(result.Output)
                             ? ComputerUseOutcome.Completed
                             : ComputerUseOutcome.CrashedOrInterrupted;
@@ -284,7 +284,7 @@ public sealed partial class MainWindow : Window
                 }
 
                 // A stopped result is never shown as a success, whatever else its output contains.
-                var wasStopped = result.Output.StartsWith("The user pressed Stop before this action finished. It may not have run at all, or may have been interrupted partway through — do not assume any of its changes were applied.", StringComparison.Ordinal);
+                var wasStopped = result.Output.StartsWith(LannetecAgent.CancelledToolResultText, StringComparison.Ordinal);
 
                 // A consent-gated action gets its settled consent question shown before its pill; a
                 // declined one gets no pill at all.
@@ -452,7 +452,7 @@ public sealed partial class MainWindow : Window
         }
 
         // A stopped prompt keeps no selection, since its output holds no answer.
-        if (!resultOutput.StartsWith("The user pressed Stop before this action finished. It may not have run at all, or may have been interrupted partway through — do not assume any of its changes were applied.", StringComparison.Ordinal))
+        if (!resultOutput.StartsWith(LannetecAgent.CancelledToolResultText, StringComparison.Ordinal))
         {
             LannetecAgent.ApplyChoiceAnswer(prompt, resultOutput);
         }

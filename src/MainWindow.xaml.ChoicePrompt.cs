@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
         var bubble = new Border
         {
             MaxWidth = 600,
-            Padding = new Thickness(14, SeverityBadgeTitleGap, 14, SeverityBadgeTitleGap),
+            Padding = new Thickness(14, 10, 14, 10),
             CornerRadius = new CornerRadius(16, 16, 16, 4),
             Background = new SolidColorBrush(Windows.UI.Color.FromArgb(0x1E, 0xEF, 0x44, 0x44)),
             BorderBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(0x50, 0xEF, 0x44, 0x44)),
@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
                 Foreground = (Brush)Application.Current.Resources["TextFillColorTertiaryBrush"],
                 Visibility = Visibility.Collapsed,
                 Margin = new Thickness(0, -4, 0, 0),
-                Padding = new Thickness(0, SeverityBadgeTitleGap, 0, 0)
+                Padding = new Thickness(0, 10, 0, 0)
             };
 
             var toggleLink = new HyperlinkButton
@@ -208,7 +208,7 @@ public sealed partial class MainWindow : Window
         var btn = new Button
         {
             Content = Loc.Get("Error_Action_Rephrase"),
-            Padding = new Thickness(SeverityBadgeTitleGap, 4, SeverityBadgeTitleGap, 4)
+            Padding = new Thickness(10, 4, 10, 4)
         };
         btn.Click += (s, e) =>
         {
@@ -225,7 +225,7 @@ public sealed partial class MainWindow : Window
     {
         var btn = new Button
         {
-            Padding = new Thickness(SeverityBadgeTitleGap, 4, SeverityBadgeTitleGap, 4)
+            Padding = new Thickness(10, 4, 10, 4)
         };
 
         // Apply RetryAfter delay if specified
@@ -281,7 +281,7 @@ public sealed partial class MainWindow : Window
         var btn = new Button
         {
             Content = Loc.Get("Error_Action_SignIn"),
-            Padding = new Thickness(SeverityBadgeTitleGap, 4, SeverityBadgeTitleGap, 4)
+            Padding = new Thickness(10, 4, 10, 4)
         };
         btn.Click += (s, e) => ShowSignInPanel();
         return btn;
@@ -292,7 +292,7 @@ public sealed partial class MainWindow : Window
         var btn = new Button
         {
             Content = Loc.Get("SettingsPage_TopUp"),
-            Padding = new Thickness(SeverityBadgeTitleGap, 4, SeverityBadgeTitleGap, 4)
+            Padding = new Thickness(10, 4, 10, 4)
         };
         btn.Click += (s, e) => OpenPricingPage();
         return btn;
@@ -359,7 +359,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Builds the glass question card (icon + body) shared by single- and multi-choice prompts.
     /// </summary>
-    private Border BuildChoicePromptCard(string question, out StackPanel body, string glyph = "\uE897")
+    private Border BuildChoicePromptCard(string question, out StackPanel body, string glyph = DecisionCardQuestionGlyph)
     {
         var card = new Border
         {
@@ -416,7 +416,7 @@ public sealed partial class MainWindow : Window
 
         body = new StackPanel
         {
-            Spacing = SeverityBadgeTitleGap,
+            Spacing = 10,
             Margin = new Thickness(16, 12, 16, 16)
         };
         body.Children.Add(grid);
@@ -481,7 +481,7 @@ public sealed partial class MainWindow : Window
             AddMultiChoicePromptMessage(prompt, answered);
             return;
         }
-        var card = BuildChoicePromptCard(prompt.Question, out var body, "\uE897");
+        var card = BuildChoicePromptCard(prompt.Question, out var body, DecisionCardQuestionGlyph);
         var optionsPanel = new StackPanel { Spacing = 6 };
         AutomationProperties.SetAutomationId(optionsPanel, "ChoicePromptRow");
         int rowIndex = 0;
