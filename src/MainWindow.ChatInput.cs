@@ -17,8 +17,6 @@ namespace QuataLix
 {
     public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     {
-        #region Key code
-
         #region state for cancelling an active task
 
         /// <summary>
@@ -1225,6 +1223,5 @@ namespace QuataLix
         }
 
         #endregion settings panel
-        #endregion Key code
     }
 }
